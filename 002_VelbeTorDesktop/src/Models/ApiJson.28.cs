@@ -1,0 +1,95 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace VelbeTor.Desktop.Models;
+
+// Compile-time serializer context; the source generator fills in this partial class. A type can
+// only be serialized through this context if it has its own JsonSerializable entry here or is
+// reachable from a listed type's members. The options below apply to every listed type. Keys are
+// written in lower snake case, so a property AccessToken becomes "access_token". Name matching
+// ignores case only when reading. Numbers may arrive as strings, so "42" reads as 42, but numbers
+// are still written as plain JSON numbers. JsonElement is listed so untyped JSON can go through
+// the same context.
+[JsonSourceGenerationOptions(
+    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
+    PropertyNameCaseInsensitive = true,
+    NumberHandling = JsonNumberHandling.AllowReadingFromString)]
+[JsonSerializable(typeof(EmptyRequest))]
+[JsonSerializable(typeof(EmptyResponse))]
+[JsonSerializable(typeof(ApiError))]
+[JsonSerializable(typeof(AuthRequest))]
+[JsonSerializable(typeof(AuthResponse))]
+[JsonSerializable(typeof(RefreshTokenRequest))]
+[JsonSerializable(typeof(FileDownloadLinkRequest))]
+[JsonSerializable(typeof(FileDownloadLinkResponse))]
+[JsonSerializable(typeof(UserSettingResponse))]
+[JsonSerializable(typeof(SsoConfigResponse))]
+[JsonSerializable(typeof(SsoTokenRequest))]
+[JsonSerializable(typeof(SsoStatusResponse))]
+[JsonSerializable(typeof(UserDetailUpdateRequest))]
+[JsonSerializable(typeof(UserDetailResponse))]
+[JsonSerializable(typeof(PasswordUpdateRequest))]
+[JsonSerializable(typeof(TalkSessionItem))]
+[JsonSerializable(typeof(TalkSessionListResponse))]
+[JsonSerializable(typeof(TalkTarget))]
+[JsonSerializable(typeof(TalkSessionActionRequest))]
+[JsonSerializable(typeof(MessageRecordsRequest))]
+[JsonSerializable(typeof(MessageSearchRequest))]
+[JsonSerializable(typeof(MessageSyncRequest))]
+[JsonSerializable(typeof(MessageFavoriteQuery))]
+[JsonSerializable(typeof(MessageFavoritePage))]
+[JsonSerializable(typeof(MessageSyncPage))]
+[JsonSerializable(typeof(BlockContactRequest))]
+[JsonSerializable(typeof(BlockedContactsResponse))]
+[JsonSerializable(typeof(MessageRecordsResponse))]
+[JsonSerializable(typeof(MessageExtra))]
+[JsonSerializable(typeof(VoiceInput))]
+[JsonSerializable(typeof(VoiceState))]
+[JsonSerializable(typeof(VoiceCall))]
+[JsonSerializable(typeof(VoiceHistory))]
+[JsonSerializable(typeof(VoiceCredentials))]
+[JsonSerializable(typeof(VoiceBridge))]
+[JsonSerializable(typeof(SendTextRequest))]
+[JsonSerializable(typeof(MessageQuote))]
+[JsonSerializable(typeof(SendFileRequest))]
+[JsonSerializable(typeof(MessageDeleteRequest))]
+[JsonSerializable(typeof(UploadInitRequest))]
+[JsonSerializable(typeof(UploadInitResponse))]
+[JsonSerializable(typeof(UploadPartResponse))]
+[JsonSerializable(typeof(UserIdRequest))]
+[JsonSerializable(typeof(ContactDetailResponse))]
+[JsonSerializable(typeof(ContactRemarkRequest))]
+[JsonSerializable(typeof(OnlineStatusResponse))]
+[JsonSerializable(typeof(GroupIdRequest))]
+[JsonSerializable(typeof(GroupDetailResponse))]
+[JsonSerializable(typeof(JsonElement))]
+[JsonSerializable(typeof(GroupMemberListResponse))]
+[JsonSerializable(typeof(GroupCreateRequest))]
+[JsonSerializable(typeof(GroupCreateResponse))]
+[JsonSerializable(typeof(SendImageRequest))]
+[JsonSerializable(typeof(MessageRevokeRequest))]
+[JsonSerializable(typeof(MessageEditRequest))]
+[JsonSerializable(typeof(MessageEdit))]
+[JsonSerializable(typeof(UploadImageResponse))]
+[JsonSerializable(typeof(ChatImageRequest))]
+[JsonSerializable(typeof(ChatImageResponse))]
+[JsonSerializable(typeof(ContactListResponse))]
+[JsonSerializable(typeof(ContactSearchRequest))]
+[JsonSerializable(typeof(ContactSearchResponse))]
+[JsonSerializable(typeof(ContactApplyCreateRequest))]
+[JsonSerializable(typeof(ContactApplyListResponse))]
+[JsonSerializable(typeof(ContactApplyActionRequest))]
+[JsonSerializable(typeof(UnreadNumResponse))]
+[JsonSerializable(typeof(GroupListResponse))]
+[JsonSerializable(typeof(WsFrame))]
+[JsonSerializable(typeof(WsOutFrame))]
+[JsonSerializable(typeof(WsConnectPayload))]
+[JsonSerializable(typeof(WsImMessagePayload))]
+[JsonSerializable(typeof(WsRevokePayload))]
+[JsonSerializable(typeof(WsKeyboardPayload))]
+[JsonSerializable(typeof(WsContactStatusPayload))]
+[JsonSerializable(typeof(StoredSession))]
+[JsonSerializable(typeof(AppSettings))]
+public sealed partial class ApiJson : JsonSerializerContext
+{
+}

@@ -1,0 +1,16 @@
+using System.Text.Json.Serialization;
+
+namespace VelbeTor.Desktop.Models;
+
+/// <summary>已编辑消息历史（extra.edit）。</summary>
+public sealed class MessageEdit
+{
+    /// <summary>
+    /// These explicit names match what the snake_case policy would produce anyway.
+    /// </summary>
+    [JsonPropertyName("content")]
+    public string Content { get; set; } = "";
+
+    [JsonPropertyName("updated_at")]
+    public string UpdatedAt { get; set; } = "";
+}
