@@ -45,8 +45,8 @@ public sealed class LinuxTokenStore : ITokenStore
             }
             catch (SecureStorageUnavailableException e)
             {
-                // Only an unavailable keyring switches to fallback; a CryptographicException from
-                // an undecryptable file still propagates.
+                // Only an unavailable keyring switches to fallback; an undecryptable file reads as
+                // "no session" (FileTokenStore.LoadAsync) and stays on the secure store.
                 UseFallback(e.Message);
             }
         }

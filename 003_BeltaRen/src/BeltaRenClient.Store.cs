@@ -163,6 +163,62 @@ public partial class FileTokenStore : ITokenStore
     /// <summary>True when not running on Windows.</summary>
     internal static bool IsUnix => !RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
+    /// <summary>
+    /// Writes a uniquely named temp file beside <paramref name="path"/> (mode 0600 on Unix), flushes
+    /// it to disk and renames it over the target, so readers see the old or the new file, never a
+    /// partial one. The temp file is deleted on failure.
+    /// </summary>
+    private static async Task WriteAtomicAsync(string path, byte[] data, CancellationToken cancellationToken)
+    {
+        string dir = Path.GetDirectoryName(path)!;
+        CreatePrivateDirectory(dir);
+        string tmp = Path.Combine(dir, "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        try
+        {
+            FileStreamOptions options = new()
+            {
+                Mode = FileMode.CreateNew,
+                Access = FileAccess.Write,
+                Share = FileShare.None,
+            };
+            if (!OperatingSystem.IsWindows())
+            {
+                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            }
+
+            await using (FileStream fs = new(tmp, options))
+            {
+                await fs.WriteAsync(data, cancellationToken).ConfigureAwait(false);
+                fs.Flush(flushToDisk: true);
+            }
+
+            // On Windows a reader holding the target open blocks the replace, so it is retried briefly.
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    File.Move(tmp, path, overwrite: true);
+                    break;
+                }
+                catch (Exception ex) when (!IsUnix && attempt < 20 && ex is IOException or UnauthorizedAccessException)
+                {
+                    await Task.Delay(25, cancellationToken).ConfigureAwait(false);
+                }
+            }
+        }
+        catch
+        {
+            try
+            {
+                File.Delete(tmp);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+            }
+
+            throw;
+        }
+    }
 }
 
 /// <summary>A refresh lock that does nothing.</summary>

@@ -154,12 +154,12 @@ public sealed class JwksCache
         }
         catch (JsonException ex)
         {
-            throw new BeltaRenException("invalid_response", "Malformed JWKS.", inner: ex);
+            throw new BeltaRenException("invalid_response", "Malformed JWKS.", innerException: ex);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException
                                    || (ex is TaskCanceledException && !ct.IsCancellationRequested))
         {
-            throw new BeltaRenException("network", "JWKS request failed.", inner: ex);
+            throw new BeltaRenException("network", "JWKS request failed.", innerException: ex);
         }
     }
 }

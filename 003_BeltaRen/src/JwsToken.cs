@@ -73,5 +73,5 @@ public sealed class JwsToken
     }
 
     private static BeltaRenException Invalid(string detail, Exception? inner = null) =>
-        new("invalid_token", detail, inner: inner);
+        new("invalid_token", detail, innerException: inner);
 }

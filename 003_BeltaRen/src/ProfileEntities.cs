@@ -208,10 +208,10 @@ public sealed record AuthorizationOptions
 public sealed class TokensChangedEventArgs : EventArgs
 {
     /// <summary>
-    /// Tokens holds the new set, not the one it replaced.
+    /// Tokens holds the new set, not the one it replaced; null after sign-out or expiry.
     /// </summary>
-    public TokensChangedEventArgs(TokenSet tokens) => Tokens = tokens;
-    public TokenSet Tokens { get; }
+    public TokensChangedEventArgs(TokenSet? tokens) => Tokens = tokens;
+    public TokenSet? Tokens { get; }
 }
 
 /// <summary>
@@ -225,8 +225,8 @@ public sealed class SessionExpiredEventArgs : EventArgs
     /// Reason is for diagnostics only. By the time this is raised the token store has already been
     /// cleared.
     /// </summary>
-    public SessionExpiredEventArgs(string reason) => Reason = reason;
-    public string Reason { get; }
+    public SessionExpiredEventArgs(string? reason) => Reason = reason;
+    public string? Reason { get; }
 }
 
 /// <summary>Raised on <see cref="BeltaRenClient.ProfileChanged"/> per profile SSE event.</summary>

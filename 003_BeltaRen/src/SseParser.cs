@@ -4,7 +4,7 @@ using System.Text;
 
 namespace BeltaRen;
 
-public sealed record SseEvent(string Id, string Event, string Data);
+public sealed record SseEvent(string? Id, string Event, string Data);
 
 public sealed class SseParser
 {
@@ -109,7 +109,7 @@ public sealed class SseParser
         }
 
         var evt = new SseEvent(
-            Id: LastEventId!,
+            Id: LastEventId,
             Event: string.IsNullOrEmpty(_eventType) ? "message" : _eventType,
             Data: _data.ToString());
 

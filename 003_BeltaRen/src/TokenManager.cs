@@ -433,7 +433,7 @@ public sealed class TokenManager : IAsyncDisposable
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            throw new BeltaRenException("lock_timeout", "Could not acquire the token refresh lock.", inner: ex);
+            throw new BeltaRenException("lock_timeout", "Could not acquire the token refresh lock.", innerException: ex);
         }
     }
 

@@ -37,7 +37,7 @@ public sealed class TokenValidator
         {
             // Parse failures are rethrown under the caller's error code, so ID-token callers see
             // invalid_id_token rather than the parser's code.
-            throw new BeltaRenException(errorCode, e.ErrorDescription, inner: e);
+            throw new BeltaRenException(errorCode, e.ErrorDescription, innerException: e);
         }
 
         // Only algorithms in SupportedAlgorithms get past this point. A missing alg also fails
