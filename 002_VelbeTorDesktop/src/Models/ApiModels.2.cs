@@ -147,8 +147,6 @@ public sealed record MessageDeleteRequest(int TalkType, int MessageId);
 
 public sealed record UploadInitRequest(string Uid, string Md5, long Size, string FileName);
 
-public sealed record UploadInitResponse(string UploadId, string Key);
-
 public sealed record UploadPartResponse(string Etag);
 
 public sealed record UserIdRequest(string UserId);

@@ -529,9 +529,6 @@ public sealed record ChatImageRequest(
 public sealed record ChatImageResponse(
     [property: JsonPropertyName("src")] string? Src);
 
-public sealed record ContactListResponse(
-    [property: JsonPropertyName("items")] List<ContactItem>? Items);
-
 public sealed record ContactSearchRequest(
     [property: JsonPropertyName("scene")] int Scene,
     [property: JsonPropertyName("keyword")] string Keyword)
@@ -561,29 +558,6 @@ public sealed record ContactApplyActionRequest(
 
 public sealed record UnreadNumResponse(
     [property: JsonPropertyName("contact_apply_num")] int ContactApplyNum);
-
-/// <summary>
-/// No explicit names here, so keys come from the policy: "group_id", "group_name", "creator_id".
-/// Strings default to "" rather than null.
-/// </summary>
-public sealed class GroupItem
-{
-    public int GroupId { get; set; }
-    public string GroupName { get; set; } = "";
-    public string Avatar { get; set; } = "";
-    public string Profile { get; set; } = "";
-    public int Leader { get; set; }
-    public int CreatorId { get; set; }
-}
-
-/// <summary>
-/// An absent "items" leaves the empty list in place. An explicit "items": null replaces it with
-/// null.
-/// </summary>
-public sealed record GroupListResponse
-{
-    public List<GroupItem> Items { get; set; } = new();
-}
 
 /// <summary>
 /// Event and Payload map to "event" and "payload". Payload stays a JsonElement so it can be decoded
@@ -752,16 +726,3 @@ public sealed record AppSettings(
 [JsonSerializable(typeof(StoredSession))]
 [JsonSerializable(typeof(AppSettings))]
 public sealed partial class ApiJson : JsonSerializerContext;
-
-public sealed record FileUploadTicket(
-    [property: JsonPropertyName("input_id")] int InputId,
-    [property: JsonPropertyName("drive")] int Drive,
-    [property: JsonPropertyName("upload_type")] int UploadType,
-    [property: JsonPropertyName("security_enable")] int SecurityEnable,
-    [property: JsonPropertyName("url")] string? Url,
-    [property: JsonPropertyName("upload_id")] string? UploadId,
-    [property: JsonPropertyName("split_size")] long SplitSize);
-
-public sealed record DeskLink(
-    [property: JsonPropertyName("uni_im")] string UniIm,
-    [property: JsonPropertyName("auth_base")] string AuthBase);

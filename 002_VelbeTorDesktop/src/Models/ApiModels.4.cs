@@ -107,12 +107,6 @@ public sealed class UserSettingResponse
     public UserSettingInfo? Setting { get; set; }
 }
 
-public sealed class UserSettingInfo
-{
-    [JsonPropertyName("system_theme_mode")]
-    public string? SystemThemeMode { get; set; }
-}
-
 public sealed class SsoConfigResponse
 {
     [JsonPropertyName("enabled")]
@@ -162,12 +156,6 @@ public sealed class SsoStatusResponse
 
     [JsonPropertyName("token")]
     public SsoStatusTokenPayload? Token { get; set; }
-}
-
-public sealed class SsoStatusTokenPayload
-{
-    [JsonPropertyName("sso_available")]
-    public bool SsoAvailable { get; set; }
 }
 
 public sealed class UserDetailUpdateRequest
@@ -652,24 +640,6 @@ public sealed class MessageQuote
     public System.Text.Json.JsonElement Body { get; set; }
 }
 
-public sealed class SendFileRequest
-{
-    /// <summary>
-    /// The wire name here is talk_mode, where the text and image requests use talk_type.
-    /// </summary>
-    [JsonPropertyName("talk_mode")]
-    public int TalkMode { get; set; }
-
-    [JsonPropertyName("receiver_id")]
-    public int ReceiverId { get; set; }
-
-    [JsonPropertyName("file_id")]
-    public string FileId { get; set; } = "";
-
-    [JsonPropertyName("extra")]
-    public MessageExtra? Extra { get; set; }
-}
-
 public sealed class UploadInitRequest
 {
     [JsonPropertyName("client_ext")]
@@ -774,12 +744,6 @@ public sealed class GroupDetailResponse
 {
     [JsonPropertyName("detail")]
     public GroupDetail? Detail { get; set; }
-}
-
-public sealed class GroupMemberListResponse
-{
-    [JsonPropertyName("items")]
-    public List<GroupMemberItem> Items { get; set; } = [];
 }
 
 public sealed class GroupCreateRequest
@@ -901,25 +865,10 @@ public sealed class ContactListResponse
     public List<ContactListItem> Items { get; set; } = [];
 }
 
-public sealed class ContactSearchRequest
-{
-    [JsonPropertyName("mobile")]
-    public string Mobile { get; set; } = "";
-}
-
 public sealed class ContactSearchResponse
 {
     [JsonPropertyName("user")]
     public ContactSearchUser? User { get; set; }
-}
-
-public sealed class ContactApplyCreateRequest
-{
-    [JsonPropertyName("user_id")]
-    public int UserId { get; set; }
-
-    [JsonPropertyName("remark")]
-    public string Remark { get; set; } = "";
 }
 
 public sealed class ContactApplyListResponse

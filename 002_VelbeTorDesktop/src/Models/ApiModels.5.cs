@@ -83,27 +83,6 @@ public sealed record BlockContactRequest(long FriendId);
 public sealed record BlockedContactsResponse(IReadOnlyList<ContactDetailResponse> Items);
 public sealed record MessageRecordsResponse(IReadOnlyList<ChatMessage> Items, string? MinId, string? MaxId, long? RemainResource);
 /// <summary>
-/// Every field has a default, so one shape covers all message kinds. A key that is absent reads as
-/// null, or as 0 for the numeric fields.
-/// </summary>
-public sealed record MessageExtra(
-    string? Content = null,
-    int EditRevision = 0,
-    string? Name = null,
-    long Size = 0,
-    string? Url = null,
-    int Width = 0,
-    int Height = 0,
-    string? Lang = null,
-    string? Code = null,
-    string? Title = null,
-    string? OwnerName = null,
-    string? OldOwnerName = null,
-    string? NewOwnerName = null,
-    List<ExtraMember>? Members = null,
-    List<ExtraForwardRecord>? Records = null,
-    List<ExtraMixedItem>? Items = null);
-/// <summary>
 /// An explicit JsonPropertyName overrides the snake_case policy, so these nested keys stay
 /// camelCase on the wire ("headImage", "userName"). Renaming the C# property does not change the
 /// key.

@@ -145,31 +145,6 @@ public sealed class MessageRecordsRequest
     public int ViewType { get; set; }
 }
 
-public sealed class MessageSearchRequest
-{
-    public int TalkMode { get; set; }
-    public int ToFromId { get; set; }
-    public long UntilId { get; set; }
-    public int MsgType { get; set; }
-    /// <summary>
-    /// Limit starts at 10 and Page at 1 unless the caller sets them.
-    /// </summary>
-    public int Limit { get; set; } = 10;
-    public int Page { get; set; } = 1;
-    public string? Keyword { get; set; }
-    public string? Date { get; set; }
-}
-
-public sealed class MessageSyncRequest
-{
-    public int TalkMode { get; set; }
-    public int ToFromId { get; set; }
-    public long BeginId { get; set; }
-    public int Limit { get; set; } = 10;
-    public int MsgType { get; set; }
-    public int ViewType { get; set; }
-}
-
 public sealed class MessageFavoriteQuery
 {
     /// <summary>
@@ -189,29 +164,9 @@ public sealed class MessageFavoritePage
     public int PageSize { get; set; }
 }
 
-public sealed class MessageSyncPage
-{
-    public List<MessageRecord> Items { get; set; } = [];
-    public int Size { get; set; }
-    public long MaxId { get; set; }
-    public int PageSize { get; set; }
-}
-
-public sealed class BlockContactRequest
-{
-    public int UserId { get; set; }
-}
-
 public sealed class BlockedContactsResponse
 {
     public List<BlockedContactItem> Items { get; set; } = [];
-}
-
-public sealed class MessageRecordsResponse
-{
-    public List<MessageRecord> Items { get; set; } = [];
-    public int Size { get; set; }
-    public string? NextCursor { get; set; }
 }
 
 public sealed class MessageExtra
@@ -307,36 +262,6 @@ public sealed class VoiceBridge
     public string CallType { get; set; } = "";
 }
 
-public sealed class SendTextRequest
-{
-    /// <summary>
-    /// Text messages default to talk mode 1 unless the caller sets it. SendFileRequest and
-    /// ChatImageRequest use the same default.
-    /// </summary>
-    public int TalkMode { get; set; } = 1;
-    public int ToFromId { get; set; }
-    public string Text { get; set; } = "";
-    /// <summary>
-    /// This is a getter-only property, so it is written on serialization and skipped on reads. It
-    /// is null whenever Mentions is null. No ignore condition applies here, so "body": null is
-    /// still written. Each read builds a new TextBody from Text and Mentions, and Mentions is also
-    /// written on its own as "mentions".
-    /// </summary>
-    public TextBody? Body => Mentions is null ? null : new TextBody { Content = Text, Mentions = Mentions };
-    public IReadOnlyList<int>? Mentions { get; set; }
-    public MessageQuote? Quote { get; set; }
-}
-
-public sealed class TextBody
-{
-    public string Content { get; set; } = "";
-    /// <summary>
-    /// This is left out when null, so a body without mentions carries only "content".
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public IReadOnlyList<int>? Mentions { get; set; }
-}
-
 public sealed class MessageQuote
 {
     public string MsgId { get; set; } = "";
@@ -385,29 +310,6 @@ public sealed class UploadInitResponse
     public string UploadId { get; set; } = "";
 }
 
-public sealed class UploadPartResponse
-{
-    public string Etag { get; set; } = "";
-    public int PartNumber { get; set; }
-}
-
-public sealed class UserIdRequest
-{
-    public int UserId { get; set; }
-}
-
-public sealed class ContactDetailResponse
-{
-    public int UserId { get; set; }
-    public string? Nickname { get; set; }
-    public string? Avatar { get; set; }
-    public string? Motto { get; set; }
-    public int Gender { get; set; }
-    public string? Remark { get; set; }
-    public int IsFriend { get; set; }
-    public int IsStranger { get; set; }
-}
-
 public sealed class ContactRemarkRequest
 {
     public int FriendId { get; set; }
@@ -424,11 +326,6 @@ public sealed class OnlineStatusResponse
     /// No dictionary key policy is set, so the naming policy leaves these keys exactly as received.
     /// </summary>
     public Dictionary<string, string> Online { get; set; } = [];
-}
-
-public sealed class GroupIdRequest
-{
-    public int GroupId { get; set; }
 }
 
 public sealed class GroupDetailResponse
@@ -454,38 +351,9 @@ public sealed class GroupMemberListResponse
     public List<JsonElement>? Items { get; set; } = [];
 }
 
-public sealed class GroupCreateRequest
-{
-    public string Name { get; set; } = "";
-    public List<int>? MemberIds { get; set; }
-}
-
 public sealed class GroupCreateResponse
 {
     public int Id { get; set; }
-}
-
-public sealed class SendImageRequest
-{
-    public int TalkMode { get; set; }
-    public int ToFromId { get; set; }
-    public string Url { get; set; } = "";
-    public SendFileRequest? File { get; set; }
-}
-
-public sealed class MessageRevokeRequest
-{
-    public string? TalkMode { get; set; }
-    public string? ToFromId { get; set; }
-    public string? MsgId { get; set; }
-}
-
-public sealed class MessageEditRequest
-{
-    public string TalkMode { get; set; } = "";
-    public string ToFromId { get; set; } = "";
-    public string MsgId { get; set; } = "";
-    public string Content { get; set; } = "";
 }
 
 public sealed class MessageEdit
@@ -537,11 +405,6 @@ public sealed class ContactApplyCreateRequest
 {
     public int FriendId { get; set; }
     [JsonPropertyName("remark")] public string Remark { get; set; } = "";
-}
-
-public sealed class ContactApplyListResponse
-{
-    public List<ContactApplyItem> Items { get; set; } = [];
 }
 
 public sealed class ContactApplyActionRequest

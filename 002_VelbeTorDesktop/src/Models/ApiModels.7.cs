@@ -83,12 +83,6 @@ public sealed class UserSettingResponse
     public SsoSettingResponse SsoSetting { get; set; } = new();
 }
 
-public sealed class SsoSettingResponse
-{
-    public bool Status { get; set; }
-    public System.Collections.Generic.List<SsoConfigResponse> Config { get; set; } = new();
-}
-
 public sealed class SsoConfigResponse
 {
     public string Name { get; set; } = "";
@@ -423,51 +417,9 @@ public sealed class ContactDetailResponse
     public string Title => !string.IsNullOrEmpty(Nickname) ? Nickname : Username;
 }
 
-public sealed class ContactRemarkRequest
-{
-    public int Id { get; set; }
-    public string Remark { get; set; } = "";
-}
-
-public sealed class OnlineStatusResponse
-{
-    public bool IsOnline { get; set; }
-}
-
 public sealed class GroupIdRequest
 {
     public int Id { get; set; }
-}
-
-public sealed class GroupDetailResponse
-{
-    public int GroupId { get; set; }
-    public string GroupName { get; set; } = "";
-    public string GroupAvatar { get; set; } = "";
-    public string GroupProfile { get; set; } = "";
-    public int IsDisturb { get; set; }
-    public int IsTop { get; set; }
-    public bool IsBlock { get; set; }
-    public int IsMute { get; set; }
-    public string GroupNickname { get; set; } = "";
-
-    /// <summary>
-    /// Collects every member that has no matching property, keyed by its raw JSON name. It can be
-    /// null, which IsManager treats as false.
-    /// </summary>
-    [JsonExtensionData]
-    public Dictionary<string, JsonElement>? Extra { get; set; }
-
-    /// <summary>
-    /// Only a JSON true counts; 1, "1" or "true" all give false. The key lookup is case-sensitive,
-    /// and a declared property mapping to is_manager would take the member out of Extra, leaving
-    /// this always false.
-    /// </summary>
-    [JsonIgnore]
-    public bool IsManager =>
-        Extra != null
-        && Extra.TryGetValue("is_manager", out var v)
-        && v.ValueKind is JsonValueKind.True;
 }
 
 public sealed class GroupMemberListResponse
@@ -481,11 +433,6 @@ public sealed class GroupCreateRequest
     public string Intro { get; set; } = "";
     public string Avatar { get; set; } = "";
     public List<int> Ids { get; set; } = new();
-}
-
-public sealed class GroupCreateResponse
-{
-    public int GroupId { get; set; }
 }
 
 public sealed class SendImageRequest
@@ -553,18 +500,6 @@ public sealed class ContactSearchRequest
     public string Mobile { get; set; } = "";
 }
 
-public sealed class ContactSearchResponse
-{
-    public int Id { get; set; }
-    public string Username { get; set; } = "";
-    public string Nickname { get; set; } = "";
-    public string Avatar { get; set; } = "";
-    public int Gender { get; set; }
-    public string Mobile { get; set; } = "";
-    public string Motto { get; set; } = "";
-    public bool IsFriend { get; set; }
-}
-
 public sealed class ContactApplyCreateRequest
 {
     public int UserId { get; set; }
@@ -580,11 +515,6 @@ public sealed class ContactApplyListResponse
 public sealed class ContactApplyActionRequest
 {
     public int ApplyId { get; set; }
-}
-
-public sealed class UnreadNumResponse
-{
-    public int UnreadNum { get; set; }
 }
 
 public sealed class GroupListResponse

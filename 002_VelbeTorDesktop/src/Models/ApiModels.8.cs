@@ -33,8 +33,6 @@ public sealed record FileDownloadLinkRequest(
     string? DownloadMode = null,
     int? ExpiresMinutes = null);
 
-public sealed record FileDownloadLinkResponse(string? Url);
-
 public sealed record UserSettingResponse(
     long? Id,
     string? Nickname,
@@ -413,21 +411,6 @@ public sealed record MessageEdit(
     string? Reason,
     long? Time);
 
-/// <summary>
-/// Size is a plain int. A JSON null for it throws, a missing field gives 0, and "1024" as a string
-/// reads as 1024.
-/// </summary>
-public sealed record UploadImageResponse(
-    string? Url,
-    string? Path,
-    string? Src,
-    string? Enlarge,
-    string? Name,
-    int Size,
-    bool? Repeated,
-    string? Filepath,
-    string? FileName);
-
 public sealed record ChatImageRequest(
     string? FilePath,
     string? FileName,
@@ -500,10 +483,6 @@ public sealed record WsRevokePayload(int TalkMode, long MessageId, int FromId, i
 
 public sealed record WsKeyboardPayload {
     public int FromId { get; set; }
-    public int ToFromId { get; set; }
-}
-
-public sealed record WsKeyboardOut {
     public int ToFromId { get; set; }
 }
 

@@ -27,21 +27,6 @@ public sealed class AuthResponse
     public AuthToken? token { get; init; }
 }
 
-public sealed class AuthUserModel
-{
-    public int id { get; init; }
-    public string? mobile { get; init; }
-    public string? nickname { get; init; }
-    public string? avatar { get; init; }
-}
-
-public sealed class AuthToken
-{
-    public string access_token { get; init; } = "";
-    public string refresh_token { get; init; } = "";
-    public long expires_in { get; init; }
-}
-
 public sealed class RefreshTokenRequest
 {
     public string refresh_token { get; init; } = "";

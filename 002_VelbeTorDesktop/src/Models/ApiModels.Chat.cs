@@ -97,15 +97,6 @@ public sealed class OnlineStatusResponse
     public OnlineStatusUser? user { get; init; }
 }
 
-public sealed class OnlineStatusUser
-{
-    public int id { get; init; }
-    public string nickname { get; init; } = "";
-    public string? avatar { get; init; }
-    public string? signature { get; init; }
-    public int status { get; init; }
-}
-
 public sealed class GroupIdRequest
 {
     public int group_id { get; init; }
@@ -191,14 +182,6 @@ public sealed class UploadImageResponse
 public sealed class ChatImageRequest
 {
     public string path { get; init; } = "";
-}
-
-public sealed class ChatImageResponse
-{
-    /// <summary>
-    /// Written as url by the naming policy; read in any case.
-    /// </summary>
-    public string Url { get; init; } = "";
 }
 
 public sealed class ContactListResponse

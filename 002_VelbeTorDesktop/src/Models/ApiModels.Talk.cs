@@ -47,18 +47,6 @@ public sealed class TalkSessionListResponse
     public List<TalkSessionItem> items { get; init; } = [];
 }
 
-public sealed class TalkSessionCreateRequest
-{
-    public int friend_id { get; init; }
-    public int group_id { get; init; }
-}
-
-public sealed class TalkSessionCreateResponse
-{
-    public int id { get; init; }
-    public string sessionId { get; init; } = "";
-}
-
 public sealed class TalkSessionActionRequest
 {
     public int session_id { get; init; }
@@ -272,9 +260,4 @@ public sealed class VoiceBridge
     public int mute { get; init; }
     public string? lkroom { get; init; }
     public int token_expires { get; init; }
-}
-
-public sealed class PinVote
-{
-    public string? vote_id { get; init; }
 }

@@ -19,6 +19,9 @@ public sealed class WsFrame
     /// <summary>载荷按 <see cref="Event"/> 反序列化为 <c>*Payload</c>。</summary>
     [JsonPropertyName("data")]
     public JsonElement Data { get; set; }
+
+    [JsonPropertyName("payload")]
+    public JsonElement Payload { get; set; }
 }
 
 /// <summary>连接建立时服务端下发的设备标识（event: <c>connect</c>）。</summary>
@@ -33,6 +36,12 @@ public sealed class WsConnectPayload
     /// </summary>
     [JsonPropertyName("serverId")]
     public string ServerId { get; set; } = "";
+
+    [JsonPropertyName("ping_interval")]
+    public int PingInterval { get; set; }
+
+    public static TimeSpan ToTimeSpan(int seconds, TimeSpan fallback) =>
+        seconds > 0 ? TimeSpan.FromSeconds(seconds) : fallback;
 }
 
 /// <summary>新聊天消息（event: <c>im.message</c>）。</summary>
@@ -81,6 +90,15 @@ public sealed class WsImMessagePayload
 
     [JsonPropertyName("created_at")]
     public string CreatedAt { get; set; } = "";
+
+    [JsonPropertyName("talk_mode")]
+    public int TalkMode { get; set; }
+
+    [JsonPropertyName("to_from_id")]
+    public int ToFromId { get; set; }
+
+    [JsonPropertyName("body")]
+    public MessageRecord Body { get; set; } = new();
 }
 
 /// <summary>某会话内某条消息被撤回（event: <c>im.message.revoke</c>）。</summary>
@@ -94,6 +112,15 @@ public sealed class WsRevokePayload
 
     [JsonPropertyName("msg_id")]
     public string MsgId { get; set; } = "";
+
+    [JsonPropertyName("talk_mode")]
+    public int TalkMode { get; set; }
+
+    [JsonPropertyName("from_id")]
+    public int FromId { get; set; }
+
+    [JsonPropertyName("to_from_id")]
+    public int ToFromId { get; set; }
 }
 
 /// <summary>「对方正在输入」通知（event: <c>im.keyboard</c>）。</summary>
@@ -107,6 +134,9 @@ public sealed class WsKeyboardPayload
 
     [JsonPropertyName("talk_type")]
     public int TalkType { get; set; }
+
+    [JsonPropertyName("from_id")]
+    public int FromId { get; set; }
 }
 
 /// <summary>好友上下线通知（event: <c>contact.status.sync</c>）。</summary>

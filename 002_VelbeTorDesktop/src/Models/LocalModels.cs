@@ -12,6 +12,31 @@ public sealed class StoredSession
     public int UserId { get; set; } = 0;
 
     public int Version { get; set; } = 1;
+
+    public string Token { get; set; } = "";
+
+    public long ExpiresAt { get; set; }
+
+    public string? RefreshToken { get; set; }
+
+    public long RefreshExpiresAt { get; set; }
+
+    public string Username { get; set; } = "";
+
+    public UserInfo? CachedUser { get; set; }
+
+    public List<TalkSessionItem>? CachedConversations { get; set; }
+
+    /// <summary>Login result to persisted session (App.SaveSession, LoginViewModel.CompleteAsync).</summary>
+    public static StoredSession From(AuthResponse auth, string username, DateTimeOffset now) => new()
+    {
+        Token = auth.AccessToken,
+        ExpiresAt = now.AddSeconds(auth.ExpiresIn > 0 ? auth.ExpiresIn : 86_400).ToUnixTimeSeconds(),
+        RefreshToken = string.IsNullOrEmpty(auth.RefreshToken) ? null : auth.RefreshToken,
+        RefreshExpiresAt = !string.IsNullOrEmpty(auth.RefreshToken) && auth.RefreshExpiresIn > 0
+            ? now.AddSeconds(auth.RefreshExpiresIn).ToUnixTimeSeconds() : 0,
+        Username = username,
+    };
 }
 
 public sealed class AppSettings
@@ -22,6 +47,13 @@ public sealed class AppSettings
     public int Version { get; set; } = 4;
     public int MinimizeOnClose { get; set; } = 1;
     public UserSettingResponse? UserSetting { get; set; }
+    public bool NotificationsEnabled { get; set; } = true;
+    public bool NotificationPreview { get; set; }
+    public int ThemeMode { get; set; } = 1;
+    public string? Accent { get; set; } = "green";
+    public string LastUsername { get; set; } = "";
+    public int MicrophoneGain { get; set; } = 80;
+    public int StorageBudgetMb { get; set; } = 1024;
 }
 
 public sealed record Conversation(
@@ -58,7 +90,11 @@ public sealed record Conversation(
 
 public sealed record ChatMessage(string Text, bool IsMe, string Meta);
 
-public sealed record ContactItem(int UserId, string Nickname, string? Avatar);
+public sealed record ContactItem(int UserId, string Nickname, string? Avatar)
+{
+    public string Remark { get; init; } = "";
+    public string Motto { get; init; } = "";
+}
 
 public sealed record ContactApplyItem(
     int Id,

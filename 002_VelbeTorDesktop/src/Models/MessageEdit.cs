@@ -13,4 +13,16 @@ public sealed class MessageEdit
 
     [JsonPropertyName("updated_at")]
     public string UpdatedAt { get; set; } = "";
+
+    [JsonPropertyName("talk_mode")]
+    public int TalkMode { get; set; }
+
+    [JsonPropertyName("to_from_id")]
+    public int ToFromId { get; set; }
+
+    [JsonPropertyName("msg_id")]
+    public string MsgId { get; set; } = "";
+
+    [JsonPropertyName("edit_revision")]
+    public int EditRevision { get; set; }
 }

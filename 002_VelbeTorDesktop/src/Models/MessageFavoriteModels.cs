@@ -16,3 +16,22 @@ public sealed class MessageFavoritePage
 
     public string Cursor { get; init; } = string.Empty;
 }
+
+public sealed class MessageFavorite
+{
+    public int TalkMode { get; init; }
+
+    public int ToFromId { get; init; }
+
+    public string MsgId { get; init; } = string.Empty;
+
+    public string Conversation { get; init; } = string.Empty;
+
+    public string Sender { get; init; } = string.Empty;
+
+    public string SavedAt { get; init; } = string.Empty;
+
+    public string Preview { get; init; } = string.Empty;
+
+    public bool Available { get; init; }
+}

@@ -199,20 +199,6 @@ namespace VelbeTor.Desktop.Models
         [property: JsonPropertyName("image_url")] string? ImageUrl,
         [property: JsonPropertyName("original_img_url_original")] string? OriginalImageUrlOriginal);
 
-    public sealed record ExtraForwardRecord(
-        [property: JsonPropertyName("content")] string? Content,
-        [property: JsonPropertyName("file_type")] int? FileType);
-
-    public sealed record ExtraMember(
-        [property: JsonPropertyName("id")] long? Id,
-        [property: JsonPropertyName("nickname")] string? Nickname,
-        [property: JsonPropertyName("avatar_url")] string? AvatarUrl);
-
-    public sealed record ExtraMixedItem(
-        [property: JsonPropertyName("type")] int? Type,
-        [property: JsonPropertyName("label")] string? Label,
-        [property: JsonPropertyName("content")] string? Content);
-
     /// <summary>
     /// Numeric ids also accept quoted strings, for example "42", through AllowReadingFromString.
     /// Extra is kept as a raw JsonElement.

@@ -263,17 +263,6 @@ public sealed class MessageDeleteRequest
     public long? OriginId { get; set; }
 }
 
-public sealed class UploadInitRequest
-{
-    public string FilePath { get; set; } = "";
-    public long SplitSize { get; set; }
-    public long SplitIndex { get; set; }
-    public string FileExt { get; set; } = "";
-    public string OriginalName { get; set; } = "";
-    public long FileSize { get; set; }
-    public string FileMime { get; set; } = "";
-}
-
 public sealed class UploadInitResponse
 {
     public string FilePath { get; set; } = "";
@@ -431,13 +420,6 @@ public sealed class ContactApplyListResponse
     public List<ApplyInfo> Rows { get; set; } = new();
 }
 
-public sealed class ContactApplyActionRequest
-{
-    public int ApplyId { get; set; }
-    public string? Remark { get; set; }
-    public string? Group { get; set; }
-}
-
 public sealed class UnreadNumResponse
 {
     public int Unread { get; set; }
@@ -459,17 +441,6 @@ public sealed class WsFrame
     public string EventName { get; set; } = "";
 
     public System.Text.Json.JsonElement Data { get; set; }
-}
-
-public sealed class WsOutFrame
-{
-    public string Event { get; set; } = "";
-    /// <summary>
-    /// With source generation, an object-typed value is serialized by looking up its runtime type
-    /// in ApiJson. Every payload sent here must be registered there, or serialization throws
-    /// NotSupportedException.
-    /// </summary>
-    public object? Data { get; set; }
 }
 
 public sealed class WsConnectPayload

@@ -40,22 +40,6 @@ public sealed record TalkSessionActionRequest(
     [property: JsonPropertyName("receiver_id")] int ReceiverId,
     [property: JsonPropertyName("receiver_type")] int ReceiverType);
 
-/// <summary>
-/// Field order differs from TalkSessionActionRequest, and the kind goes as "talk_type" rather than
-/// "receiver_type".
-/// </summary>
-public sealed record TalkSessionDeleteRequest(
-    [property: JsonPropertyName("talk_type")] int TalkType,
-    [property: JsonPropertyName("receiver_id")] int ReceiverId);
-
-/// <summary>
-/// Status is sent as an int, not a bool.
-/// </summary>
-public sealed record TalkSessionSetDisturbRequest(
-    [property: JsonPropertyName("talk_type")] int TalkType,
-    [property: JsonPropertyName("receiver_id")] int ReceiverId,
-    [property: JsonPropertyName("status")] int Status);
-
 // ============ 消息记录 ============
 
 public sealed record MessageRecordsRequest(
@@ -89,21 +73,6 @@ public sealed record MessageSyncPage(
 public sealed record BlockContactRequest(
     [property: JsonPropertyName("friend_id")] int FriendId,
     [property: JsonPropertyName("blocked")] bool Blocked);
-
-/// <summary>
-/// Items may be null as well as empty. Both mean there are no blocked contacts to show.
-/// </summary>
-public sealed record BlockedContactsResponse(
-    [property: JsonPropertyName("items")] IReadOnlyList<BlockedContact>? Items);
-
-/// <summary>
-/// UserId reads "user_id" here, where ContactDetailResponse reads "id".
-/// </summary>
-public sealed record BlockedContact(
-    [property: JsonPropertyName("user_id")] int UserId,
-    [property: JsonPropertyName("remark")] string? Remark,
-    [property: JsonPropertyName("nickname")] string Nickname,
-    [property: JsonPropertyName("avatar")] string Avatar);
 
 public sealed record MessageRecordsResponse(
     [property: JsonPropertyName("sequence")] long Sequence,

@@ -45,11 +45,6 @@ public sealed class RefreshTokenRequest
     public string RefreshToken { get; set; } = "";
 }
 
-public sealed class FileDownloadLinkRequest
-{
-    public string Path { get; set; } = "";
-}
-
 public sealed class FileDownloadLinkResponse
 {
     public string Url { get; set; } = "";

@@ -99,7 +99,7 @@ public sealed class NotificationService
     /// Shows a toast for one chat. With a registered protocol and a positive userId, a click
     /// launches the exe with a protocol URI. Otherwise it raises Activated.
     /// </summary>
-    public void Show(string title, string body, int talkMode, int toFromId, string? msgId = null, int userId = 0)
+    public void Show(string title, string body, int talkMode = 0, int toFromId = 0, string? msgId = null, int userId = 0)
     {
         if (_notifier is null) return;
         try

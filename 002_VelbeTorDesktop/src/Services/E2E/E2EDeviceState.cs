@@ -13,4 +13,10 @@ public enum E2EDeviceState
     NeedsLink,
     Unavailable,
     Error,
+    /// <summary>
+    /// Other names used for the initial state (Starting): E2EService says Off, the chat view
+    /// Preparing.
+    /// </summary>
+    Off = Starting,
+    Preparing = Starting,
 }

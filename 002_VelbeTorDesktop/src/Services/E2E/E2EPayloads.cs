@@ -98,7 +98,7 @@ public static class E2EPayloads
         IReadOnlyDictionary<string, string>? heads,
         IReadOnlyCollection<int> participants,
         Func<int, (long Seq, string Head)?> known,
-        bool final)
+        bool final = false)
     {
         var stale = new List<int>();
         var bad = new List<int>();

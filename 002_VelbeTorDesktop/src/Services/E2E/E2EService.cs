@@ -682,7 +682,7 @@ public sealed class E2EService : IDisposable
         // Waiting only when the server is active, this device holds no state, and the roster does
         // not list it.
         var mode = hasSession || !active || inIt
-            ? E2EChatMode.Verified : E2EChatMode.Waiting;
+            ? E2EChatMode.Encrypted : E2EChatMode.WaitingJoin;
         // An unverifiable own log blocks the chat as well as the peer's.
         if (HasLogError(peer)) mode = E2EChatMode.LogError;
         return new E2EChatStatus(mode, cid, IsPaused(peer), IsVerified(peer),
@@ -737,7 +737,7 @@ public sealed class E2EService : IDisposable
                 "无法确认群主已结束端到端加密，可能有人在冒充，已停止发送");
         }
         var verified = RosterContainsMe(conv["roster"]);
-        return GroupStatus(verified ? E2EChatMode.Verified : E2EChatMode.Waiting, cid, conv);
+        return GroupStatus(verified ? E2EChatMode.Encrypted : E2EChatMode.WaitingJoin, cid, conv);
     }
 
     /// <summary>对会话做一次常规追赶同步，不进行发送，也不探测自助加入。</summary>
@@ -1825,7 +1825,7 @@ public sealed class E2EService : IDisposable
             var item = Read(key, E2EJson.Default.E2EOutboxItem);
             if (item is not { Payload: { } raw } || E2EPayloads.Parse(Encoding.UTF8.GetBytes(raw)) is not { } p)
             { _store.Delete(key); continue; }
-            try { await SendAsync(new(item.Peer, item.Group), p, ct).ConfigureAwait(false); }
+            try { await SendAsync(new E2ETarget(item.Peer, item.Group), p, ct).ConfigureAwait(false); }
             catch (Exception ex) when (ex is E2EException or ApiException)
             { AppLog.Info("e2e outbox resend: " + ex.Message); }
         }
@@ -1975,6 +1975,22 @@ public sealed class E2EService : IDisposable
         {
             // A record failing the store's integrity check is shown as undecryptable.
             return new E2EMessageView(new E2EMessageRecord { Seq = seq, Failed = true }, null);
+        }
+    }
+
+    /// <summary>本地已解密的消息，供本地搜索逐条扫描；读不出或解不开的记录跳过。</summary>
+    public IEnumerable<E2ELocalMessage> LocalMessagesFor(E2ETarget target, CancellationToken ct)
+    {
+        var cid = ConversationFor(target);
+        if (cid == 0) yield break;
+        foreach (var key in _store.Keys($"msg/{cid}/"))
+        {
+            ct.ThrowIfCancellationRequested();
+            E2EMessageRecord? record;
+            try { record = Read(key, E2EJson.Default.E2EMessageRecord); }
+            catch (E2EStoreTamperedException) { continue; }
+            if (record?.Payload is { } raw && E2EPayloads.Parse(Encoding.UTF8.GetBytes(raw)) is { } payload)
+                yield return new E2ELocalMessage(cid, record, payload);
         }
     }
 
@@ -2170,6 +2186,15 @@ public sealed class E2EService : IDisposable
             _identity = Engine(new JsonObject { ["action"] = "identity" }, new Batch()) as JsonObject;
             return opened["sas"]!.GetValue<string>();
         }, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>等已登录设备批准绑定：批准后返回核对词组；还没批准时稍等后抛 <see cref="E2EException"/>，
+    /// 调用方据此接着等。绑定码过期时服务器返回 404（<see cref="ApiException"/>）。</summary>
+    public async Task<string> AwaitLinkApprovalAsync(E2ELinkOffer offer, CancellationToken ct)
+    {
+        if (await PollLinkAsync(offer, ct).ConfigureAwait(false) is { } sas) return sas;
+        await Task.Delay(TimeSpan.FromSeconds(2), ct).ConfigureAwait(false);
+        throw new E2EException("还在等待另一台设备确认");
     }
 
     public async Task<int> CompleteLinkAsync(CancellationToken ct = default)

@@ -56,11 +56,10 @@ public sealed record E2EChatStatus(
     int OffBy = 0)
 {
     /// <summary>
-    /// Private, pending group, group and disbanding conversations all count as encrypted; no other
-    /// mode does.
+    /// A working encrypted chat, and one this device is still waiting to join, count as encrypted;
+    /// no other mode does.
     /// </summary>
-    public bool IsEncrypted => Mode is E2EChatMode.Private or E2EChatMode.PendingGroup
-        or E2EChatMode.Group or E2EChatMode.Disbanding;
+    public bool IsEncrypted => Mode is E2EChatMode.Encrypted or E2EChatMode.WaitingJoin;
 }
 
 /// <summary>上屏的 E2E 消息：宿主消息记录与解出的正文，供会话层与 UI 使用（v5 §4）。</summary>

@@ -1,0 +1,33 @@
+using System.Runtime.CompilerServices;
+
+namespace DaldaRa.Tests;
+
+/// <summary>Points the app's data folders (and the DPAPI stand-in's key) at a fresh temp folder
+/// before any test touches AppInfo, so tests never read or write a real profile.</summary>
+internal static class TestEnvironment
+{
+    public static string Root { get; } = Path.Combine(Path.GetTempPath(), "daldara-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("DALDARA_INSTANCE", null);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Root, recursive: true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        };
+    }
+
+    /// <summary>The repository root: the first parent of the test assembly that holds DaldaRa.sln.</summary>
+    public static string RepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "DaldaRa.sln"))) dir = dir.Parent;
+        return dir?.FullName ?? throw new DirectoryNotFoundException("DaldaRa.sln not found above the test assembly");
+    }
+
+    public static string NewDirectory() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
+}
