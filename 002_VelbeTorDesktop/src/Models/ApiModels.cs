@@ -264,7 +264,12 @@ public sealed class MessageSyncRequest
 
 public sealed class MessageSyncPage
 {
-    public List<MessageRecord> Items { get; set; } = [];
+    public List<MessageSyncEvent> Items { get; set; } = [];
+    /// <summary>Where the next sync starts; ChatHub keeps it per user.</summary>
+    public string Cursor { get; set; } = "";
+    public bool HasMore { get; set; }
+    /// <summary>The cursor was too old: the server sent its head instead of events.</summary>
+    public bool Reset { get; set; }
     public int Size { get; set; }
     public long MaxId { get; set; }
     public int PageSize { get; set; }
@@ -747,7 +752,9 @@ public sealed class MessageRecord
     public string Avatar { get; set; } = "";
     public int IsRevoked { get; set; }
     public string SendTime { get; set; } = "";
+    [JsonConverter(typeof(RawJsonStringConverter))]
     public string Extra { get; set; } = "";
+    [JsonConverter(typeof(RawJsonStringConverter))]
     public string Quote { get; set; } = "";
 }
 
