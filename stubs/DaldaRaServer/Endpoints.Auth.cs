@@ -13,7 +13,7 @@ record PasswordReq(string? OldPassword, string? NewPassword);
 public sealed partial class Store
 {
     /// <summary>A rotated refresh token presented again within this window is a race (409), later a replay (401).</summary>
-    static readonly TimeSpan RotationGrace = TimeSpan.FromSeconds(10);
+    internal TimeSpan RotationGrace = TimeSpan.FromSeconds(10);
 
     internal void MapAuth(Api api)
     {

@@ -18,7 +18,9 @@ internal static class Program
 
 /// <summary>Builds and starts the stand-in. Options: --port N (0 = any free port, default 5080),
 /// --host (default 127.0.0.1), --seed FILE, --key FILE (default seed.json / rsa_private.pem beside
-/// the assembly), --access-ttl SECONDS (default 7200), --voice true|false (default true).</summary>
+/// the assembly), --access-ttl SECONDS (default 7200), --voice true|false (default true),
+/// --refresh-grace SECONDS (how long a rotated refresh token answers 409 before 401; default 10);
+/// --moon-* options: see <see cref="MoonServer"/>.</summary>
 public static class ChatServer
 {
     /// <summary>snake_case keys, case-insensitive reads, numbers accepted as strings.</summary>
@@ -37,7 +39,8 @@ public static class ChatServer
 
         var dir = AppContext.BaseDirectory;
         var store = new Store(File.ReadAllText(Opt("key", Path.Combine(dir, "rsa_private.pem"))),
-            int.Parse(Opt("access-ttl", "7200")), bool.Parse(Opt("voice", "true")));
+            int.Parse(Opt("access-ttl", "7200")), bool.Parse(Opt("voice", "true")))
+            { RotationGrace = TimeSpan.FromSeconds(int.Parse(Opt("refresh-grace", "10"))) };
         var seed = Opt("seed", Path.Combine(dir, "seed.json"));
         if (seed.Length > 0) store.LoadSeed(seed);
 
@@ -46,6 +49,7 @@ public static class ChatServer
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Parse(Opt("host", "127.0.0.1")), int.Parse(Opt("port", "5080"))));
         var app = builder.Build();
         app.UseWebSockets();
+        MoonServer.Map(app, Opt);
 
         var api = new Api(app, store);
         store.MapAuth(api);

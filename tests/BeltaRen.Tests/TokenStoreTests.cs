@@ -2,6 +2,8 @@ using BeltaRen.Desktop;
 
 namespace BeltaRen.Tests;
 
+// Changes PATH for a moment, like the Moon sign-in tests' browser shim: not run in parallel with them.
+[Collection(nameof(Environment))]
 public class TokenStoreTests
 {
     private static StoredSession Session(string accessToken) => new()
