@@ -112,6 +112,10 @@ public sealed partial class Store
             var request = r.ClientRequestId ?? "";
             if (request.Length > 0 && Sent.ContainsKey((uid, request))) return Api.Empty;   // a replay
             CheckCanSend(uid, r.TalkMode, r.ToFromId);
+            // An end-to-end conversation takes no plain text; the app answers 409 with E2ERequired.
+            var e2eKey = r.TalkMode == 2 ? (2, r.ToFromId, 0) : (1, Math.Min(uid, r.ToFromId), Math.Max(uid, r.ToFromId));
+            if (E2EConvs.GetValueOrDefault(e2eKey) is { Active: true, Off: false })
+                throw new ApiError(409, "该会话已开启端到端加密");
             var c = ConvOf(uid, r.TalkMode, r.ToFromId);
             var body = r.Body ?? throw Bad("消息内容为空");
             Message m;

@@ -57,6 +57,7 @@ public static class ChatServer
         store.MapSocial(api);
         store.MapFiles(api);
         store.MapVoice(api);
+        store.MapE2E(api);
         SocketHub.Map(app, store);
 
         var timer = new Timer(_ => store.VoiceTick(), null, 1000, 1000);

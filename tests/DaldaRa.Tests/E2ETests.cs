@@ -1,0 +1,147 @@
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Avalonia.Threading;
+using VelbeTor.Desktop.Models;
+using VelbeTor.Desktop.Services;
+using VelbeTor.Desktop.Services.E2E;
+using static DaldaRa.Tests.ChatServerFixture;
+
+namespace DaldaRa.Tests;
+
+/// <summary>alice and bob keep their E2E stores and outboxes under their user ids, which other
+/// classes' hubs use too, so these tests run alone.</summary>
+[CollectionDefinition(nameof(E2ETests), DisableParallelization = true)]
+public sealed class E2ECollection;
+
+/// <summary>
+/// End-to-end encryption as the app runs it: each user's hub starts its E2EService with the native
+/// engine stand-in against a fresh chat stand-in; alice turns the private chat with bob encrypted.
+/// </summary>
+[Collection(nameof(E2ETests))]
+public sealed class E2ETests : IAsyncLifetime
+{
+    private readonly ChatServerFixture _server = new();
+    private readonly List<(ChatHub Hub, StorageManager Storage)> _signedIn = [];
+
+    public Task InitializeAsync()
+    {
+        // Sign-out's wipe: other classes' hubs leave devices of their own servers in these stores.
+        E2EService.WipeUser(Alice);
+        E2EService.WipeUser(Bob);
+        return _server.InitializeAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Ui.RunAsync(async () =>
+        {
+            foreach (var (hub, storage) in _signedIn)
+            {
+                var uid = hub.MyId;
+                await hub.StopAsync();
+                storage.ClearAccount(uid);
+            }
+        });
+        await _server.DisposeAsync();
+    }
+
+    [Fact]
+    public Task TextInAnEncryptedPrivateChatArrivesDecrypted() => Ui.RunAsync(async () =>
+    {
+        var (alice, bob) = await StartEncryptedChatAsync();
+        var device = Assert.Single(await alice.E2E!.MyDevicesAsync());
+        Assert.Equal((alice.E2E.DeviceId, true), (device.DeviceId, device.IsCurrent));
+        WsImMessagePayload? placeholder = null;
+        bob.IncomingMessage += payload => { if (payload.Body.MsgType == MsgType.E2E) placeholder = payload; };
+        var stored = new List<long>();
+        bob.E2EMessagesStored += (_, seqs) => stored.AddRange(seqs);
+
+        var seq = await alice.E2E.SendTextAsync(Bob, "meet at noon");
+
+        await Until(() => placeholder != null && stored.Contains(seq));
+        var extra = JsonSerializer.Deserialize(placeholder!.Body.Extra, E2EJson.Default.E2EPlaceholderExtra)!;
+        Assert.Equal((Alice, alice.E2E.ConversationFor(Bob), seq), (placeholder.Body.FromId, extra.ConversationId, extra.Seq));
+        var view = bob.E2E!.GetMessage(extra.ConversationId, extra.Seq)!;
+        Assert.Equal(("text", "meet at noon", Alice), (view.Payload!.Type, view.Payload.Text, view.Record.SenderUser));
+        await Until(() => bob.Find(1, Alice)!.Preview == "meet at noon");
+    });
+
+    [Fact]
+    public Task AFrameAlteredOnTheServerIsReportedAsFailed() => Ui.RunAsync(async () =>
+    {
+        var tamper = new TamperingHandler();
+        var (alice, bob) = await StartEncryptedChatAsync(tamper);
+        var stored = new List<long>();
+        bob.E2EMessagesStored += (_, seqs) => stored.AddRange(seqs);
+        tamper.Armed = true;
+
+        var seq = await alice.E2E!.SendTextAsync(Bob, "pay 100 to carol");
+
+        await Until(() => stored.Contains(seq));
+        var view = bob.E2E!.GetMessage(alice.E2E.ConversationFor(Bob), seq)!;
+        Assert.True(view.Record.Failed);
+        Assert.Null(view.Payload);
+        Assert.Null(bob.E2E.PreviewFor(Alice));
+    });
+
+    /// <summary>Both devices start; bob has the chat open (its view loads the E2E status); alice
+    /// turns encryption on from hers.</summary>
+    private async Task<(ChatHub Alice, ChatHub Bob)> StartEncryptedChatAsync(HttpMessageHandler? bobHandler = null)
+    {
+        var alice = await SignInAsync("alice");
+        var bob = await SignInAsync("bob", bobHandler);
+        await Until(() => alice.E2E?.State == E2EDeviceState.Ready && bob.E2E?.State == E2EDeviceState.Ready);
+        Assert.Equal(E2EChatMode.Encrypted, (await bob.E2E!.OpenPrivateAsync(Alice)).Mode);
+        var status = await alice.E2E!.EnablePrivateAsync(Bob);
+        Assert.Equal((E2EChatMode.Encrypted, alice.E2E.ConversationFor(Bob)), (status.Mode, status.ConversationId));
+        return (alice, bob);
+    }
+
+    private async Task<ChatHub> SignInAsync(string username, HttpMessageHandler? handler = null)
+    {
+        var api = new ApiClient(_server.BaseUri, handler);
+        var auth = await api.LoginAsync(username, PasswordCipher.Encrypt("secret1"));
+        api.SetSession(StoredSession.From(auth, username, DateTimeOffset.UtcNow));
+        var settings = new SettingsStore();
+        var storage = new StorageManager(settings);
+        var hub = new ChatHub(api, new SocketService(api, action => Dispatcher.UIThread.Post(action)),
+            new ImageCache(new HttpClient()), new NotificationService(), settings, storage);
+        _signedIn.Add((hub, storage));
+        await hub.StartAsync();
+        await Until(() => hub.IsConnected);
+        return hub;
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the hub");
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>Stands for a server that alters what it relays: once armed, every message frame in
+    /// conversation/events has one character changed.</summary>
+    private sealed class TamperingHandler() : DelegatingHandler(new HttpClientHandler())
+    {
+        public volatile bool Armed;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            if (!Armed || request.RequestUri?.AbsolutePath.EndsWith("/e2e/conversation/events") != true) return response;
+            var page = JsonNode.Parse(await response.Content.ReadAsStringAsync(ct))!;
+            foreach (var e in page["events"]!.AsArray())
+                if (e!["kind"]!.GetValue<string>() == "message" && e["frame"]!.GetValue<string>() is var frame)
+                {
+                    var at = frame.Length / 4;
+                    e["frame"] = frame[..at] + (frame[at] == 'A' ? 'B' : 'A') + frame[(at + 1)..];
+                }
+            response.Content = new StringContent(page.ToJsonString(), Encoding.UTF8, "application/json");
+            return response;
+        }
+    }
+}
