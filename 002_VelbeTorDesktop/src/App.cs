@@ -19,7 +19,6 @@ using VelbeTor.Desktop.Services.E2E;
 using VelbeTor.Desktop.ViewModels;
 using VelbeTor.Desktop.Views;
 using Lumen.UI.Controls;
-using BeltaRen.Client;
 using AppInfo = VelbeTor.Desktop.Services.AppInfo;
 
 namespace VelbeTor.Desktop;
@@ -446,8 +445,8 @@ public class App : Application
         {
             window.Show();
         }
-        // 拿得到原生句柄时直接恢复并激活窗口，否则退回 Activate。
-        if (window.TryGetPlatformHandle() is { Handle: nint handle } && handle != 0)
+        // Windows 上拿得到原生句柄时直接恢复并激活窗口，否则（含其他系统）退回 Activate。
+        if (OperatingSystem.IsWindows() && window.TryGetPlatformHandle() is { Handle: nint handle } && handle != 0)
         {
             Win32.RestoreAndActivate(handle);
         }

@@ -79,6 +79,7 @@ namespace VelbeTor.Desktop.Models;
 [JsonSerializable(typeof(GroupListResponse))]
 [JsonSerializable(typeof(WsFrame))]
 [JsonSerializable(typeof(WsOutFrame))]
+[JsonSerializable(typeof(WsKeyboardOut))]
 [JsonSerializable(typeof(WsConnectPayload))]
 [JsonSerializable(typeof(WsImMessagePayload))]
 [JsonSerializable(typeof(WsRevokePayload))]

@@ -322,6 +322,8 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
     /// </summary>
     public double TransferPercent => (TransferProgress ?? 0) * 100;
 
+    public bool IsTransferring => TransferProgress is not null;
+
     [ObservableProperty]
     private bool _isLoading;
 
@@ -1409,6 +1411,29 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
             _hub.E2E?.ConversationFor(E2ETarget) == cid) _ = LoadE2EAsync();
         ResolveE2EMessages(m =>
             m.E2EConversationId == cid && !m.IsE2EResolved);
+    }
+
+    /// <summary>
+    /// Fills an E2E placeholder row from the local store. A conversation with nothing stored yet
+    /// is synced once; OnE2EConversationSynced then resolves its rows again.
+    /// </summary>
+    private void ResolveE2E(MessageViewModel m)
+    {
+        var view = _hub.E2E?.GetMessage(m.E2EConversationId, m.E2ESeq);
+        var syncing = false;
+        if (view == null && _hub.E2E is { } e2e)
+        {
+            bool start;
+            lock (_e2eSyncing)
+            {
+                start = _e2eSyncing.Add(m.E2EConversationId);
+                syncing = true;
+            }
+            var cid = m.E2EConversationId;
+            if (start) _ = ChatHub.RunE2EAsync(() => e2e.SyncConversationAsync(cid));
+        }
+        m.ApplyE2E(view, synced: view != null || !syncing);
+        if (m.IsImage) _ = LoadE2EImageAsync(m);
     }
 
     private void ResolveE2EMessages(Func<MessageViewModel, bool> filter)

@@ -276,7 +276,7 @@ public sealed partial class LoginViewModel : ViewModelBase
     {
         // The session is saved and applied to the client before _onLoggedIn runs, so the chat
         // window starts authenticated.
-        var session = StoredSession.From(auth, username, DateTimeOffset.UtcNow);
+        var session = Models.StoredSession.From(auth, username, DateTimeOffset.UtcNow);
         _sessions.Save(session);
         _api.SetSession(session);
 

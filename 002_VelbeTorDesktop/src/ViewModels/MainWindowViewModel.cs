@@ -1,12 +1,5 @@
 using VelbeTor.Desktop.Models;
 using VelbeTor.Desktop.Services;
-using VelbeTor.Desktop.Services.Accounts;
-using VelbeTor.Desktop.Services.Avatars;
-using VelbeTor.Desktop.Services.Calling;
-using VelbeTor.Desktop.Services.LocalData;
-using VelbeTor.Desktop.Services.Startup;
-using VelbeTor.Desktop.Services.Updates;
-using VelbeTor.Desktop.Themes;
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Controls;

@@ -32,6 +32,8 @@ public sealed partial class MessagesViewModel : ViewModelBase
         // Any change to the session list re-applies the current search filter.
         hub.Sessions.CollectionChanged += (_, _) => RefreshVisible();
         hub.SessionRemoved += OnSessionRemoved;
+        // Sessions restored from the cache before this view model existed are shown at once.
+        RefreshVisible();
     }
 
     private void OnSessionRemoved(SessionViewModel session)

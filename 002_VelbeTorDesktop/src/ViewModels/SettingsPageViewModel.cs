@@ -37,6 +37,7 @@ public partial class SettingsPageViewModel : ViewModelBase
     [ObservableProperty] private string _motto = "";
     [ObservableProperty] private string _birthday = "";
     [ObservableProperty] private Avalonia.Media.IImage? _selectedAvatar;
+    [ObservableProperty] private Avalonia.Media.IImage? _currentAvatar;
     private string? _pendingAvatarUrl;
     [ObservableProperty] private string _oldPassword = "";
     [ObservableProperty] private string _newPassword = "";
@@ -55,7 +56,7 @@ public partial class SettingsPageViewModel : ViewModelBase
         _themeIndex = (int)ThemeManager.Mode;
         _notificationsEnabled = hub.Settings.Current.NotificationsEnabled;
         _notificationPreview = hub.Settings.Current.NotificationPreview;
-        _autoStart = AutoStart.IsEnabled;
+        _autoStart = Services.AutoStart.IsEnabled;
     }
 
     public ChatHub Hub => _hub;
@@ -86,6 +87,7 @@ public partial class SettingsPageViewModel : ViewModelBase
             // A reload drops any uploaded but unsaved avatar.
             _pendingAvatarUrl = null;
             SelectedAvatar = null;
+            CurrentAvatar = await _hub.Images.GetAsync(_hub.Api.AbsoluteUrl(detail.Avatar), 96);
         }
         catch (ApiException ex)
         {
@@ -128,7 +130,7 @@ public partial class SettingsPageViewModel : ViewModelBase
             // Decoding the bitmap read the stream forward, so rewind it or the upload would start
             // mid-file.
             stream.Position = 0;
-            var uploaded = await _hub.Api.UploadImageAsync(stream, file.Name, bitmap.PixelSize.Width, bitmap.PixelSize.Height, trackProgress: false);
+            var uploaded = await _hub.Api.UploadImageAsync(stream, file.Name, bitmap.PixelSize.Width, bitmap.PixelSize.Height);
             // The upload is only held here. It reaches the profile when SaveProfileAsync sends it.
             _pendingAvatarUrl = uploaded.Src;
             SelectedAvatar = await _hub.Images.GetAsync(_hub.Api.AbsoluteUrl(uploaded.Src), 96);
@@ -338,7 +340,7 @@ public partial class SettingsPageViewModel : ViewModelBase
     {
         try
         {
-            AutoStart.Set(value);
+            Services.AutoStart.Set(value);
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or SecurityException or IOException)
         {

@@ -25,6 +25,29 @@ internal sealed class LinkThisDeviceView : UserControl
     private E2ELinkOffer? _offer;
     private bool _busy;
 
+    public LinkThisDeviceView(ChatHub hub)
+    {
+        _hub = hub;
+        Width = 440;
+
+        Content = new StackPanel { Spacing = 14 }.Also(root =>
+        {
+            root.Children.Add(new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") }.Also(row =>
+            {
+                row.Children.Add(new StackPanel { Spacing = 2 }.Also(col =>
+                {
+                    col.Children.Add(E2EUi.Text("新设备 · 这台电脑", "caption", "tertiary"));
+                    col.Children.Add(E2EUi.Text("绑定这台设备", "title"));
+                }));
+                var close = E2EUi.CloseButton(Close);
+                Grid.SetColumn(close, 1);
+                row.Children.Add(close);
+            }));
+            root.Children.Add(_body);
+        });
+        _ = StartAsync();
+    }
+
     protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
     {
         _cts.Cancel();

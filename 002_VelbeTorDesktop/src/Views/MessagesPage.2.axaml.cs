@@ -51,7 +51,7 @@ public partial class MessagesPage : UserControl
             if (paths.Length > 0)
             {
                 foreach (var path in paths)
-                    chat.StageAttachment(path, imageOnly: false);
+                    chat.StageAttachment(path, imagesOnly: false);
                 Composer.Focus();
                 return;
             }
@@ -88,7 +88,7 @@ public partial class MessagesPage : UserControl
                     bitmap.Save(path, PngBitmapEncoderOptions.Default);
                     // With temporary: true, a staged file becomes the chat's to manage. If staging
                     // fails or throws, finally deletes it here.
-                    staged = chat.StageAttachment(path, imageOnly: true, temporary: true);
+                    staged = chat.StageAttachment(path, imagesOnly: true, temporary: true);
                     if (staged) Composer.Focus();
                 }
                 finally { if (!staged) File.Delete(path); }
@@ -167,7 +167,7 @@ public partial class MessagesPage : UserControl
             }
             dial.IsEnabled = true;
         };
-        dialog.Opened += (_, _) => LoadVoiceHistoryAsync(chat, rows, message);
+        dialog.Opened += new VoiceCallHistoryPanel { dialog = dialog, voice = voice, chat = chat, message = message, rows = rows, dial = dial }.OnOpened;
         _voiceHistoryDialog = dialog;
         try
         {
@@ -201,129 +201,5 @@ public partial class MessagesPage : UserControl
         foreach (var path in files.Select(file => file.TryGetLocalPath()).OfType<string>())
             chat.StageAttachment(path, imagesOnly);
         Composer.Focus();
-    }
-
-    private async Task ShowVoiceHistoryAsync(ApiClient api, int? peer, Window owner)
-    {
-        // One dialog per owner window, found by its Name; a second request brings the open one
-        // forward.
-        if (owner.OwnedWindows.FirstOrDefault(owned => owned.Name == "BlockedContacts") is { } existing)
-        {
-            existing.Activate();
-            return;
-        }
-
-        var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        var block = new Button { Content = "拉黑当前用户", IsEnabled = false, IsVisible = peer.HasValue };
-        var rows = new StackPanel { Spacing = 4 };
-        // Cancelled when the window closes, so pending requests and row building stop. Disposed
-        // once the await below returns.
-        using var lifetime = new CancellationTokenSource();
-        var window = CreateConversationDialog("拉黑管理", null, message,
-            new ScrollViewer { Content = rows },
-            new StackPanel { Orientation = Orientation.Horizontal, Children = { block } });
-        window.Name = "BlockedContacts";
-        window.Closed += (_, _) => lifetime.Cancel();
-        var busy = false;
-
-        async void LoadAsync()
-        {
-            busy = true;
-            message.Text = "正在加载通话记录…";
-            message.IsVisible = true;
-            rows.Children.Clear();
-            try
-            {
-                // Zero is passed as is; what it selects is decided by ApiClient.
-                var history = await api.GetCallHistoryAsync(0, lifetime.Token);
-                // The window may have closed during the request; the rows are then not built.
-                if (lifetime.IsCancellationRequested) return;
-                // Only calls where this user is caller or callee are listed.
-                var calls = history.Where(call => call.Caller == api.UserId || call.Callee == api.UserId).ToArray();
-                block.IsVisible = peer.HasValue;
-                // Blocking stays disabled while loading. It is enabled only at the end of a load
-                // that did not throw, and only when a peer was given.
-                block.IsEnabled = false;
-                if (calls.Length == 0)
-                {
-                    message.Text = "暂无通话记录。";
-                }
-                else
-                {
-                    message.IsVisible = false;
-                    foreach (var call in calls)
-                    {
-                        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Opacity = call.EndedAt is null ? 1 : .78 };
-                        if (call.EndedAt is null)
-                            actions.Children.Add(new TextBlock { Text = "通话进行中", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
-                        if (call.Status == VoiceCallStatus.Rejected && call.Callee == api.UserId)
-                        {
-                            var unblock = new Button { Content = "移出黑名单" };
-                            // Awaited per row, so rows appear one by one. The result is read back
-                            // through GetVoiceBlock, and unblocking is enabled only when a block
-                            // record exists.
-                            await api.IsVoiceCallBlockedAsync(call.Id, lifetime.Token);
-                            if (lifetime.IsCancellationRequested) return;
-                            unblock.IsEnabled = api.GetVoiceBlock(call.Id) is not null;
-                            unblock.Click += async (_, _) =>
-                            {
-                                unblock.IsEnabled = false;
-                                message.Text = await api.UnblockVoiceCallAsync(call.Id, lifetime.Token, api.Token) is null
-                                    ? api.LastVoiceBlockMutationError ?? "暂时无法移出黑名单。"
-                                    : "已移出黑名单。";
-                                message.IsVisible = true;
-                            };
-                            actions.Children.Add(unblock);
-                        }
-                        rows.Children.Add(new TextBlock
-                        {
-                            Text = TimeskyClockText.Format(call.StartedAt, DateTimeOffset.Now) + "  " + call.Status switch
-                            {
-                                VoiceCallStatus.Connected => $"已通话 {call.Duration:mm\\:ss}",
-                                VoiceCallStatus.Timeout => "未接听",
-                                VoiceCallStatus.Cancelled => "已取消",
-                                VoiceCallStatus.Rejected => "已拒绝",
-                                VoiceCallStatus.Busy => "忙线",
-                                _ => "呼叫失败",
-                            },
-                            Opacity = call.EndedAt is null ? .95 : .72,
-                        });
-                        if (actions.Children.Count > 0)
-                            rows.Children.Add(actions);
-                    }
-                }
-                block.IsEnabled = peer.HasValue;
-            }
-            catch (HttpRequestException error)
-            {
-                if (!lifetime.IsCancellationRequested)
-                    message.Text = ApiClient.BoundedMessage(error) ?? "暂时无法读取通话记录。";
-            }
-            catch (OperationCanceledException)
-            {
-                // A cancelled load means the window closed; nothing is shown.
-                return;
-            }
-            catch (InvalidOperationException error)
-            {
-                if (!lifetime.IsCancellationRequested)
-                    message.Text = ApiClient.BoundedMessage(error) ?? "暂时无法读取通话记录。";
-            }
-            finally { busy = false; }
-        }
-
-        block.Click += async (_, _) =>
-        {
-            if (peer is not { } user) return;
-            block.IsEnabled = false;
-            message.Text = await api.BlockVoiceContactAsync(user, lifetime.Token, api.Token) is null
-                ? api.LastVoiceBlockMutationError ?? "暂时无法拉黑当前用户。"
-                : "已拉黑当前用户。";
-            message.IsVisible = true;
-            // The list is reloaded after a block attempt, unless the window has already closed.
-            if (!lifetime.IsCancellationRequested) LoadAsync();
-        };
-        window.Opened += (_, _) => LoadAsync();
-        await ShowOwnedUntilClosedAsync(window, owner);
     }
 }

@@ -219,6 +219,40 @@ public partial class MessagesPage : UserControl
             lifetime.Cancel();
         }
 
+        /// <summary>
+        /// One search step at a time: the buttons stay disabled while it runs, a server error shows
+        /// in the status line and a cancelled step ends quietly.
+        /// </summary>
+        public async Task RunAsync(Func<Task> work)
+        {
+            if (busy)
+            {
+                return;
+            }
+
+            busy = true;
+            search.IsEnabled = next.IsEnabled = false;
+            try
+            {
+                await work();
+            }
+            catch (ApiException ex)
+            {
+                if (!lifetime.IsCancellationRequested)
+                {
+                    status.Text = ex.Message;
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            finally
+            {
+                busy = false;
+                search.IsEnabled = next.IsEnabled = true;
+            }
+        }
+
         public void SetMode(bool isLocal)
         {
             // State is cleared only when the mode actually changes, so a server cursor and a local

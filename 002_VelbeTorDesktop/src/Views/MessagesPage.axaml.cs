@@ -6,7 +6,10 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
@@ -15,6 +18,7 @@ using VelbeTor.Desktop.Services;
 using VelbeTor.Desktop.Services.E2E;
 using Lumen.UI.Controls;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace VelbeTor.Desktop.Views;
 
@@ -32,9 +36,6 @@ public partial class MessagesPage : UserControl
 
     private void OnDataContextChanged(object? sender, EventArgs e)
         => Attach(DataContext as MessagesViewModel);
-
-    private void FocusComposer()
-        => Composer.Focus();
 
     // ---- group conversation ----
     private void OnCreateGroup(object sender, RoutedEventArgs e)
@@ -64,30 +65,12 @@ public partial class MessagesPage : UserControl
         if (_chat is { } chat) MainViewModel?.ShowDetails(chat.Session);
     }
 
+    /// <summary>暂存图片/文件（可多选），保留草稿与原文等到整批发送.</summary>
     private async void OnPickImage(object sender, RoutedEventArgs e)
-        => await PickFilesAsync(imagesOnly: true);
+        => await ChooseFilesAsync(imagesOnly: true);
 
     private async void OnPickFiles(object sender, RoutedEventArgs e)
-        => await PickFilesAsync(imagesOnly: false);
-
-    /// <summary>暂存图片/文件（可多选），保留草稿与原文等到整批发送.</summary>
-    private async System.Threading.Tasks.Task PickFilesAsync(bool imagesOnly)
-    {
-        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } provider || _chat is null)
-            return;
-        var picked = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
-        {
-            Title = imagesOnly ? "选择图片" : "选择文件",
-            AllowMultiple = true,
-            FileTypeFilter = imagesOnly ? [FilePickerFileTypes.ImageAll] : null
-        });
-        foreach (var file in picked)
-        {
-            var path = file.TryGetLocalPath();
-            // Picked entries with no local path are skipped.
-            if (path is not null) _chat.StageAttachment(path, imagesOnly, byClipboard: false);
-        }
-    }
+        => await ChooseFilesAsync(imagesOnly: false);
 
     private async void OnSafetyNumberRequested()
     {
@@ -232,7 +215,7 @@ public partial class MessagesPage : UserControl
         try
         {
             await _chat.ConversationApi.SetFavoriteAsync(
-                _chat.TalkMode, _chat.ToFromId, message.MsgId, favorite: true);
+                _chat.TalkMode, _chat.ToFromId, message.MsgId, saved: true);
             Toast.Success("已加入我的收藏");
         }
         catch (ApiException ex) { Toast.Error("收藏失败", ex.Message); }
@@ -252,35 +235,49 @@ public partial class MessagesPage : UserControl
         }
     }
 
+    /// <summary>搜索本会话：加密会话只搜本机记录，其余走服务器（MessageSearchPanel）.</summary>
     private async System.Threading.Tasks.Task ShowConversationSearchAsync()
     {
-        if (MainViewModel is not { CurrentSession: { } s }) return;
-        var dialog = new ConversationSearchDialog(s.Name, _chat?.OpenMessage);
-        dialog.Open();
-
-        // The local snapshot is searched only when Kind is neither 2 nor 3 and Escape returns a
-        // peer id.
-        if (s.Kind is not (2 or 3) &&
-            E2EService.Instance.Escape(E2ESearchService.PeerConversationId(s.ToFromId)) is { } peerWire)
+        var chat = _chat;
+        if (chat is null || TopLevel.GetTopLevel(this) is not Window owner) return;
+        var input = new TextBox { MaxLength = 100 };
+        var search = new Button { Content = "搜索" };
+        var next = new Button { Content = "继续搜索", IsVisible = false };
+        var status = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        var rows = new StackPanel { Spacing = 4 };
+        var scroll = new ScrollViewer { Content = rows };
+        var searchTop = new DockPanel { LastChildFill = true, Children = { search, input } };
+        // The input is the last child, so it fills the width the button leaves.
+        DockPanel.SetDock(search, Dock.Right);
+        var localHint = new TextBlock
         {
-            dialog.Begin("正在搜索本机迁移快照…");
-            try
-            {
-                var hits = await E2EService.Instance.SearchLocalAsync(peerWire);
-                dialog.Complete($"本机迁移快照 {hits.Count} 条", hits.Select(hit => LocalHitText(hit, dialog.User)));
-            }
-            catch (Exception ex) { dialog.Fail("本机解密搜索失败：" + ex.Message); }
-        }
-
-        // The local search is awaited, so the server search is skipped if the current session
-        // changed meanwhile.
-        if (_chat is null || !ReferenceEquals(MainViewModel?.CurrentSession, s)) return;
-        dialog.Begin("正在搜索服务器…");
-        await _chat.SearchConversationAsync(
-            dialog.Keyword,
-            dialog.Complete,
-            dialog.Fail,
-            PagedAnchor.Token(dialog.LoadMore, "搜索加载失败"));
+            Text = "加密会话只在本机搜索，搜索词不会发送到服务器",
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 8, 0, 0),
+            Classes = { "caption", "secondary" }
+        };
+        var dialog = CreateConversationDialog("搜索聊天记录", new StackPanel { Children = { searchTop, localHint } },
+            status, scroll, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { next } });
+        // Only one message dialog is kept open: the previous one is closed before this one takes
+        // its place.
+        _messageDialog?.Close();
+        _messageDialog = dialog;
+        using var lifetime = new CancellationTokenSource();
+        var panel = new MessageSearchPanel
+        {
+            lifetime = lifetime, rows = rows, next = next, matches = [], localShown = [],
+            localHint = localHint, input = input, search = search, status = status,
+            chat = chat, owner = this, dialog = dialog, scroll = scroll,
+        };
+        panel.SetMode(chat.UsesLocalSearch);
+        search.Click += panel.OnSearchClick;
+        input.KeyDown += panel.OnInputKeyDown;
+        next.Click += panel.OnNextClick;
+        dialog.Opened += panel.FocusInputOnOpened;
+        dialog.Closed += panel.CancelOnWindowClosed;
+        await ShowOwnedUntilClosedAsync(dialog, owner);
+        // Cleared only if no newer dialog has replaced this one since.
+        if (ReferenceEquals(_messageDialog, dialog)) _messageDialog = null;
     }
 
     /// <summary>黑名单管理（已拉黑的人收不到他发来的消息）:查看 / 移除 / 拉黑指定手机号.
@@ -295,7 +292,18 @@ public partial class MessagesPage : UserControl
     internal static async System.Threading.Tasks.Task ShowBlockedContactsAsync(
         Window owner, Services.ApiClient api, int? peer = null)
     {
-        var dialog = CreateConversationDialog("黑名单管理", null, new TextBlock(), new ScrollViewer(), new StackPanel());
+        var status = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        var rows = new StackPanel { Spacing = 4 };
+        var block = new Button { Content = "拉黑当前用户", IsEnabled = false, IsVisible = peer.HasValue };
+        var dialog = CreateConversationDialog("黑名单管理", null, status, new ScrollViewer { Content = rows },
+            new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { block } });
+        // AttachChat closes this window by its name when the chat changes.
+        dialog.Name = "BlockedContacts";
+        using var lifetime = new CancellationTokenSource();
+        var panel = new BlockedContactsPanel { api = api, peer = peer, lifetime = lifetime, rows = rows, status = status, block = block };
+        dialog.Opened += panel.OnOpened;
+        dialog.Closed += panel.CancelOnWindowClosed;
+        block.Click += panel.OnBlockClick;
         await ShowOwnedUntilClosedAsync(dialog, owner);
     }
 
@@ -427,7 +435,4 @@ public partial class MessagesPage : UserControl
         Composer.CaretIndex = a + insert.Length;
         RefreshMentionsAsync();
     }
-
-    // ---- voice call ----
-    private async void OnVoiceCall(object? sender, RoutedEventArgs e) => await StartVoiceCallAsync();
 }

@@ -57,7 +57,7 @@ public partial class MessagesPage : UserControl
             OnComposerPanelKeyDown,
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
         EditInput.AddHandler(InputElement.KeyDownEvent, OnEditInputKeyDown, RoutingStrategies.Tunnel);
-        Composer.PastingFromClipboard += OnComposerPaste;
+        Composer.PastingFromClipboard += OnComposerPasted;
         ComposerPanel.AddHandler(DragDrop.DragOverEvent, OnComposerDragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         ComposerPanel.AddHandler(DragDrop.DropEvent, OnComposerDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Caret moves without a text change can enter or leave an @ query, so they also refresh
@@ -206,7 +206,7 @@ public partial class MessagesPage : UserControl
                 if (lookup.IsCancellationRequested || !ReferenceEquals(chat, _chat)) return;
                 // Zero rows added while the chat still reports loading means another load holds
                 // the chat, so the search stops instead of spinning.
-                if (await chat.LoadOlderAsync(ct: lookup.Token) == 0 && chat.IsLoading) break;
+                if (await chat.LoadOlderAsync(cancellationToken: lookup.Token) == 0 && chat.IsLoading) break;
             }
             if (lookup.IsCancellationRequested || !ReferenceEquals(chat, _chat)) return;
             var message = FindLive(chat, id);

@@ -53,6 +53,12 @@ sealed class VoiceCallWindow : Window
     [DllImport("user32.dll", ExactSpelling = true)]
     static extern int MessageBeep(uint type);
 
+    /// <summary>The ring tone is the Windows message beep; other systems have no user32 and stay silent.</summary>
+    static void Beep()
+    {
+        if (OperatingSystem.IsWindows()) MessageBeep(0x40);
+    }
+
     public VoiceCallWindow(VoiceCalls voice, VoiceCall call, SettingsStore settings)
     {
         _voice = voice;
@@ -98,7 +104,7 @@ sealed class VoiceCallWindow : Window
         // answers "muted" or "unmuted".
         _mute.Click += (_, _) => Send(new VoiceBridge("mute", null, null, !_muted, 100, null));
         _play.Click += (_, _) => Send(new VoiceBridge("play", null, null, false, 100, null));
-        _ring.Tick += (_, _) => MessageBeep(0x40);
+        _ring.Tick += (_, _) => Beep();
         Closed += (_, _) =>
         {
             // This must be computed before _ended is set. Dismiss has already set _ended, so
@@ -171,7 +177,7 @@ sealed class VoiceCallWindow : Window
         // IsEnabled check keeps repeated updates from restarting the timer.
         if (incoming && !_ring.IsEnabled)
         {
-            MessageBeep(0x40);
+            Beep();
             _ring.Start();
         }
         if (!incoming) _ring.Stop();
