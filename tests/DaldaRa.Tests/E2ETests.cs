@@ -19,33 +19,8 @@ public sealed class E2ECollection;
 /// engine stand-in against a fresh chat stand-in; alice turns the private chat with bob encrypted.
 /// </summary>
 [Collection(nameof(E2ETests))]
-public sealed class E2ETests : IAsyncLifetime
+public sealed class E2ETests : E2EHubTests
 {
-    private readonly ChatServerFixture _server = new();
-    private readonly List<(ChatHub Hub, StorageManager Storage)> _signedIn = [];
-
-    public Task InitializeAsync()
-    {
-        // Sign-out's wipe: other classes' hubs leave devices of their own servers in these stores.
-        E2EService.WipeUser(Alice);
-        E2EService.WipeUser(Bob);
-        return _server.InitializeAsync();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await Ui.RunAsync(async () =>
-        {
-            foreach (var (hub, storage) in _signedIn)
-            {
-                var uid = hub.MyId;
-                await hub.StopAsync();
-                storage.ClearAccount(uid);
-            }
-        });
-        await _server.DisposeAsync();
-    }
-
     [Fact]
     public Task TextInAnEncryptedPrivateChatArrivesDecrypted() => Ui.RunAsync(async () =>
     {
@@ -54,17 +29,21 @@ public sealed class E2ETests : IAsyncLifetime
         Assert.Equal((alice.E2E.DeviceId, true), (device.DeviceId, device.IsCurrent));
         WsImMessagePayload? placeholder = null;
         bob.IncomingMessage += payload => { if (payload.Body.MsgType == MsgType.E2E) placeholder = payload; };
+        WsImMessagePayload? echo = null;
+        alice.IncomingMessage += payload => { if (payload.Body.MsgType == MsgType.E2E) echo = payload; };
         var stored = new List<long>();
         bob.E2EMessagesStored += (_, seqs) => stored.AddRange(seqs);
 
         var seq = await alice.E2E.SendTextAsync(Bob, "meet at noon");
 
-        await Until(() => placeholder != null && stored.Contains(seq));
+        await Until(() => placeholder != null && echo != null && stored.Contains(seq));
         var extra = JsonSerializer.Deserialize(placeholder!.Body.Extra, E2EJson.Default.E2EPlaceholderExtra)!;
         Assert.Equal((Alice, alice.E2E.ConversationFor(Bob), seq), (placeholder.Body.FromId, extra.ConversationId, extra.Seq));
         var view = bob.E2E!.GetMessage(extra.ConversationId, extra.Seq)!;
         Assert.Equal(("text", "meet at noon", Alice), (view.Payload!.Type, view.Payload.Text, view.Record.SenderUser));
         await Until(() => bob.Find(1, Alice)!.Preview == "meet at noon");
+        // The sender's own placeholder, pushed back to it, keeps the decrypted preview.
+        await Until(() => alice.Find(1, Bob)!.Preview == "meet at noon");
     });
 
     [Fact]
@@ -85,44 +64,6 @@ public sealed class E2ETests : IAsyncLifetime
         Assert.Null(bob.E2E.PreviewFor(Alice));
     });
 
-    /// <summary>Both devices start; bob has the chat open (its view loads the E2E status); alice
-    /// turns encryption on from hers.</summary>
-    private async Task<(ChatHub Alice, ChatHub Bob)> StartEncryptedChatAsync(HttpMessageHandler? bobHandler = null)
-    {
-        var alice = await SignInAsync("alice");
-        var bob = await SignInAsync("bob", bobHandler);
-        await Until(() => alice.E2E?.State == E2EDeviceState.Ready && bob.E2E?.State == E2EDeviceState.Ready);
-        Assert.Equal(E2EChatMode.Encrypted, (await bob.E2E!.OpenPrivateAsync(Alice)).Mode);
-        var status = await alice.E2E!.EnablePrivateAsync(Bob);
-        Assert.Equal((E2EChatMode.Encrypted, alice.E2E.ConversationFor(Bob)), (status.Mode, status.ConversationId));
-        return (alice, bob);
-    }
-
-    private async Task<ChatHub> SignInAsync(string username, HttpMessageHandler? handler = null)
-    {
-        var api = new ApiClient(_server.BaseUri, handler);
-        var auth = await api.LoginAsync(username, PasswordCipher.Encrypt("secret1"));
-        api.SetSession(StoredSession.From(auth, username, DateTimeOffset.UtcNow));
-        var settings = new SettingsStore();
-        var storage = new StorageManager(settings);
-        var hub = new ChatHub(api, new SocketService(api, action => Dispatcher.UIThread.Post(action)),
-            new ImageCache(new HttpClient()), new NotificationService(), settings, storage);
-        _signedIn.Add((hub, storage));
-        await hub.StartAsync();
-        await Until(() => hub.IsConnected);
-        return hub;
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the hub");
-            await Task.Delay(20);
-        }
-    }
-
     /// <summary>Stands for a server that alters what it relays: once armed, every message frame in
     /// conversation/events has one character changed.</summary>
     private sealed class TamperingHandler() : DelegatingHandler(new HttpClientHandler())
@@ -142,6 +83,90 @@ public sealed class E2ETests : IAsyncLifetime
                 }
             response.Content = new StringContent(page.ToJsonString(), Encoding.UTF8, "application/json");
             return response;
+        }
+    }
+}
+
+/// <summary>Hubs of the seeded users started as the app starts them, against a fresh chat stand-in
+/// per test, with the users' E2E stores wiped first and the hubs stopped and cleared after.</summary>
+public abstract class E2EHubTests : IAsyncLifetime
+{
+    protected const int Carol = 3;
+    protected readonly ChatServerFixture Server = new();
+    private readonly List<(ChatHub Hub, StorageManager Storage)> _signedIn = [];
+    private readonly List<E2EService> _devices = [];
+
+    public Task InitializeAsync()
+    {
+        // Sign-out's wipe: other classes' hubs leave devices of their own servers in these stores.
+        E2EService.WipeUser(Alice);
+        E2EService.WipeUser(Bob);
+        E2EService.WipeUser(Carol);
+        return Server.InitializeAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Ui.RunAsync(async () =>
+        {
+            foreach (var (hub, storage) in _signedIn)
+            {
+                var uid = hub.MyId;
+                await hub.StopAsync();
+                storage.ClearAccount(uid);
+            }
+        });
+        _devices.ForEach(device => device.Dispose());
+        await Server.DisposeAsync();
+    }
+
+    /// <summary>Both devices start; bob has the chat open (its view loads the E2E status); alice
+    /// turns encryption on from hers.</summary>
+    protected async Task<(ChatHub Alice, ChatHub Bob)> StartEncryptedChatAsync(HttpMessageHandler? bobHandler = null,
+        HttpMessageHandler? aliceHandler = null)
+    {
+        var alice = await SignInAsync("alice", aliceHandler);
+        var bob = await SignInAsync("bob", bobHandler);
+        await Until(() => alice.E2E?.State == E2EDeviceState.Ready && bob.E2E?.State == E2EDeviceState.Ready);
+        Assert.Equal(E2EChatMode.Encrypted, (await bob.E2E!.OpenPrivateAsync(Alice)).Mode);
+        var status = await alice.E2E!.EnablePrivateAsync(Bob);
+        Assert.Equal((E2EChatMode.Encrypted, alice.E2E.ConversationFor(Bob)), (status.Mode, status.ConversationId));
+        return (alice, bob);
+    }
+
+    protected async Task<ChatHub> SignInAsync(string username, HttpMessageHandler? handler = null)
+    {
+        var api = new ApiClient(Server.BaseUri, handler);
+        var auth = await api.LoginAsync(username, PasswordCipher.Encrypt("secret1"));
+        api.SetSession(StoredSession.From(auth, username, DateTimeOffset.UtcNow));
+        var settings = new SettingsStore();
+        var storage = new StorageManager(settings);
+        var hub = new ChatHub(api, new SocketService(api, action => Dispatcher.UIThread.Post(action)),
+            new ImageCache(new HttpClient()), new NotificationService(), settings, storage);
+        _signedIn.Add((hub, storage));
+        await hub.StartAsync();
+        await Until(() => hub.IsConnected);
+        return hub;
+    }
+
+    /// <summary>A second copy of the app for a signed-in user. AppInfo fixes the data folders once per
+    /// process (DALDARA_INSTANCE is read at start), so this copy gets its own store the way the service
+    /// takes one: through its directory.</summary>
+    protected async Task<E2EService> SecondDeviceAsync(string username, int uid)
+    {
+        var device = new E2EService(new E2EServerApi(await Server.LoginAsync(username)), uid, TestEnvironment.NewDirectory());
+        _devices.Add(device);
+        await device.StartAsync();
+        return device;
+    }
+
+    protected static async Task Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the hub");
+            await Task.Delay(20);
         }
     }
 }

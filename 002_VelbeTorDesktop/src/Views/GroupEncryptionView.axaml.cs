@@ -97,10 +97,10 @@ internal sealed class GroupEncryptionView : UserControl
         var s = _status;
         if (s is null) return;
         _body.Children.Clear();
-        // The group counts as on when this device's mode is anything but Off, or the server marks
-        // the group active. So NeedsLink, WaitingJoin and LogError all count as enabled here, and
-        // LogError is split out below.
-        var enabled = s.Mode != E2EChatMode.Off || s.GroupActive;
+        // The group counts as on when this device's mode is anything but Plain or Off (the service
+        // reports an inactive group as Plain), or the server marks the group active. So NeedsLink,
+        // WaitingJoin and LogError all count as enabled here, and LogError is split out below.
+        var enabled = s.Mode is not (E2EChatMode.Plain or E2EChatMode.Off) || s.GroupActive;
 
         var pill = new Badge
         {
@@ -180,7 +180,7 @@ internal sealed class GroupEncryptionView : UserControl
             _body.Children.Add(E2EUi.Text("只有群主可以结束端到端加密。", "caption", "tertiary"));
             return;
         }
-        // Only mode Off with the group inactive reaches this branch.
+        // Only mode Plain or Off with the group inactive reaches this branch.
         if (!enabled)
         {
             _body.Children.Add(E2EUi.Panel(
