@@ -366,6 +366,9 @@ public sealed partial class ChatHub : ObservableObject
         else
         {
             session.Preview = MessageText.Preview(record.MsgType, MessageText.ParseExtra(record.Extra));
+            // 自己发的加密消息常在占位推送之前就已存好：这时仍显示解密后的摘要。
+            if (record.MsgType == MsgType.E2E && E2E is { } e2e && StoredE2EConversation(e2e, record.Extra) is { } cid)
+                UpdateE2EPreview(e2e, cid);
             session.UpdatedAt = MessageText.ReadServerTime(record.SendTime, Api.TimestampsUtc);
             if (!mine && !reading) session.Unread++;
             Place(session);
@@ -501,6 +504,20 @@ public sealed partial class ChatHub : ObservableObject
         if (e2e.TargetOf(conversationId) is not { } target) return;
         var session = target.IsGroup ? Find(2, target.Group) : Find(1, target.Peer);
         if (session != null && e2e.PreviewFor(target) is { } preview) session.Preview = MessageText.PlainOneLine(preview);
+    }
+
+    /// <summary>占位消息所指的加密消息已存在本机时返回其会话 id。</summary>
+    private static long? StoredE2EConversation(E2EService e2e, string extra)
+    {
+        try
+        {
+            return System.Text.Json.JsonSerializer.Deserialize(extra, E2EJson.Default.E2EPlaceholderExtra) is { } at
+                && e2e.GetMessage(at.ConversationId, at.Seq) != null ? at.ConversationId : null;
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return null;
+        }
     }
 
     /// <summary>运行一段加密操作；加密层、服务器或本地存储的失败只记日志，不影响调用方。</summary>
