@@ -227,13 +227,17 @@ public sealed class BeltaRenClient : IAsyncDisposable
         }
 
         string url = endpoint + (endpoint.Contains('?') ? "&" : "?") + QueryString.Build(query);
+        // Logged so the address can be opened by hand when no browser comes up.
+        _log.Info("Browser sign-in: " + url);
         try
         {
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or PlatformNotSupportedException or FileNotFoundException)
         {
-            throw new BeltaRenException("browser_unavailable", "Could not open the system browser.", innerException: ex);
+            // No browser to start (on Linux: no xdg-open). The listener keeps waiting, so the
+            // address logged above can still be opened by hand until the timeout.
+            _log.Warning($"Could not open the system browser ({ex.Message}); open the browser sign-in address by hand.");
         }
 
         IReadOnlyDictionary<string, string> result;

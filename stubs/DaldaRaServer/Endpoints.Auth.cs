@@ -1,5 +1,5 @@
 // Stands in for the DaldaRa chat server (the app's backend, which can't be had here): sign-in,
-// registration, token refresh with rotation, logout, SSO config and the user's own profile.
+// registration, token refresh with rotation, logout and the user's own profile (Moon sign-in: Endpoints.Sso.cs).
 using System.Globalization;
 using System.Text.RegularExpressions;
 
@@ -61,13 +61,6 @@ public sealed partial class Store
                 if (conn.Token == access) conn.Closing.Cancel();
             return Api.Empty;
         }));
-
-        // Moon SSO is not offered (yet): local login and registration only.
-        api.App.MapGet("/api/v1/auth/sso/config", ctx => api.Run(ctx, true, _ => new
-        {
-            Enabled = false, Issuer = "", AppClientId = "", LocalLoginAllowed = true, LocalRegisterAllowed = true, AccountUrl = "",
-        }));
-        api.Post<object>("auth/sso/status", (_, _) => new { Enabled = false, Bound = false, AccountUrl = "" });
 
         api.Post<object>("user/setting", (uid, _) =>
         {

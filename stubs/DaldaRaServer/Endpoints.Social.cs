@@ -158,7 +158,8 @@ public sealed partial class Store
             var g = MemberGroup(uid, r.GroupId);
             return new
             {
-                GroupId = g.Id, GroupName = g.Name, g.Profile, g.Avatar, IsDisturb = FindSession(uid, 2, g.Id)?.IsDisturb ?? 0,
+                // The app's GroupDetailResponse reads group_profile / group_avatar (group/list keeps profile / avatar).
+                GroupId = g.Id, GroupName = g.Name, GroupProfile = g.Profile, GroupAvatar = g.Avatar, IsDisturb = FindSession(uid, 2, g.Id)?.IsDisturb ?? 0,
                 g.OwnerId, MemberNum = g.Members.Count, Notice = new { Content = "", CreatedAt = "", UpdatedAt = "" },
             };
         });

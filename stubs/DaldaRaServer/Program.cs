@@ -20,7 +20,8 @@ internal static class Program
 /// --host (default 127.0.0.1), --seed FILE, --key FILE (default seed.json / rsa_private.pem beside
 /// the assembly), --access-ttl SECONDS (default 7200), --voice true|false (default true),
 /// --refresh-grace SECONDS (how long a rotated refresh token answers 409 before 401; default 10);
-/// --moon-* options: see <see cref="MoonServer"/>.</summary>
+/// --moon true|false (default false; true = api/v1/auth/sso/* offers sign-in with the Moon account
+/// service below, Endpoints.Sso.cs); --moon-* options: see <see cref="MoonServer"/>.</summary>
 public static class ChatServer
 {
     /// <summary>snake_case keys, case-insensitive reads, numbers accepted as strings.</summary>
@@ -49,10 +50,11 @@ public static class ChatServer
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Parse(Opt("host", "127.0.0.1")), int.Parse(Opt("port", "5080"))));
         var app = builder.Build();
         app.UseWebSockets();
-        MoonServer.Map(app, Opt);
+        var moon = MoonServer.Map(app, Opt);
 
         var api = new Api(app, store);
         store.MapAuth(api);
+        store.MapSso(api, bool.Parse(Opt("moon", "false")) ? moon : null);
         store.MapTalk(api);
         store.MapSocial(api);
         store.MapFiles(api);

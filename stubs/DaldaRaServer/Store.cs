@@ -373,7 +373,7 @@ public sealed partial class Store
 
     sealed record SeedUser(int Id, string Username, string Password, string Nickname, string Motto = "");
     sealed record SeedMessage(int From, int To, string Text, int Group = 0);
-    sealed record SeedGroup(int Id, string Name, int Owner, int[] Members);
+    sealed record SeedGroup(int Id, string Name, int Owner, int[] Members, string Profile = "");
     sealed record SeedFile(SeedUser[] Users, int[][] Friends, SeedGroup[] Groups, SeedMessage[] Messages);
 
     /// <summary>Loads the demo data through the same paths the endpoints use (no pushes: nobody is
@@ -392,6 +392,7 @@ public sealed partial class Store
         foreach (var g in seed.Groups)
         {
             CreateGroup(g.Owner, g.Name, g.Members, g.Id, push: false);
+            Groups[g.Id].Profile = g.Profile;
             _nextGroup = Math.Max(_nextGroup, g.Id + 1);
         }
         foreach (var m in seed.Messages)

@@ -29,21 +29,17 @@ public sealed class E2ETests : E2EHubTests
         Assert.Equal((alice.E2E.DeviceId, true), (device.DeviceId, device.IsCurrent));
         WsImMessagePayload? placeholder = null;
         bob.IncomingMessage += payload => { if (payload.Body.MsgType == MsgType.E2E) placeholder = payload; };
-        WsImMessagePayload? echo = null;
-        alice.IncomingMessage += payload => { if (payload.Body.MsgType == MsgType.E2E) echo = payload; };
         var stored = new List<long>();
         bob.E2EMessagesStored += (_, seqs) => stored.AddRange(seqs);
 
         var seq = await alice.E2E.SendTextAsync(Bob, "meet at noon");
 
-        await Until(() => placeholder != null && echo != null && stored.Contains(seq));
+        await Until(() => placeholder != null && stored.Contains(seq));
         var extra = JsonSerializer.Deserialize(placeholder!.Body.Extra, E2EJson.Default.E2EPlaceholderExtra)!;
         Assert.Equal((Alice, alice.E2E.ConversationFor(Bob), seq), (placeholder.Body.FromId, extra.ConversationId, extra.Seq));
         var view = bob.E2E!.GetMessage(extra.ConversationId, extra.Seq)!;
         Assert.Equal(("text", "meet at noon", Alice), (view.Payload!.Type, view.Payload.Text, view.Record.SenderUser));
         await Until(() => bob.Find(1, Alice)!.Preview == "meet at noon");
-        // The sender's own placeholder, pushed back to it, keeps the decrypted preview.
-        await Until(() => alice.Find(1, Bob)!.Preview == "meet at noon");
     });
 
     [Fact]

@@ -54,6 +54,8 @@ public sealed class MoonAccount(ApiClient api) : IAsyncDisposable
             o.Scope = "openid profile offline_access";
             // Called from a thread without a context, this is null.
             o.EventContext = SynchronizationContext.Current;
+            // 写进本机日志，包括浏览器登录的地址（没有浏览器可开时手动打开它）。
+            o.Logger = (level, message) => AppLog.Info($"moon {level}: {message}");
         });
         return true;
     }

@@ -261,10 +261,10 @@ public sealed partial class LoginViewModel : ViewModelBase
         catch (Exception ex) when (ex is BeltaRenException or ApiException or TimeoutException
                                        or System.Net.Http.HttpRequestException)
         {
-            Error = MoonAccount.Describe(ex);
             // 凭据被拒绝时让用户回到第一步重新输入，而不是卡在验证码页。
             if (ex is BeltaRenException { Error: "invalid_grant" })
                 ResetStep();
+            Error = MoonAccount.Describe(ex);
         }
         finally
         {

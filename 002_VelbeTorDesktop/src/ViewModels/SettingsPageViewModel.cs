@@ -24,7 +24,7 @@ public partial class SettingsPageViewModel : ViewModelBase
         = global::Avalonia.Media.Color.Parse("#3B6CF6");
 
     [ObservableProperty] private int _themeIndex;
-    [ObservableProperty] private bool _moonEnabled;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanBindMoon))] private bool _moonEnabled;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(MoonStatusText), nameof(CanBindMoon), nameof(ShowLocalPassword))]
     private bool _moonBound;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanBindMoon))]

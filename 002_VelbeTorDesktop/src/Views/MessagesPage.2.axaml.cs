@@ -150,7 +150,6 @@ public partial class MessagesPage : UserControl
         close.Click += (_, _) => dialog.Close();
         dial.Click += async (_, _) =>
         {
-            if (!VoiceCallWindow.EnsureMediaAvailable()) return;
             dial.IsEnabled = false;
             await voice.StartAsync(chat.ToFromId);
             // The dialog may have been closed while the call was starting; then its controls are

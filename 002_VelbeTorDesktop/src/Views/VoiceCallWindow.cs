@@ -49,6 +49,9 @@ sealed class VoiceCallWindow : Window
         new(TaskCreationOptions.RunContinuationsAsynchronously);
     CoreWebView2Controller? _browser;
     bool _ended, _joining, _muted, _reconnecting;
+    /// <summary>Set when call audio can't run here: the call still rings, connects and ends, and the
+    /// window says that it carries no sound instead of starting media.</summary>
+    readonly string? _mediaUnavailable = MediaUnavailableReason();
 
     [DllImport("user32.dll", ExactSpelling = true)]
     static extern int MessageBeep(uint type);
@@ -98,7 +101,7 @@ sealed class VoiceCallWindow : Window
                 }
             }
         };
-        _answer.Click += async (_, _) => { if (EnsureMediaAvailable()) await _voice.AnswerAsync(_id); };
+        _answer.Click += async (_, _) => await _voice.AnswerAsync(_id);
         _end.Click += async (_, _) => await _voice.EndAsync(_id);
         // This only requests the toggle. _muted and the button text change only when the page
         // answers "muted" or "unmuted".
@@ -124,17 +127,16 @@ sealed class VoiceCallWindow : Window
             }
             if (endRequested) _ = _voice.EndAsync(_id);
         };
+        if (_mediaUnavailable != null) ShowSecurity("语音组件不可用，本次通话没有声音。" + _mediaUnavailable, "warning");
         Opened += (_, _) => UpdateState(call);
     }
 
-    internal static bool EnsureMediaAvailable()
+    /// <summary>Why call audio can't run on this machine, or null when it can.</summary>
+    internal static string? MediaUnavailableReason()
     {
-        // Voice is refused outright when the runtime reports no dynamic code support.
+        // No dynamic code support: the WebView2 bridge can't run.
         if (!System.Runtime.CompilerServices.RuntimeFeature.IsDynamicCodeSupported)
-        {
-            Toast.Error("语音组件不可用", "请使用标准 Windows 版本进行语音通话。");
-            return false;
-        }
+            return "请使用标准 Windows 版本进行语音通话。";
         try
         {
             // Voice needs both the embedded page and an installed WebView2 runtime. Only the three
@@ -142,13 +144,11 @@ sealed class VoiceCallWindow : Window
             if (typeof(VoiceCallWindow).Assembly.GetManifestResourceInfo(
                     "DaldaRa.Voice.voice.html") != null &&
                 !string.IsNullOrEmpty(CoreWebView2Environment.GetAvailableBrowserVersionString()))
-                return true;
+                return null;
         }
         catch (Exception error) when (error is WebView2RuntimeNotFoundException or COMException
                                           or DllNotFoundException) { }
-        Toast.Error("语音组件不可用",
-            "请使用完整的 DaldaRa 解压包，并安装 Microsoft Edge WebView2 Evergreen Runtime。");
-        return false;
+        return "请使用完整的 DaldaRa 解压包，并安装 Microsoft Edge WebView2 Evergreen Runtime。";
     }
 
     internal void Dismiss()
@@ -182,8 +182,8 @@ sealed class VoiceCallWindow : Window
         }
         if (!incoming) _ring.Stop();
         // _joining is never reset, so media starts at most once per window. It starts only for a
-        // call this client owns, and only once the call has left ringing.
-        if (call.Owns && call.Status != "ringing" && !_joining)
+        // call this client owns, only once the call has left ringing, and only where audio can run.
+        if (call.Owns && call.Status != "ringing" && !_joining && _mediaUnavailable == null)
         {
             _joining = true;
             _ = StartMediaAsync();
