@@ -1,8 +1,7 @@
 using Avalonia.Threading;
-using DaldaRaServer;
-using Microsoft.AspNetCore.Builder;
 using VelbeTor.Desktop.Models;
 using VelbeTor.Desktop.Services;
+using static DaldaRa.Tests.ChatServerFixture;
 
 namespace DaldaRa.Tests;
 
@@ -14,37 +13,21 @@ namespace DaldaRa.Tests;
 public sealed class ChatHubTests : IAsyncLifetime
 {
     private const int Carol = 3;
-    private WebApplication _server = null!;
-    private Uri _base = null!;
-    private readonly List<(ChatHub Hub, StorageManager Storage)> _signedIn = [];
+    private readonly ChatServerFixture _server = new();
 
-    public async Task InitializeAsync()
-    {
-        _server = await ChatServer.StartAsync(["--port", "0"]);
-        _base = new Uri(ChatServer.BaseAddress(_server) + "/");
-    }
+    public Task InitializeAsync() => _server.InitializeAsync();
 
     public async Task DisposeAsync()
     {
-        await Ui.RunAsync(async () =>
-        {
-            foreach (var (hub, storage) in _signedIn)
-            {
-                var uid = hub.MyId;
-                await hub.StopAsync();
-                // Sign-out's wipe, so the next test's server starts from an empty outbox and cursor.
-                if (uid > 0) storage.ClearAccount(uid);
-            }
-        });
-        await _server.StopAsync();
+        await _server.StopHubsAsync();
         await _server.DisposeAsync();
     }
 
     [Fact]
     public Task PeerMessageMovesItsSessionToTheTopUntilRead() => Ui.RunAsync(async () =>
     {
-        var alice = await SignInAsync("alice");
-        var bob = await SignInAsync("bob");
+        var alice = await _server.SignInAsync("alice");
+        var bob = await _server.SignInAsync("bob");
         // A note to himself makes another session bob's newest.
         bob.QueueText(1, bob.MyId, "note");
         await Until(() => bob.Sessions[0].Matches(1, bob.MyId));
@@ -70,8 +53,8 @@ public sealed class ChatHubTests : IAsyncLifetime
     [Fact]
     public Task QueuedTextSurvivesARestartAndIsSentOnce() => Ui.RunAsync(async () =>
     {
-        var bob = await SignInAsync("bob");
-        var alice = await SignInAsync("alice");
+        var bob = await _server.SignInAsync("bob");
+        var alice = await _server.SignInAsync("alice");
         await alice.Socket.StopAsync();
         await Until(() => !alice.IsConnected);
 
@@ -80,7 +63,7 @@ public sealed class ChatHubTests : IAsyncLifetime
         Assert.Null(queued.FailureReason);
         await alice.StopAsync();
 
-        var restarted = await SignInAsync("alice");
+        var restarted = await _server.SignInAsync("alice");
         await Until(() => restarted.OutgoingTextFor(1, bob.MyId).Count == 0);
         var records = (await bob.Api.RecordsAsync(1, restarted.MyId, 0, 30)).Items;
         var sent = Assert.Single(records, r => MessageText.ParseExtra(r.Extra).Content == "sent after restart");
@@ -90,7 +73,7 @@ public sealed class ChatHubTests : IAsyncLifetime
     [Fact]
     public Task RefusedTextCanOnlyBeRestoredToTheComposer() => Ui.RunAsync(async () =>
     {
-        var alice = await SignInAsync("alice");
+        var alice = await _server.SignInAsync("alice");
 
         alice.QueueText(1, Carol, "hello stranger");
 
@@ -104,8 +87,8 @@ public sealed class ChatHubTests : IAsyncLifetime
     [Fact]
     public Task ReconnectCatchesUpOnWhatWasMissed() => Ui.RunAsync(async () =>
     {
-        var alice = await SignInAsync("alice");
-        var bob = await SignInAsync("bob");
+        var alice = await _server.SignInAsync("alice");
+        var bob = await _server.SignInAsync("bob");
         var resynced = 0;
         bob.Resynced += () => resynced++;
         var synced = new List<MessageSyncEvent>();
@@ -125,32 +108,6 @@ public sealed class ChatHubTests : IAsyncLifetime
         Assert.Equal(("new", 1, alice.MyId), (missed.Kind, missed.TalkMode, missed.ToFromId));
         Assert.Equal("while you were away", MessageText.ParseExtra(missed.Record!.Extra).Content);
     });
-
-    private async Task<ChatHub> SignInAsync(string username)
-    {
-        var api = new ApiClient(_base);
-        var auth = await api.LoginAsync(username, PasswordCipher.Encrypt("secret1"));
-        api.SetSession(StoredSession.From(auth, username, DateTimeOffset.UtcNow));
-        var settings = new SettingsStore();
-        var storage = new StorageManager(settings);
-        // Built as App builds it: socket events are posted to the UI thread.
-        var hub = new ChatHub(api, new SocketService(api, action => Dispatcher.UIThread.Post(action)),
-            new ImageCache(new HttpClient()), new NotificationService(), settings, storage);
-        _signedIn.Add((hub, storage));
-        await hub.StartAsync();
-        await Until(() => hub.IsConnected);
-        return hub;
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the hub");
-            await Task.Delay(20);
-        }
-    }
 }
 
 /// <summary>A thread that pumps Avalonia's UI dispatcher, standing in for the app's UI thread.</summary>

@@ -21,7 +21,7 @@ public sealed class E2EPart2Tests : E2EHubTests
     [Fact]
     public Task TheOwnerEncryptsAGroupThatRekeysWhenAMemberLeaves() => Ui.RunAsync(async () =>
     {
-        ChatHub[] hubs = [await SignInAsync("alice"), await SignInAsync("bob"), await SignInAsync("carol")];
+        ChatHub[] hubs = [await Server.SignInAsync("alice"), await Server.SignInAsync("bob"), await Server.SignInAsync("carol")];
         var (alice, bob, carol) = (hubs[0].E2E!, hubs[1].E2E!, hubs[2].E2E!);
         await Until(() => hubs.All(h => h.E2E!.State == E2EDeviceState.Ready));
         // Every member has the group open, so the pushes reach its conversation.
@@ -185,7 +185,7 @@ public sealed class E2EPart2Tests : E2EHubTests
     [InlineData("mailbox", "绑定码已过期")]
     public Task AWrongLinkCodeIsRefused(string wrong, string message) => Ui.RunAsync(async () =>
     {
-        var alice = await SignInAsync("alice");
+        var alice = await Server.SignInAsync("alice");
         await Until(() => alice.E2E?.State == E2EDeviceState.Ready);
         var laptop = await SecondDeviceAsync("alice", Alice);
         var offer = await laptop.CreateLinkOfferAsync();

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Avalonia.Threading;
 using VelbeTor.Desktop.Models;
 using VelbeTor.Desktop.Services;
 using VelbeTor.Desktop.Services.E2E;
@@ -89,7 +88,6 @@ public abstract class E2EHubTests : IAsyncLifetime
 {
     protected const int Carol = 3;
     protected readonly ChatServerFixture Server = new();
-    private readonly List<(ChatHub Hub, StorageManager Storage)> _signedIn = [];
     private readonly List<E2EService> _devices = [];
 
     public Task InitializeAsync()
@@ -103,15 +101,7 @@ public abstract class E2EHubTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        await Ui.RunAsync(async () =>
-        {
-            foreach (var (hub, storage) in _signedIn)
-            {
-                var uid = hub.MyId;
-                await hub.StopAsync();
-                storage.ClearAccount(uid);
-            }
-        });
+        await Server.StopHubsAsync();
         _devices.ForEach(device => device.Dispose());
         await Server.DisposeAsync();
     }
@@ -121,28 +111,13 @@ public abstract class E2EHubTests : IAsyncLifetime
     protected async Task<(ChatHub Alice, ChatHub Bob)> StartEncryptedChatAsync(HttpMessageHandler? bobHandler = null,
         HttpMessageHandler? aliceHandler = null)
     {
-        var alice = await SignInAsync("alice", aliceHandler);
-        var bob = await SignInAsync("bob", bobHandler);
+        var alice = await Server.SignInAsync("alice", aliceHandler);
+        var bob = await Server.SignInAsync("bob", bobHandler);
         await Until(() => alice.E2E?.State == E2EDeviceState.Ready && bob.E2E?.State == E2EDeviceState.Ready);
         Assert.Equal(E2EChatMode.Encrypted, (await bob.E2E!.OpenPrivateAsync(Alice)).Mode);
         var status = await alice.E2E!.EnablePrivateAsync(Bob);
         Assert.Equal((E2EChatMode.Encrypted, alice.E2E.ConversationFor(Bob)), (status.Mode, status.ConversationId));
         return (alice, bob);
-    }
-
-    protected async Task<ChatHub> SignInAsync(string username, HttpMessageHandler? handler = null)
-    {
-        var api = new ApiClient(Server.BaseUri, handler);
-        var auth = await api.LoginAsync(username, PasswordCipher.Encrypt("secret1"));
-        api.SetSession(StoredSession.From(auth, username, DateTimeOffset.UtcNow));
-        var settings = new SettingsStore();
-        var storage = new StorageManager(settings);
-        var hub = new ChatHub(api, new SocketService(api, action => Dispatcher.UIThread.Post(action)),
-            new ImageCache(new HttpClient()), new NotificationService(), settings, storage);
-        _signedIn.Add((hub, storage));
-        await hub.StartAsync();
-        await Until(() => hub.IsConnected);
-        return hub;
     }
 
     /// <summary>A second copy of the app for a signed-in user. AppInfo fixes the data folders once per
@@ -154,15 +129,5 @@ public abstract class E2EHubTests : IAsyncLifetime
         _devices.Add(device);
         await device.StartAsync();
         return device;
-    }
-
-    protected static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the hub");
-            await Task.Delay(20);
-        }
     }
 }

@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Avalonia.Threading;
 using DaldaRaServer;
 using Microsoft.AspNetCore.Builder;
 using VelbeTor.Desktop.Models;
@@ -195,17 +194,13 @@ public sealed class MoonTests(MoonServerFixture fixture) : IClassFixture<MoonSer
         await using var _ = moon;
         await moon.LogoutAsync();
         api.SetSession(StoredSession.From(await api.LoginAsync("carol", PasswordCipher.Encrypt("secret1")), "carol", DateTimeOffset.UtcNow));
-        var settings = new SettingsStore();
-        var hub = new ChatHub(api, new SocketService(api, action => Dispatcher.UIThread.Post(action)),
-            new ImageCache(new HttpClient()), new NotificationService(), settings, new StorageManager(settings));
-        var page = new SettingsPageViewModel(hub, moon,
+        var page = new SettingsPageViewModel(ChatServerFixture.NewHub(api).Hub, moon,
             new UpdateManager(new UpdateService(new HttpClient()), () => null, (_, _) => { }, () => { }), () => Task.CompletedTask);
         // The bind button follows CanBindMoon's change notifications.
         var canBind = false;
         page.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(page.CanBindMoon)) canBind = page.CanBindMoon; };
         await page.LoadAsync();
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); !canBind; await Task.Delay(20))
-            Assert.True(DateTime.UtcNow < deadline, "the bind button was not enabled");
+        await ChatServerFixture.Until(() => canBind);
 
         // No Moon session yet: binding signs in in the browser first.
         await WithXdgOpenAsync(Browser("carol"), () => page.BindMoonCommand.ExecuteAsync(null));

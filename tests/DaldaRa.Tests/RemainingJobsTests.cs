@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using VelbeTor.Desktop.Services;
-using static DaldaRa.Tests.ChatServerFixture;
 
 namespace DaldaRa.Tests;
 
@@ -35,41 +34,11 @@ public sealed class PublishedFiles : IAsyncLifetime
     public async Task DisposeAsync() => await _host.DisposeAsync();
 }
 
-/// <summary>The jobs App.cs joins beside the chat: voice calls, self-update, toasts, single instance and
+/// <summary>The jobs App.cs joins beside the chat: self-update, toasts, single instance and
 /// autostart, the web-client check, sign-out's local wipe and the group description.</summary>
 public sealed class RemainingJobsTests(ChatServerFixture server, PublishedFiles published)
     : IClassFixture<ChatServerFixture>, IClassFixture<PublishedFiles>
 {
-    [Theory]
-    [InlineData(true, "canceled", "已取消")]
-    [InlineData(false, "declined", "已拒接")]
-    public Task ARingingCallEndedByEitherSideIsListedAsSuch(bool callerEnds, string status, string shown) => Ui.RunAsync(async () =>
-    {
-        using var aliceApi = await server.LoginAsync("alice");
-        using var bobApi = await server.LoginAsync("bob");
-        var alice = new VoiceCalls(aliceApi, () => Alice);
-        var bob = new VoiceCalls(bobApi, () => Bob);
-        try
-        {
-            await alice.StartAsync(Bob);
-            var id = alice.Call!.Id;
-            await Until(bob, () => bob.Call?.Id == id);
-
-            // The call window's 取消 (caller) or 拒接 (callee) button.
-            await (callerEnds ? alice : bob).EndAsync(id);
-
-            var other = callerEnds ? bob : alice;
-            await Until(other, () => other.Call == null);
-            var last = (await alice.HistoryAsync(Bob))[0];
-            Assert.Equal((id, status, shown), (last.Id, last.Status, last.ResultText));
-        }
-        finally
-        {
-            alice.Clear();
-            bob.Clear();
-        }
-    });
-
     [Fact]
     public async Task UpdateCheckSaysNoUpdateOnA404AndRefusesAnUnsignedManifest()
     {
@@ -228,16 +197,5 @@ public sealed class RemainingJobsTests(ChatServerFixture server, PublishedFiles 
         using var alice = await server.LoginAsync("alice");
         var detail = await alice.GroupDetailAsync(10);
         Assert.Equal(("Demo", "演示用的群聊：Alice、Bob 和 Carol 都在这里。"), (detail.GroupName, detail.GroupProfile));
-    }
-
-    /// <summary>Polls the call state until the condition holds, as the app's 4-second poll does.</summary>
-    private static async Task Until(VoiceCalls calls, Func<bool> condition)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); ; await Task.Delay(50))
-        {
-            await calls.RefreshAsync();
-            if (condition()) return;
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the call state");
-        }
     }
 }

@@ -296,7 +296,34 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
     // === Voice ===
 
     [Fact]
-    public Task AVoiceCallIsStartedAnsweredAndEnded() => Ui.RunAsync(async () =>
+    public Task AVoiceCallIsStartedAnsweredAndEnded() => RingingCallAsync(async (alice, bob, id) =>
+    {
+        await bob.AnswerAsync(id);
+        Assert.Equal(("connecting", true), (bob.Call!.Status, bob.Call.Owns));
+        await Until(alice, () => alice.Call?.Status == "connecting");
+
+        await alice.EndAsync(id);
+        Assert.Null(alice.Call);
+        await Until(bob, () => bob.Call == null);
+        Assert.Equal("ended", (await bob.HistoryAsync(Alice))[0].Status);
+    });
+
+    [Theory]
+    [InlineData(true, "canceled", "已取消")]
+    [InlineData(false, "declined", "已拒接")]
+    public Task ARingingCallEndedByEitherSideIsListedAsSuch(bool callerEnds, string status, string shown) => RingingCallAsync(async (alice, bob, id) =>
+    {
+        // The call window's 取消 (caller) or 拒接 (callee) button.
+        await (callerEnds ? alice : bob).EndAsync(id);
+
+        var other = callerEnds ? bob : alice;
+        await Until(other, () => other.Call == null);
+        var last = (await alice.HistoryAsync(Bob))[0];
+        Assert.Equal((id, status, shown), (last.Id, last.Status, last.ResultText));
+    });
+
+    /// <summary>alice calls bob and waits until it rings on bob's side, then goes on with <paramref name="then"/>.</summary>
+    private Task RingingCallAsync(Func<VoiceCalls, VoiceCalls, string, Task> then) => Ui.RunAsync(async () =>
     {
         using var aliceApi = await server.LoginAsync("alice");
         using var bobApi = await server.LoginAsync("bob");
@@ -312,14 +339,7 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
             await Until(bob, () => bob.Call?.Id == id);
             Assert.False(bob.Call!.Owns);
 
-            await bob.AnswerAsync(id);
-            Assert.Equal(("connecting", true), (bob.Call!.Status, bob.Call.Owns));
-            await Until(alice, () => alice.Call?.Status == "connecting");
-
-            await alice.EndAsync(id);
-            Assert.Null(alice.Call);
-            await Until(bob, () => bob.Call == null);
-            Assert.Equal("ended", (await bob.HistoryAsync(Alice))[0].Status);
+            await then(alice, bob, id);
         }
         finally
         {

@@ -1,4 +1,3 @@
-using Avalonia.Threading;
 using VelbeTor.Desktop.Models;
 using VelbeTor.Desktop.Services;
 using VelbeTor.Desktop.Services.E2E;
@@ -15,8 +14,6 @@ namespace DaldaRa.Tests;
 [Collection(nameof(E2ETests))]
 public sealed class ViewModelTests(ChatServerFixture server) : IClassFixture<ChatServerFixture>, IAsyncLifetime
 {
-    private readonly List<(ChatHub Hub, StorageManager Storage)> _hubs = [];
-
     public Task InitializeAsync()
     {
         E2EService.WipeUser(Alice);
@@ -24,15 +21,7 @@ public sealed class ViewModelTests(ChatServerFixture server) : IClassFixture<Cha
         return Task.CompletedTask;
     }
 
-    public Task DisposeAsync() => Ui.RunAsync(async () =>
-    {
-        foreach (var (hub, storage) in _hubs)
-        {
-            var uid = hub.MyId;
-            await hub.StopAsync();
-            if (uid > 0) storage.ClearAccount(uid);
-        }
-    });
+    public Task DisposeAsync() => server.StopHubsAsync();
 
     [Theory]
     [InlineData("secret1", true)]
@@ -107,22 +96,9 @@ public sealed class ViewModelTests(ChatServerFixture server) : IClassFixture<Cha
     /// <summary>Signs in and builds the main window's view model over a started hub, as App.EnterMainAsync does.</summary>
     private async Task<MainWindowViewModel> MainAsync(string username)
     {
-        var api = await server.LoginAsync(username);
-        var settings = new SettingsStore();
-        var storage = new StorageManager(settings);
-        var hub = new ChatHub(api, new SocketService(api, action => Dispatcher.UIThread.Post(action)),
-            new ImageCache(new HttpClient()), new NotificationService(), settings, storage);
-        _hubs.Add((hub, storage));
-        var updates = new UpdateManager(new UpdateService(new HttpClient()), () => null, (_, _) => { }, () => { });
-        var main = new MainWindowViewModel(hub, new MoonAccount(api), updates, () => Task.CompletedTask);
-        await hub.StartAsync();
-        await Until(() => hub.IsConnected);
+        MainWindowViewModel main = null!;
+        await server.SignInAsync(username, beforeStart: hub => main = new MainWindowViewModel(hub, new MoonAccount(hub.Api),
+            new UpdateManager(new UpdateService(new HttpClient()), () => null, (_, _) => { }, () => { }), () => Task.CompletedTask));
         return main;
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); !condition(); await Task.Delay(20))
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
     }
 }
