@@ -331,14 +331,7 @@ public sealed class BeltaRenClient : IAsyncDisposable
             throw resp.ToException();
         }
 
-        TokenSet tokens = ParseTokens(resp.Body);
-        UserProfile? profile = null;
-        if (tokens.IdToken is { } idToken)
-        {
-            profile = (await Validator.ValidateIdTokenAsync(idToken, Options.ClientId, null, tokens.AccessToken, ct).ConfigureAwait(false)).ToProfile();
-        }
-
-        return (tokens, profile);
+        return await ParseTokensAsync(resp.Body, null, ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -397,13 +390,7 @@ public sealed class BeltaRenClient : IAsyncDisposable
             throw resp.ToException();
         }
 
-        TokenSet tokens = ParseTokens(resp.Body);
-        UserProfile? profile = null;
-        if (tokens.IdToken is { } idToken)
-        {
-            profile = (await Validator.ValidateIdTokenAsync(idToken, Options.ClientId, nonce, tokens.AccessToken, ct).ConfigureAwait(false)).ToProfile();
-        }
-
+        (TokenSet tokens, UserProfile? profile) = await ParseTokensAsync(resp.Body, nonce, ct).ConfigureAwait(false);
         await Tokens.SetSessionAsync(tokens, profile, key, ct).ConfigureAwait(false);
         return tokens;
     }
@@ -412,25 +399,30 @@ public sealed class BeltaRenClient : IAsyncDisposable
         Options.DPoPEnabled ? await Tokens.GetOrCreateDPoPKeyAsync(ct).ConfigureAwait(false) : null;
 
     /// <summary>
-    /// A token endpoint response as a <see cref="TokenSet"/>. The expiry is computed from
+    /// A token endpoint response as a <see cref="TokenSet"/>, with the profile from its ID token
+    /// (validated against <paramref name="nonce"/>) when one came. The expiry is computed from
     /// expires_in; an absent one is taken as one hour.
     /// </summary>
-    private TokenSet ParseTokens(JsonElement body)
+    private async Task<(TokenSet Tokens, UserProfile? Profile)> ParseTokensAsync(JsonElement body, string? nonce, CancellationToken ct)
     {
-        string accessToken = Internal.Json.GetString(body, "access_token") is { Length: > 0 } at
-            ? at
-            : throw new BeltaRenException(ErrorCodes.InvalidResponse, "The token response has no access_token.");
-        DateTimeOffset now = Options.TimeProvider.GetUtcNow();
-        return new TokenSet
+        if (Internal.Json.GetString(body, "access_token") is not { Length: > 0 })
         {
-            AccessToken = accessToken,
-            TokenType = Internal.Json.GetString(body, "token_type") ?? "Bearer",
-            RefreshToken = Internal.Json.GetString(body, "refresh_token"),
-            IdToken = Internal.Json.GetString(body, "id_token"),
-            Scope = Internal.Json.GetString(body, "scope"),
+            throw new BeltaRenException(ErrorCodes.InvalidResponse, "The token response has no access_token.");
+        }
+
+        DateTimeOffset now = Options.TimeProvider.GetUtcNow();
+        TokenSet tokens = Internal.Json.Deserialize<TokenSet>(body) with
+        {
             IssuedAt = now,
             ExpiresAt = now + TimeSpan.FromSeconds(Internal.Json.GetInt64(body, "expires_in") ?? 3600),
         };
+        UserProfile? profile = null;
+        if (tokens.IdToken is { } idToken)
+        {
+            profile = (await Validator.ValidateIdTokenAsync(idToken, Options.ClientId, nonce, tokens.AccessToken, ct).ConfigureAwait(false)).ToProfile();
+        }
+
+        return (tokens, profile);
     }
 
     private static void AddIfSet(List<KeyValuePair<string, string>> list, string name, string? value)

@@ -89,7 +89,7 @@ public sealed record RegistrationInfo
 }
 
 /// <summary>
-/// Input for <see cref="BeltaRenClient.RegisterNativeAsync"/>: the native sign-up body
+/// Input for <see cref="BeltaRenClient.RegisterAsync"/>: the native sign-up body
 /// (<c>username</c>, <c>password</c>, optional <c>display_name</c>) plus the optional
 /// <c>space</c> route — the OAuth <c>scope</c> whose space's <b>self-registration</b> policy
 /// gates the request. The two are placed in DIFFERENT request locations (<c>space</c> in the
@@ -102,10 +102,10 @@ public sealed record RegistrationInfo
 public sealed record NativeRegistration(string Username, string Password, string? DisplayName = null, string? Scope = null);
 
 /// <summary>
-/// The verifier-bearing result of <see cref="BeltaRenClient.BeginOtpAsync"/> — a native
-/// passwordless OTP challenge. The opaque <see cref="AuthSession"/> plus the OTP is
-/// what is needed to complete the grant via
-/// <see cref="BeltaRenClient.AuthorizeWithOtpAsync"/>; this SDK's PKCE verifier never leaves
+/// The verifier-bearing challenge carried by the <see cref="OtpRequiredException"/> that
+/// <see cref="BeltaRenClient.LoginWithPasswordAsync"/> throws — a native OTP challenge. The
+/// opaque <see cref="AuthSession"/> plus the OTP is what is needed to complete the grant via
+/// <see cref="BeltaRenClient.SubmitOtpAsync"/>; this SDK's PKCE verifier never leaves
 /// the device.
 /// </summary>
 public sealed class OtpChallenge
@@ -202,8 +202,9 @@ public sealed record AuthorizationOptions
 // --------------------------------------------------------------- event args
 
 /// <summary>
-/// Raised on <see cref="BeltaRenClient.TokensChanged"/> whenever an authenticated grant succeeds
-/// — login, a manual refresh, or a silent 401-driven refresh. <see cref="Tokens"/> is the new set.
+/// Raised on <see cref="TokenManager.TokensChanged"/> whenever an authenticated grant succeeds
+/// — login, a manual refresh, or a silent 401-driven refresh — and with null <see cref="Tokens"/>
+/// on sign-out or expiry. <see cref="Tokens"/> is the new set.
 /// </summary>
 public sealed class TokensChangedEventArgs : EventArgs
 {
@@ -215,7 +216,7 @@ public sealed class TokensChangedEventArgs : EventArgs
 }
 
 /// <summary>
-/// Raised on <see cref="BeltaRenClient.SessionExpired"/> when the refresh token can no longer be
+/// Raised on <see cref="TokenManager.SessionExpired"/> when the refresh token can no longer be
 /// exchanged (expired, revoked, or rejected) and the SDK has cleared the token store — the app
 /// should route the user back to login. <see cref="Reason"/> is a brief diagnostic-only label.
 /// </summary>

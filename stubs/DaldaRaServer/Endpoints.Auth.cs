@@ -55,7 +55,7 @@ public sealed partial class Store
         // Revokes the presented pair and closes the sockets opened with it.
         api.App.MapPost("/api/v1/auth/logout", ctx => api.Run(ctx, false, uid =>
         {
-            var access = ctx.Request.Headers.Authorization.ToString()[7..].Trim();
+            var access = BearerToken(ctx.Request.Headers.Authorization);
             if (Access.Remove(access, out var t)) Refresh.Remove(t.Partner);
             foreach (var conn in Conns.GetValueOrDefault(uid)?.ToArray() ?? [])
                 if (conn.Token == access) conn.Closing.Cancel();

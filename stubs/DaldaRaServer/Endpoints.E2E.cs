@@ -170,14 +170,10 @@ public sealed partial class Store
             UserOf(r.PeerId);
             return r.PeerId == uid
                 ? new { Enabled = false, Conversation = new { Id = 0 } }
-                : ConvWire(E2EConvOf(1, Math.Min(uid, r.PeerId), Math.Max(uid, r.PeerId)));
+                : ConvWire(E2EConvOf(Key(uid, 1, r.PeerId)));
         });
 
-        api.Post<E2EGroupReq>("e2e/conversation/group", (uid, r) =>
-        {
-            if (!GroupOf(r.GroupId).Members.Contains(uid)) throw Forbidden("你不是该群成员");
-            return ConvWire(E2EConvOf(2, r.GroupId, 0));
-        });
+        api.Post<E2EGroupReq>("e2e/conversation/group", (uid, r) => ConvWire(E2EConvOf(Key(uid, 2, r.GroupId))));
 
         api.Post<E2EEventsReq>("e2e/conversation/events", (uid, r) =>
             new { Events = E2EConvFor(uid, r.ConversationId).Events.Skip(After(r.After)).Take(E2EPage).ToList() });
@@ -189,7 +185,7 @@ public sealed partial class Store
         {
             UserOf(r.PeerId);
             if (r.PeerId == uid) throw Bad("这个会话不能关闭端到端加密");
-            var c = E2EConvOf(1, Math.Min(uid, r.PeerId), Math.Max(uid, r.PeerId));
+            var c = E2EConvOf(Key(uid, 1, r.PeerId));
             if (c.Active || !c.Off)
             {
                 (c.Active, c.Off, c.OffBy) = (false, true, uid);

@@ -30,8 +30,6 @@ public sealed partial class Store
     static long SeqToken(string? token, long fallback) =>
         token is { } t && t.StartsWith("seq:", StringComparison.Ordinal) && long.TryParse(t[4..], out var v) ? v : fallback;
 
-    static long Num(JsonNode? n) => n is JsonValue v && (v.TryGetValue(out long l) || long.TryParse(v.ToString(), out l)) ? l : 0;
-
     Session? FindSession(int uid, int mode, int peer) =>
         Sessions.TryGetValue(uid, out var all) ? all.GetValueOrDefault((mode, peer)) : null;
 
@@ -113,8 +111,7 @@ public sealed partial class Store
             if (request.Length > 0 && Sent.ContainsKey((uid, request))) return Api.Empty;   // a replay
             CheckCanSend(uid, r.TalkMode, r.ToFromId);
             // An end-to-end conversation takes no plain text; the app answers 409 with E2ERequired.
-            var e2eKey = r.TalkMode == 2 ? (2, r.ToFromId, 0) : (1, Math.Min(uid, r.ToFromId), Math.Max(uid, r.ToFromId));
-            if (E2EConvs.GetValueOrDefault(e2eKey) is { Active: true, Off: false })
+            if (E2EConvs.GetValueOrDefault(Key(uid, r.TalkMode, r.ToFromId)) is { Active: true, Off: false })
                 throw new ApiError(409, "该会话已开启端到端加密");
             var c = ConvOf(uid, r.TalkMode, r.ToFromId);
             var body = r.Body ?? throw Bad("消息内容为空");
@@ -134,8 +131,8 @@ public sealed partial class Store
             {
                 m = Post(c, uid, 3, new JsonObject
                 {
-                    ["url"] = url.ToString(), ["width"] = Num(body["width"]), ["height"] = Num(body["height"]),
-                    ["size"] = Num(body["size"]), ["name"] = body["name"]?.ToString() ?? Path.GetFileName(url.ToString()),
+                    ["url"] = url.ToString(), ["width"] = LongOf(body["width"]), ["height"] = LongOf(body["height"]),
+                    ["size"] = LongOf(body["size"]), ["name"] = body["name"]?.ToString() ?? Path.GetFileName(url.ToString()),
                 }, uid, quoteId: r.QuoteId);
             }
             else if (body["upload_id"] is { } uploadId)
@@ -169,9 +166,8 @@ public sealed partial class Store
             if (m.FromId != uid) throw Forbidden("只能编辑自己发送的消息");
             if (m.Type != 1 || m.Revoked) throw Bad("该消息不能编辑");
             if (string.IsNullOrWhiteSpace(r.Content)) throw Bad("消息内容不能为空");
-            m.EditRevision++;
             m.Extra["content"] = Escape(r.Content);
-            m.Extra["edit_revision"] = m.EditRevision;
+            m.Extra["edit_revision"] = m.EditRevision + 1;
             foreach (var u in Participants(m.Conv))
             {
                 Log(u, "edit", m);

@@ -37,7 +37,7 @@ static class SocketHub
         }
         // Registered before the 101 (pushes wait in the queue, after the connect frame), so
         // presence and messages are live once the client sees the handshake succeed.
-        var conn = new Conn(uid.Value, header[7..].Trim());
+        var conn = new Conn(uid.Value, Store.BearerToken(header));
         conn.Out.Writer.TryWrite(JsonSerializer.SerializeToUtf8Bytes(new { Event = "connect", Payload = new { PingInterval } }, ChatServer.Json));
         lock (store.Gate) store.Connect(conn);
         using var life = CancellationTokenSource.CreateLinkedTokenSource(conn.Closing.Token, store.Stopping.Token, ctx.RequestAborted);

@@ -119,11 +119,11 @@ public sealed partial class Store
     }
 
     /// <summary>The encrypted conversation of a private pair or group, created on first use with a stable id.</summary>
-    E2EConv E2EConvOf(int mode, int a, int b)
+    E2EConv E2EConvOf((int Mode, int A, int B) key)
     {
-        if (E2EConvs.TryGetValue((mode, a, b), out var c)) return c;
-        c = new E2EConv { Id = _nextE2EConv++, Mode = mode, A = a, B = b };
-        E2EConvs[(mode, a, b)] = c;
+        if (E2EConvs.TryGetValue(key, out var c)) return c;
+        c = new E2EConv { Id = _nextE2EConv++, Mode = key.Mode, A = key.A, B = key.B };
+        E2EConvs[key] = c;
         E2EConvById[c.Id] = c;
         return c;
     }
@@ -182,5 +182,6 @@ public sealed partial class Store
 
     static string E2EId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
 
-    static long LongOf(JsonNode? n) => n is JsonValue v && v.TryGetValue(out long l) ? l : 0;
+    /// <summary>A JSON number, or a number sent as a string, as a long; 0 for anything else.</summary>
+    static long LongOf(JsonNode? n) => n is JsonValue v && (v.TryGetValue(out long l) || long.TryParse(v.ToString(), out l)) ? l : 0;
 }

@@ -18,6 +18,22 @@ sealed class User
     public byte[] Salt = [], Hash = [];
 }
 
+/// <summary>Salted PBKDF2-SHA256 password hashes, for the chat users and the Moon users alike.</summary>
+static class PasswordHash
+{
+    public static (byte[] Salt, byte[] Hash) Of(string password)
+    {
+        var salt = RandomNumberGenerator.GetBytes(16);
+        return (salt, Derive(password, salt));
+    }
+
+    public static bool Matches(string password, byte[] salt, byte[] hash) =>
+        CryptographicOperations.FixedTimeEquals(Derive(password, salt), hash);
+
+    static byte[] Derive(string password, byte[] salt) =>
+        Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
+}
+
 sealed class Token
 {
     public int Uid;
@@ -45,8 +61,7 @@ sealed class Session
 sealed class Conversation
 {
     public int Mode, A, B;
-    public long NextSeq = 1;
-    public List<Message> Messages = [];
+    public List<Message> Messages = [];   // never shrinks: Messages[i] has seq i + 1
 }
 
 sealed class Message
@@ -54,7 +69,8 @@ sealed class Message
     public string Id = "";
     public long Seq;
     public Conversation Conv = null!;
-    public int FromId, Type, EditRevision;
+    public int FromId, Type;
+    public int EditRevision => Extra["edit_revision"]?.GetValue<int>() ?? 0;   // kept in Extra, as the wire carries it
     public DateTimeOffset SendTime;
     public JsonObject Extra = [];
     public string? QuoteId;
@@ -143,17 +159,9 @@ public sealed partial class Store
         catch (Exception e) when (e is FormatException or CryptographicException) { throw Bad("密码解密失败，请更新客户端"); }
     }
 
-    static byte[] Hash(string password, byte[] salt) =>
-        Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
+    static void SetPassword(User u, string password) => (u.Salt, u.Hash) = PasswordHash.Of(password);
 
-    static void SetPassword(User u, string password)
-    {
-        u.Salt = RandomNumberGenerator.GetBytes(16);
-        u.Hash = Hash(password, u.Salt);
-    }
-
-    static bool CheckPassword(User u, string password) =>
-        CryptographicOperations.FixedTimeEquals(Hash(password, u.Salt), u.Hash);
+    static bool CheckPassword(User u, string password) => PasswordHash.Matches(password, u.Salt, u.Hash);
 
     static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
 
@@ -165,11 +173,14 @@ public sealed partial class Store
         return new { Type = "Bearer", AccessToken = access, ExpiresIn = _accessTtl, RefreshToken = refresh, RefreshExpiresIn = RefreshTtl };
     }
 
+    /// <summary>The token of "Bearer &lt;token&gt;"; empty for any other header.</summary>
+    internal static string BearerToken(string? header) =>
+        header is { } h && h.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? h[7..].Trim() : "";
+
     /// <summary>The user behind "Bearer &lt;token&gt;", or 401.</summary>
     public int Authenticate(string? header)
     {
-        var token = header is { } h && h.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? h[7..].Trim() : "";
-        if (Access.TryGetValue(token, out var t) && t.Expires > Now) return t.Uid;
+        if (Access.TryGetValue(BearerToken(header), out var t) && t.Expires > Now) return t.Uid;
         throw new ApiError(401, "登录已失效，请重新登录");
     }
 
@@ -234,7 +245,7 @@ public sealed partial class Store
     {
         var m = new Message
         {
-            Id = id ?? NewId(), Seq = c.NextSeq++, Conv = c, FromId = from, Type = type, Extra = extra,
+            Id = id ?? NewId(), Seq = c.Messages.Count + 1, Conv = c, FromId = from, Type = type, Extra = extra,
             SendTime = Now, QuoteId = string.IsNullOrEmpty(quoteId) ? null : quoteId, File = file,
         };
         c.Messages.Add(m);
@@ -305,7 +316,7 @@ public sealed partial class Store
         if (s.Mode == 1 && Users.TryGetValue(s.Peer, out var u))
         {
             (name, avatar, remark, online) = (u.Nickname, u.Avatar, RemarkOf(uid, s.Peer), IsOnline(s.Peer) ? 1 : 0);
-            c = Convs.GetValueOrDefault((1, Math.Min(uid, s.Peer), Math.Max(uid, s.Peer)));
+            c = Convs.GetValueOrDefault(Key(uid, 1, s.Peer));
         }
         else if (s.Mode == 2 && Groups.TryGetValue(s.Peer, out var g))
         {

@@ -1,13 +1,12 @@
 // Stands in for the Windows DPAPI package System.Security.Cryptography.ProtectedData on systems
 // without DPAPI. Data is sealed with AES-256-GCM under a random per-user key kept in a 0600 file
-// ($XDG_DATA_HOME or ~/.local/share, then protecteddata/<scope>.key); the entropy and scope are
+// ($XDG_DATA_HOME or ~/.local/share, then protecteddata/user.key); the entropy and scope are
 // bound in as associated data, so tampered data or a wrong entropy throws CryptographicException.
 namespace System.Security.Cryptography;
 
 public enum DataProtectionScope
 {
     CurrentUser,
-    LocalMachine,
 }
 
 public static class ProtectedData
@@ -23,7 +22,7 @@ public static class ProtectedData
         Magic.CopyTo(output, 0);
         Span<byte> nonce = output.AsSpan(4, 12);
         RandomNumberGenerator.Fill(nonce);
-        using var aes = new AesGcm(GetKey(scope), 16);
+        using var aes = new AesGcm(GetKey(), 16);
         aes.Encrypt(nonce, userData, output.AsSpan(Header), output.AsSpan(16, 16), Aad(optionalEntropy, scope));
         return output;
     }
@@ -37,7 +36,7 @@ public static class ProtectedData
         }
 
         byte[] plain = new byte[encryptedData.Length - Header];
-        using var aes = new AesGcm(GetKey(scope), 16);
+        using var aes = new AesGcm(GetKey(), 16);
         // Throws AuthenticationTagMismatchException (a CryptographicException) on any change.
         aes.Decrypt(encryptedData.AsSpan(4, 12), encryptedData.AsSpan(Header), encryptedData.AsSpan(16, 16), plain, Aad(optionalEntropy, scope));
         return plain;
@@ -52,41 +51,41 @@ public static class ProtectedData
     }
 
     /// <summary>Reads the key file, creating it with a fresh random key on first use.</summary>
-    private static byte[] GetKey(DataProtectionScope scope)
+    private static byte[] GetKey()
     {
         string? xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         string dataHome = string.IsNullOrEmpty(xdg) || !Path.IsPathRooted(xdg)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share")
             : xdg;
         string dir = Path.Combine(dataHome, "protecteddata");
-        string file = Path.Combine(dir, scope == DataProtectionScope.CurrentUser ? "user.key" : "machine.key");
+        string file = Path.Combine(dir, "user.key");
 
         if (!File.Exists(file))
         {
-            if (OperatingSystem.IsWindows())
-            {
-                Directory.CreateDirectory(dir);
-            }
-            else
-            {
-                Directory.CreateDirectory(dir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            }
+            Directory.CreateDirectory(dir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
-            if (!OperatingSystem.IsWindows())
+            // Written whole under a unique name, then moved in place, so no reader sees a part-written key.
+            string tmp = Path.Combine(dir, $"user.key.{Guid.NewGuid():N}.tmp");
+            var options = new FileStreamOptions
             {
-                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                Mode = FileMode.CreateNew,
+                Access = FileAccess.Write,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+            };
+            using (var fs = new FileStream(tmp, options))
+            {
+                fs.Write(RandomNumberGenerator.GetBytes(32));
+                fs.Flush(flushToDisk: true);
             }
 
             try
             {
-                using var fs = new FileStream(file, options);
-                fs.Write(RandomNumberGenerator.GetBytes(32));
-                fs.Flush(flushToDisk: true);
+                File.Move(tmp, file, overwrite: false);
             }
             catch (IOException) when (File.Exists(file))
             {
-                // Another process created it first; use that key.
+                // Another thread or process moved its key in first; use that key.
+                File.Delete(tmp);
             }
         }
 
