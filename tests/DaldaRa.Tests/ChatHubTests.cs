@@ -71,6 +71,23 @@ public sealed class ChatHubTests : IAsyncLifetime
     });
 
     [Fact]
+    public Task AnUnreadableQueuedTextIsSetAsideAndTheNextIsSent() => Ui.RunAsync(async () =>
+    {
+        var bob = await _server.SignInAsync("bob");
+        var alice = await _server.SignInAsync("alice");
+        await alice.Socket.StopAsync();
+        await Until(() => !alice.IsConnected);
+        var outbox = Directory.CreateDirectory(Path.Combine(AppInfo.DataDirectory, "outbox", alice.MyId.ToString())).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(outbox, $"{0:D19}-damaged.dat"), [1, 2, 3]);
+        alice.QueueText(1, bob.MyId, "after the damaged one");
+
+        alice.Socket.Start();
+
+        await Until(() => alice.OutgoingTextFor(1, bob.MyId).Count == 0);
+        Assert.True(File.Exists(Path.Combine(outbox, $"{0:D19}-damaged.failed")));
+    });
+
+    [Fact]
     public Task RefusedTextCanOnlyBeRestoredToTheComposer() => Ui.RunAsync(async () =>
     {
         var alice = await _server.SignInAsync("alice");

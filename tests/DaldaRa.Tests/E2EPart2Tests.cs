@@ -81,7 +81,10 @@ public sealed class E2EPart2Tests : E2EHubTests
         await Until(() => bob.GetMessage(cid, fileSeq)?.Payload is not null && bob.GetMessage(cid, imageSeq)?.Payload is not null);
         var shown = bob.GetMessage(cid, imageSeq)!.Payload!;
         Assert.Equal(("image", "photo.jpg", 300, 200, true), (shown.Type, shown.File!.Name, shown.File.Width, shown.File.Height, shown.File.Thumb != null));
-        using var decoded = SKBitmap.Decode(await bob.GetAttachmentAsync(shown.File, cid));
+        // Two views asking at once share one download of the blob.
+        var both = await Task.WhenAll(bob.GetAttachmentAsync(shown.File, cid), bob.GetAttachmentAsync(shown.File, cid));
+        Assert.Equal(both[0], both[1]);
+        using var decoded = SKBitmap.Decode(both[0]);
         Assert.Equal((300, 200), (decoded.Width, decoded.Height));
         var destination = Path.Combine(TestEnvironment.NewDirectory(), "report.bin");
         await bob.SaveAttachmentAsync(bob.GetMessage(cid, fileSeq)!.Payload!.File!, cid, destination);

@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using VelbeTor.Desktop.Models;
 using VelbeTor.Desktop.Services;
 using VelbeTor.Desktop.Services.E2E;
+using VelbeTor.Desktop.ViewModels;
 using static DaldaRa.Tests.ChatServerFixture;
 
 namespace DaldaRa.Tests;
@@ -57,6 +58,23 @@ public sealed class E2ETests : E2EHubTests
         Assert.True(view.Record.Failed);
         Assert.Null(view.Payload);
         Assert.Null(bob.E2E.PreviewFor(Alice));
+    });
+
+    [Fact]
+    public Task ARowANewDeviceCannotDecryptSaysSoOnceSynced() => Ui.RunAsync(async () =>
+    {
+        var (alice, bob) = await StartEncryptedChatAsync();
+        await alice.E2E!.SendTextAsync(Bob, "before the reinstall");
+        // bob's app starts over on an empty store: a new device, not linked yet, whose sync ends early.
+        await bob.StopAsync();
+        E2EService.WipeUser(Bob);
+        var reinstalled = await Server.SignInAsync("bob");
+        await Until(() => reinstalled.E2E?.State == E2EDeviceState.NeedsLink);
+        using var chat = new ChatViewModel(reinstalled, reinstalled.Find(1, Alice)!);
+
+        await chat.LoadAsync();
+
+        await Until(() => chat.Messages.Any(m => m.IsE2E && m.Text == "此设备加入前的加密消息，无法在这台设备上查看"));
     });
 
     /// <summary>Stands for a server that alters what it relays: once armed, every message frame in

@@ -16,17 +16,10 @@ public static class AutoStart
 
     private static string Command => $"\"{AppInfo.ProcessPath}\" --minimized";
 
-    private static string DesktopFile
-    {
-        get
-        {
-            string? xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            string config = string.IsNullOrEmpty(xdg) || !Path.IsPathRooted(xdg)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config")
-                : xdg;
-            return Path.Combine(config, "autostart", Name.ToLowerInvariant() + ".desktop");
-        }
-    }
+    /// <summary>ApplicationData is $XDG_CONFIG_HOME or ~/.config on Linux, as for AppInfo.DataDirectory.</summary>
+    private static string DesktopFile => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+        "autostart", Name.ToLowerInvariant() + ".desktop");
 
     public static bool IsEnabled
     {

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text.Json;
 using VelbeTor.Desktop.Models;
 
 namespace VelbeTor.Desktop.Services;
@@ -23,6 +25,11 @@ public sealed partial class ChatHub
     /// Server refusal texts by id. After a restart a failed row shows the generic reason.
     /// </summary>
     private readonly Dictionary<string, string> _reasons = [];
+    /// <summary>
+    /// The queue's files, oldest first, for the user they were listed for; listed again only after
+    /// the queue changes.
+    /// </summary>
+    private (int Uid, List<string> Paths)? _queue;
     private bool _flushing;
 
     public event Action? TextDeliveryChanged;
@@ -44,7 +51,7 @@ public sealed partial class ChatHub
             ClientRequestId = id,
             MsgId = id,
         });
-        TextDeliveryChanged?.Invoke();
+        OnTextsChanged();
         _ = FlushTextsAsync();
     }
 
@@ -52,11 +59,12 @@ public sealed partial class ChatHub
     public IReadOnlyList<OutgoingText> OutgoingTextFor(int talkMode, int toFromId)
     {
         if (MyId <= 0) return [];
-        return MessageOutbox.Pending(MyId).Concat(MessageOutbox.Failed(MyId))
-            .Order(StringComparer.Ordinal)
-            .Select(path => (Path: path, Request: Read(path)))
-            .Where(row => row.Request.TalkMode == talkMode && row.Request.ToFromId == toFromId)
-            .Select(row => Describe(row.Path, row.Request))
+        if (_queue?.Uid != MyId)
+            _queue = (MyId, [.. MessageOutbox.Pending(MyId).Concat(MessageOutbox.Failed(MyId)).Order(StringComparer.Ordinal)]);
+        return _queue.Value.Paths
+            .Select(path => (Path: path, Request: TryRead(path)))
+            .Where(row => row.Request?.TalkMode == talkMode && row.Request.ToFromId == toFromId)
+            .Select(row => Describe(row.Path, row.Request!))
             .ToList();
     }
 
@@ -67,7 +75,7 @@ public sealed partial class ChatHub
         // The name keeps its original ticks, so the text keeps its place in the queue.
         File.Move(path, Path.ChangeExtension(path, ".dat"));
         _reasons.Remove(id);
-        TextDeliveryChanged?.Invoke();
+        OnTextsChanged();
         _ = FlushTextsAsync();
     }
 
@@ -79,7 +87,7 @@ public sealed partial class ChatHub
         File.Delete(path);
         _texts.Remove(id);
         _reasons.Remove(id);
-        TextDeliveryChanged?.Invoke();
+        OnTextsChanged();
         return text;
     }
 
@@ -97,7 +105,16 @@ public sealed partial class ChatHub
         {
             while (uid == MyId && IsConnected && MessageOutbox.Pending(uid).FirstOrDefault() is { } path)
             {
-                var request = Read(path);
+                SendTextRequest request;
+                try { request = Read(path); }
+                catch (Exception ex) when (ex is CryptographicException or JsonException or IOException)
+                {
+                    // An unreadable file is set aside as failed, so it does not hold up the texts after it.
+                    AppLog.Error("outbox", ex);
+                    File.Move(path, Path.ChangeExtension(path, ".failed"));
+                    OnTextsChanged();
+                    continue;
+                }
                 try
                 {
                     await Api.SendTextAsync(request);
@@ -118,9 +135,14 @@ public sealed partial class ChatHub
                 }
                 finally
                 {
-                    TextDeliveryChanged?.Invoke();
+                    OnTextsChanged();
                 }
             }
+        }
+        catch (IOException ex)
+        {
+            // The queue folder can't be changed: the pass stops and the rest waits for the next connect.
+            AppLog.Error("outbox", ex);
         }
         finally
         {
@@ -140,6 +162,20 @@ public sealed partial class ChatHub
                 "可以恢复到输入框，修改后重新发送", CanRetry: false, CanRestoreToInput: true),
             _ => new OutgoingText(id, text, null, null, CanRetry: false, CanRestoreToInput: false),
         };
+    }
+
+    /// <summary>The queue changed on disk: it is listed again on the next look.</summary>
+    private void OnTextsChanged()
+    {
+        _queue = null;
+        TextDeliveryChanged?.Invoke();
+    }
+
+    /// <summary>Null for a file that can't be read; the chat leaves it out.</summary>
+    private SendTextRequest? TryRead(string path)
+    {
+        try { return Read(path); }
+        catch (Exception ex) when (ex is CryptographicException or JsonException or IOException) { return null; }
     }
 
     private SendTextRequest Read(string path)

@@ -135,6 +135,7 @@ public sealed partial class ChatHub : ObservableObject
         }
         // Failed texts older than a week, or beyond the newest 200, are dropped.
         if (MyId > 0) MessageOutbox.PruneFailed(MyId);
+        _queue = null;
         // A restored user whose fresh profile could not be loaded still gets its encryption
         // service.
         StartE2E();
@@ -157,6 +158,7 @@ public sealed partial class ChatHub : ObservableObject
         _typing.Clear();
         _texts.Clear();
         _reasons.Clear();
+        _queue = null;
         Me = null;
         MyId = 0;
         CurrentChat = null;
@@ -350,6 +352,7 @@ public sealed partial class ChatHub : ObservableObject
         var mine = record.FromId == MyId;
         var reading = CurrentChat == chat && IsWindowActive?.Invoke() == true;
         var session = Find(payload.TalkMode, payload.ToFromId);
+        var preview = MessageText.Preview(record.MsgType, MessageText.ParseExtra(record.Extra));
         if (session == null)
         {
             // The server created the row with this message already counted.
@@ -365,7 +368,7 @@ public sealed partial class ChatHub : ObservableObject
         }
         else
         {
-            session.Preview = MessageText.Preview(record.MsgType, MessageText.ParseExtra(record.Extra));
+            session.Preview = preview;
             // 自己发的加密消息常在占位推送之前就已存好：这时仍显示解密后的摘要。
             if (record.MsgType == MsgType.E2E && E2E is { } e2e && StoredE2EConversation(e2e, record.Extra) is { } cid)
                 UpdateE2EPreview(e2e, cid);
@@ -379,7 +382,6 @@ public sealed partial class ChatHub : ObservableObject
         if (NotifyRules.ShouldNotify(Settings.Current.NotificationsEnabled, MyId, record.FromId, record.MsgType,
                 session.IsMuted, IsWindowActive?.Invoke() == true, CurrentChat == chat))
         {
-            var preview = MessageText.Preview(record.MsgType, MessageText.ParseExtra(record.Extra));
             var body = !Settings.Current.NotificationPreview ? "收到一条新消息"
                 : session.IsGroup ? $"{MessageText.Unescape(record.Nickname)}：{preview}" : preview;
             Notifications.Show(session.Name, body, payload.TalkMode, payload.ToFromId, record.MsgId, MyId);

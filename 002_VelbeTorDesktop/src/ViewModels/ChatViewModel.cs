@@ -113,6 +113,8 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
     // ---------- 端到端加密 ----------
 
     private readonly HashSet<long> _e2eSyncing = [];
+    /// <summary>Conversations with a finished sync; guarded by the _e2eSyncing lock.</summary>
+    private readonly HashSet<long> _e2eSynced = [];
     private const long MaxE2EFileSize = 200L * 1024 * 1024;
 
     public ObservableCollection<E2ENoticeViewModel> E2ENotices { get; } = new();
@@ -891,7 +893,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
             Session.IsGroup,
             _hub.Api.AbsoluteUrl(extra.Url),
             _hub.Api.TimestampsUtc);
-        if (viewModel.IsE2E) ResolveE2E(viewModel);
+        if (viewModel.IsE2E) ResolveE2E(viewModel, created: true);
         // A revocation takes precedence over any stored edit.
         if (_revokedMessages.Contains(record.MsgId)) viewModel.MarkRevoked();
         else if (_edits.TryGetValue(record.MsgId, out var edit)) viewModel.ApplyEdit(edit);
@@ -1404,7 +1406,11 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
 
     private void OnE2EConversationSynced(long cid)
     {
-        lock (_e2eSyncing) _e2eSyncing.Remove(cid);
+        lock (_e2eSyncing)
+        {
+            _e2eSyncing.Remove(cid);
+            _e2eSynced.Add(cid);
+        }
         // The status is reloaded only when the synced conversation is this chat's own
         // conversation.
         if ((E2EStatusMayBeStale || E2EStatus?.Mode == E2EChatMode.Off) && IsLoaded &&
@@ -1415,25 +1421,39 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Fills an E2E placeholder row from the local store. A conversation with nothing stored yet
-    /// is synced once; OnE2EConversationSynced then resolves its rows again.
+    /// is synced (one sync at a time); OnE2EConversationSynced then resolves its rows again. Once a
+    /// sync has finished, a row it did not fill is settled instead of syncing again; a newly
+    /// created row still waits for a sync of its own.
     /// </summary>
-    private void ResolveE2E(MessageViewModel m)
+    private void ResolveE2E(MessageViewModel m, bool created = false)
     {
         var view = _hub.E2E?.GetMessage(m.E2EConversationId, m.E2ESeq);
-        var syncing = false;
+        var synced = view != null || _hub.E2E == null;
         if (view == null && _hub.E2E is { } e2e)
         {
+            var cid = m.E2EConversationId;
             bool start;
             lock (_e2eSyncing)
             {
-                start = _e2eSyncing.Add(m.E2EConversationId);
-                syncing = true;
+                synced = !created && _e2eSynced.Contains(cid) && !_e2eSyncing.Contains(cid);
+                start = !synced && _e2eSyncing.Add(cid);
             }
-            var cid = m.E2EConversationId;
-            if (start) _ = ChatHub.RunE2EAsync(() => e2e.SyncConversationAsync(cid));
+            if (start) _ = SyncE2EAsync(e2e, cid);
         }
-        m.ApplyE2E(view, synced: view != null || !syncing);
-        if (m.IsImage) _ = LoadE2EImageAsync(m);
+        var wasResolved = m.IsE2EResolved;
+        m.ApplyE2E(view, synced);
+        // The image is decrypted when the row has just been resolved or its image is not loaded yet.
+        if (m.IsImage && (!wasResolved || m.Image == null)) _ = LoadE2EImageAsync(m);
+    }
+
+    /// <summary>A sync that returns early (device not ready, conversation unknown) or fails raises no
+    /// ConversationSynced; its rows are resolved here all the same.</summary>
+    private async Task SyncE2EAsync(E2EService e2e, long cid)
+    {
+        await ChatHub.RunE2EAsync(() => e2e.SyncConversationAsync(cid));
+        bool pending;
+        lock (_e2eSyncing) pending = _e2eSyncing.Contains(cid);
+        if (pending && !_disposed) OnE2EConversationSynced(cid);
     }
 
     private void ResolveE2EMessages(Func<MessageViewModel, bool> filter)

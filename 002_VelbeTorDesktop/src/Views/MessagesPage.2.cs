@@ -236,14 +236,15 @@ public partial class MessagesPage : UserControl
             {
                 await work();
             }
-            catch (ApiException ex)
+            catch (Exception ex) when (ex is ApiException or E2EException or E2EEngineException
+                or E2EStoreTamperedException or IOException)
             {
                 if (!lifetime.IsCancellationRequested)
                 {
                     status.Text = ex.Message;
                 }
             }
-            catch (OperationCanceledException)
+            catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException)
             {
             }
             finally
@@ -374,6 +375,11 @@ public partial class MessagesPage : UserControl
                 status.Text = "正在搜索本机记录…";
                 // Sender names are resolved on the first local search and reused afterwards.
                 senderName ??= await chat.E2ESenderNamesAsync();
+                // A dialog closed meanwhile has disposed its lifetime, so Token is not read then.
+                if (lifetime.IsCancellationRequested)
+                {
+                    return;
+                }
                 localHits = await chat.SearchLocalAsync(term, lifetime.Token);
                 if (lifetime.IsCancellationRequested)
                 {

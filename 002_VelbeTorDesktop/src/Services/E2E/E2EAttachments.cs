@@ -72,16 +72,7 @@ public static class E2EAttachments
             // Every chunk but the last is exactly ChunkSize + 16 bytes, and the last may be
             // shorter.
             var part = cipher.Slice(offset, Math.Min(ChunkSize + 16, cipher.Length - offset));
-            var plain = E2EEngine.Stateless(new JsonObject
-            {
-                ["action"] = "attachment_open_chunk",
-                ["key"] = key,
-                ["prefix"] = prefix,
-                ["index"] = index,
-                ["last"] = offset + ChunkSize + 16 >= cipher.Length,
-                ["data"] = Convert.ToBase64String(part, Base64FormattingOptions.None),
-            })!.GetValue<string>();
-            output.Write(Convert.FromBase64String(plain));
+            output.Write(OpenChunk(part, key, prefix, index, offset + ChunkSize + 16 >= cipher.Length));
             offset += ChunkSize + 16;
             index++;
         }
@@ -93,6 +84,18 @@ public static class E2EAttachments
         }
         return output.ToArray();
     }
+
+    /// <summary>Opens one sealed chunk; <see cref="Open"/> and the media cache's decrypting stream both use it.</summary>
+    public static byte[] OpenChunk(ReadOnlySpan<byte> part, string key, string prefix, long index, bool last)
+        => Convert.FromBase64String(E2EEngine.Stateless(new JsonObject
+        {
+            ["action"] = "attachment_open_chunk",
+            ["key"] = key,
+            ["prefix"] = prefix,
+            ["index"] = index,
+            ["last"] = last,
+            ["data"] = Convert.ToBase64String(part, Base64FormattingOptions.None),
+        })!.GetValue<string>());
 
     /// <summary>
     /// Re-encode an image, applying its orientation and the size caps.

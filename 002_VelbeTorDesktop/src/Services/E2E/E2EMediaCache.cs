@@ -1,6 +1,6 @@
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
-using System.Text.Json.Nodes;
 
 namespace VelbeTor.Desktop.Services.E2E;
 
@@ -9,6 +9,10 @@ namespace VelbeTor.Desktop.Services.E2E;
 public sealed class E2EMediaCache(string directory)
 {
     public string Directory { get; } = directory;
+    /// <summary>
+    /// One download per blob at a time; a second request for the same blob waits, then finds it cached.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _downloads = new();
 
     /// <summary>自己刚上传的密文直接放进缓存。</summary>
     public void Put(string blobId, long conversationId, byte[] cipher)
@@ -19,46 +23,56 @@ public sealed class E2EMediaCache(string directory)
         File.Move(path + ".tmp", path, overwrite: true);
     }
 
-    /// <summary>缓存里没有时下载密文，并核对长度和 SHA-256；服务器上已清理（404/410）时抛
+    /// <summary>缓存里没有时下载密文，并核对长度和 SHA-256；返回缓存文件的路径。服务器上已清理（404/410）时抛
     /// <see cref="E2EBlobExpiredException"/>。</summary>
-    public async Task EnsureAsync(IE2EServer server, E2EFile file, long conversationId, CancellationToken ct)
+    public async Task<string> EnsureAsync(IE2EServer server, E2EFile file, long conversationId, CancellationToken ct)
     {
-        if (Find(file.BlobId) is { } cached)
-        {
-            if (new FileInfo(cached).Length == file.CipherSize) return;
-            // A truncated copy is fetched again.
-            File.Delete(cached);
-        }
-        var path = PathFor(file.BlobId, conversationId);
-        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var temporary = path + ".tmp";
+        var gate = _downloads.GetOrAdd(file.BlobId, _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            await using (var output = new FileStream(temporary, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            var path = PathFor(file.BlobId, conversationId);
+            // The conversation's own folder is tried before the whole tree.
+            if ((conversationId != 0 && File.Exists(path) ? path : Find(file.BlobId)) is { } cached)
             {
-                try { await server.DownloadBlobAsync(file.BlobId, output, ct).ConfigureAwait(false); }
-                catch (ApiException ex) when (ex.Status is 404 or 410) { throw new E2EBlobExpiredException(); }
-                output.Position = 0;
-                var hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(output, ct).ConfigureAwait(false));
-                // An empty CipherSha256 (older senders) leaves the length as the only check.
-                if (output.Length != file.CipherSize
-                    || (file.CipherSha256.Length > 0 && !string.Equals(hash, file.CipherSha256, StringComparison.OrdinalIgnoreCase)))
-                    throw new E2EException("附件校验失败");
+                if (new FileInfo(cached).Length == file.CipherSize) return cached;
+                // A truncated copy is fetched again.
+                File.Delete(cached);
             }
-            File.Move(temporary, path, overwrite: true);
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            var temporary = path + ".tmp";
+            try
+            {
+                await using (var output = new FileStream(temporary, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                {
+                    try { await server.DownloadBlobAsync(file.BlobId, output, ct).ConfigureAwait(false); }
+                    catch (ApiException ex) when (ex.Status is 404 or 410) { throw new E2EBlobExpiredException(); }
+                    output.Position = 0;
+                    var hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(output, ct).ConfigureAwait(false));
+                    // An empty CipherSha256 (older senders) leaves the length as the only check.
+                    if (output.Length != file.CipherSize
+                        || (file.CipherSha256.Length > 0 && !string.Equals(hash, file.CipherSha256, StringComparison.OrdinalIgnoreCase)))
+                        throw new E2EException("附件校验失败");
+                }
+                File.Move(temporary, path, overwrite: true);
+            }
+            catch
+            {
+                File.Delete(temporary);
+                throw;
+            }
+            return path;
         }
-        catch
+        finally
         {
-            File.Delete(temporary);
-            throw;
+            gate.Release();
         }
     }
 
-    /// <summary>已缓存附件的解密流（先调用 <see cref="EnsureAsync"/>）。密文被改动时读取中抛
+    /// <summary>已缓存附件（<paramref name="path"/> 是 <see cref="EnsureAsync"/> 返回的路径）的解密流。密文被改动时读取中抛
     /// <see cref="E2EEngineException"/>。</summary>
-    public Stream OpenDecrypted(E2EFile file)
+    public Stream OpenDecrypted(E2EFile file, string path)
     {
-        var path = Find(file.BlobId) ?? throw new E2EException("附件还没有下载");
         var cipher = File.OpenRead(path);
         if (cipher.Length != E2EPayloads.CipherSize(file.Size))
         {
@@ -114,16 +128,8 @@ public sealed class E2EMediaCache(string directory)
             if (cipher.Position >= cipher.Length) return false;
             var length = (int)Math.Min(_sealed.Length, cipher.Length - cipher.Position);
             cipher.ReadExactly(_sealed, 0, length);
-            var plain = E2EEngine.Stateless(new JsonObject
-            {
-                ["action"] = "attachment_open_chunk",
-                ["key"] = file.Key,
-                ["prefix"] = file.Prefix,
-                ["index"] = _index++,
-                ["last"] = cipher.Position >= cipher.Length,
-                ["data"] = Convert.ToBase64String(_sealed, 0, length),
-            })!.GetValue<string>();
-            _plain = Convert.FromBase64String(plain);
+            _plain = E2EAttachments.OpenChunk(_sealed.AsSpan(0, length), file.Key, file.Prefix, _index++,
+                cipher.Position >= cipher.Length);
             _offset = 0;
             _produced += _plain.Length;
             // Same final check as E2EAttachments.Open: the plaintext must add up to the size the

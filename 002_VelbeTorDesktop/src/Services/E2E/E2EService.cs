@@ -1909,8 +1909,8 @@ public sealed class E2EService : IDisposable
     public async Task<byte[]> GetAttachmentAsync(E2EFile file, long conversationId = 0,
         CancellationToken ct = default)
     {
-        await Media.EnsureAsync(_server, file, conversationId, ct).ConfigureAwait(false);
-        using var stream = Media.OpenDecrypted(file);
+        var path = await Media.EnsureAsync(_server, file, conversationId, ct).ConfigureAwait(false);
+        using var stream = Media.OpenDecrypted(file, path);
         // Capacity is capped at int.MaxValue; Size is only a hint here.
         using var plain = new MemoryStream((int)Math.Min(file.Size, int.MaxValue));
         await Task.Run(() => stream.CopyTo(plain), ct).ConfigureAwait(false);
@@ -1924,8 +1924,8 @@ public sealed class E2EService : IDisposable
     public async Task<Stream> OpenAttachmentAsync(E2EFile file, long conversationId = 0,
         CancellationToken ct = default)
     {
-        await Media.EnsureAsync(_server, file, conversationId, ct).ConfigureAwait(false);
-        return Media.OpenDecrypted(file);
+        var path = await Media.EnsureAsync(_server, file, conversationId, ct).ConfigureAwait(false);
+        return Media.OpenDecrypted(file, path);
     }
 
     /// <summary>把明文分块写到选定的位置，进度按已写入的字节计算。
@@ -1983,14 +1983,14 @@ public sealed class E2EService : IDisposable
     {
         var cid = ConversationFor(target);
         if (cid == 0) yield break;
-        foreach (var key in _store.Keys($"msg/{cid}/"))
+        var prefix = $"msg/{cid}/";
+        foreach (var key in _store.Keys(prefix))
         {
             ct.ThrowIfCancellationRequested();
-            E2EMessageRecord? record;
-            try { record = Read(key, E2EJson.Default.E2EMessageRecord); }
-            catch (E2EStoreTamperedException) { continue; }
-            if (record?.Payload is { } raw && E2EPayloads.Parse(Encoding.UTF8.GetBytes(raw)) is { } payload)
-                yield return new E2ELocalMessage(cid, record, payload);
+            // A record failing the integrity check comes back from GetMessage without a payload.
+            if (long.TryParse(key.AsSpan(prefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out var seq)
+                && GetMessage(cid, seq) is { Payload: { } payload } view)
+                yield return new E2ELocalMessage(cid, view.Record, payload);
         }
     }
 
