@@ -41,16 +41,7 @@ public sealed partial class ChatHub
     public void QueueText(int talkMode, int toFromId, string text, string? quoteId = null,
         IReadOnlyList<int>? mentions = null)
     {
-        var id = Guid.NewGuid().ToString("N");
-        MessageOutbox.Add(MyId, new SendTextRequest
-        {
-            TalkMode = talkMode,
-            ToFromId = toFromId,
-            Body = new TextBody { Content = text, Mentions = mentions },
-            QuoteId = quoteId,
-            ClientRequestId = id,
-            MsgId = id,
-        });
+        MessageOutbox.Add(MyId, ApiClient.TextRequest(talkMode, toFromId, text, quoteId, mentions));
         OnTextsChanged();
         _ = FlushTextsAsync();
     }
