@@ -114,19 +114,16 @@ public class TokenStoreTests
     }
 
     [Fact]
-    public async Task DpapiStoreRoundTripsOnWindows()
+    public async Task DpapiStoreKeepsNoPlaintextTokenAndLoadsTheSessionBack()
     {
-        // DPAPI exists only on Windows; elsewhere this test has nothing to check.
-        if (!OperatingSystem.IsWindows())
-        {
-            return;
-        }
-
         using var tmp = new TempDir();
+#pragma warning disable CA1416 // Off Windows, BeltaRen.Desktop builds against the ProtectedData stand-in.
         var store = new DpapiTokenStore(Path.Combine(tmp.Path, "session.dat"));
-        await store.SaveAsync(Session("a1"));
+#pragma warning restore CA1416
+        // Long enough that random ciphertext does not hold it by chance.
+        await store.SaveAsync(Session("plaintext-access-token"));
 
-        Assert.DoesNotContain("a1", await File.ReadAllTextAsync(store.FilePath));
-        Assert.Equal("a1", (await store.LoadAsync())?.Tokens?.AccessToken);
+        Assert.DoesNotContain("plaintext-access-token", await File.ReadAllTextAsync(store.FilePath));
+        Assert.Equal("plaintext-access-token", (await store.LoadAsync())?.Tokens?.AccessToken);
     }
 }
