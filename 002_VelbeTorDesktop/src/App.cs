@@ -512,8 +512,8 @@ public class App : Application
         {
             _main.AllowClose = true;
         }
-        _ = _hub.Socket.StopAsync();
-        _ = _moon.DisposeAsync().AsTask();
+        _ = _hub?.Socket.StopAsync();
+        _ = _moon?.DisposeAsync().AsTask();
         _tray?.Dispose();
         _updates?.Dispose();
         _desktop?.Shutdown();
