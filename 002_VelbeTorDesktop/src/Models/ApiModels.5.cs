@@ -154,7 +154,7 @@ public sealed record MessageRevokeRequest(long MsgId);
 public sealed record MessageEditRequest(long MsgId, MessageEdit ContentJson);
 public sealed record MessageEdit(int Type, MessageExtra Extra);
 public sealed record UploadImageResponse(string FilePath, string UploadQuery);
-public sealed record ChatImageRequest(int ToFromId, int TalkType, string FilePath, string FileName, long FileSize, QuoteMeta? QuoteMeta = null);
+public sealed record ChatImageRequest(long ToFromId, int TalkType, string FilePath, string FileName, long FileSize, QuoteMeta? QuoteMeta = null);
 public sealed record ChatImageResponse(long MsgId, long ToFromId, int TalkType);
 public sealed record ContactListResponse(IReadOnlyList<ContactDetailResponse> Items);
 public sealed record ContactSearchRequest(string Keyword, int Page = 1, int Size = 20);
