@@ -576,6 +576,7 @@ public sealed record StoredSession(
 [JsonSerializable(typeof(WsImMessagePayload))]
 [JsonSerializable(typeof(WsRevokePayload))]
 [JsonSerializable(typeof(WsKeyboardPayload))]
+[JsonSerializable(typeof(WsKeyboardOut))]
 [JsonSerializable(typeof(WsContactStatusPayload))]
 [JsonSerializable(typeof(StoredSession))]
 [JsonSerializable(typeof(AppSettings))]
