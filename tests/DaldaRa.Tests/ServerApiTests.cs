@@ -65,6 +65,13 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
         racing.LoadStoredRefreshToken = () => first.RefreshToken;
         Assert.NotEmpty((await racing.SessionListAsync()).Items);
         Assert.NotEqual(first.RefreshToken, racing.RefreshToken);
+        // This one finds nothing stored and gets 409 twice: a blob download fails, retryable, and
+        // the session stays.
+        using var stuck = Instance(rotated, TimeSpan.Zero);
+        var stuckSignedOut = false;
+        stuck.Unauthorized += () => stuckSignedOut = true;
+        var failed = await Assert.ThrowsAsync<ApiException>(() => stuck.E2EGetBlobAsync("any"));
+        Assert.Equal((0, false, rotated), (failed.Status, stuckSignedOut, stuck.RefreshToken));
 
         var dead = await Assert.ThrowsAsync<ApiException>(() => lateCall);
         Assert.Equal(401, dead.Status);
