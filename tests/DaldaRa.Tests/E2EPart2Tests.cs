@@ -182,6 +182,43 @@ public sealed class E2EPart2Tests : E2EHubTests
         Assert.NotEqual(laptopId, laptop.DeviceId);
     });
 
+    /// <summary>A message held offline is rejected once bob links a laptop; its resend meets a network drop,
+    /// which leaves it queued without breaking the chat's opening, and it goes out on the next resume.</summary>
+    [Fact]
+    public Task AHeldMessageRejectedAfterALinkIsResentAndADropDoesNotBreakOpeningTheChat() => Ui.RunAsync(async () =>
+    {
+        var wire = new Wire();
+        // Offline fails every append; otherwise the append that brings passAppends to -1 fails.
+        var (offline, passAppends) = (false, -1);
+        wire.Before = request =>
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("/conversation/append") && (offline || passAppends-- == 0))
+                throw new HttpRequestException("network down");
+        };
+        var alice = await SecondDeviceAsync("alice", Alice, wire);
+        var bob = await SecondDeviceAsync("bob", Bob);
+        Assert.Equal(E2EChatMode.Encrypted, (await bob.OpenPrivateAsync(Alice)).Mode);
+        await alice.EnablePrivateAsync(Bob);
+        offline = true;
+        await Assert.ThrowsAsync<E2EQueuedException>(() => alice.SendTextAsync(Bob, "held while offline"));
+        offline = false;
+        var laptop = await SecondDeviceAsync("bob", Bob);
+        var offer = await laptop.CreateLinkOfferAsync();
+        await bob.ApproveLinkAsync(await bob.PrepareLinkApprovalAsync(offer.Code, includeHistory: false));
+        await laptop.AwaitLinkApprovalAsync(offer, CancellationToken.None);
+        await laptop.CompleteLinkAsync();
+
+        // The held message goes out and is refused (the laptop is not in the roster); the resend's
+        // commit then meets the drop.
+        passAppends = 1;
+        Assert.Equal(E2EChatMode.Encrypted, (await alice.OpenPrivateAsync(Bob)).Mode);
+        await alice.ResumePendingAsync();
+
+        var cid = alice.ConversationFor(Bob);
+        await bob.SyncConversationAsync(cid);
+        Assert.Contains("held while offline", bob.LocalMessagesFor(E2ETarget.Private(Alice), CancellationToken.None).Select(m => m.Payload?.Text));
+    });
+
     [Theory]
     [InlineData("prefix", "这不是 DaldaRa 设备绑定码")]
     [InlineData("commitment", "绑定码与服务器上的公钥不一致，可能有人在中间替换，已停止绑定")]

@@ -141,9 +141,9 @@ public abstract class E2EHubTests : IAsyncLifetime
     /// <summary>A second copy of the app for a signed-in user. AppInfo fixes the data folders once per
     /// process (DALDARA_INSTANCE is read at start), so this copy gets its own store the way the service
     /// takes one: through its directory.</summary>
-    protected async Task<E2EService> SecondDeviceAsync(string username, int uid)
+    protected async Task<E2EService> SecondDeviceAsync(string username, int uid, HttpMessageHandler? handler = null)
     {
-        var device = new E2EService(new E2EServerApi(await Server.LoginAsync(username)), uid, TestEnvironment.NewDirectory());
+        var device = new E2EService(new E2EServerApi(await Server.LoginAsync(username, handler: handler)), uid, TestEnvironment.NewDirectory());
         _devices.Add(device);
         await device.StartAsync();
         return device;

@@ -1796,8 +1796,20 @@ public sealed class E2EService : IDisposable
         // The list is copied and cleared under the lock, so items added meanwhile wait for the
         // next drain.
         lock (_resend) { items = [.. _resend]; _resend.Clear(); }
-        foreach (var item in items)
-            await SendAsync(item.Target, item.Payload, ct).ConfigureAwait(false);
+        for (var i = 0; i < items.Count; i++)
+        {
+            try { await SendAsync(items[i].Target, items[i].Payload, ct).ConfigureAwait(false); }
+            catch (OperationCanceledException)
+            {
+                // Items not yet sent go back to the front of the list for the next drain.
+                lock (_resend) _resend.InsertRange(0, items.Skip(i));
+                throw;
+            }
+            catch (Exception ex)
+            {
+                AppLog.Info("e2e resend: " + ex.Message);
+            }
+        }
     }
 
     /// <summary>把离线期间暂存的密文请求投递出去。恢复后按创建顺序推进。</summary>
