@@ -820,7 +820,7 @@ public partial class ContactsPage : UserControl
         {
             // Execute is called directly, so the command's CanExecute is not consulted on this
             // path.
-            vm.PrepareAddFriendCommand.Execute(null);
+            vm.SearchUserCommand.Execute(null);
             // Marking the event handled stops Enter from bubbling on to handlers in ancestor
             // elements.
             e.Handled = true;
