@@ -160,6 +160,7 @@ internal sealed class LinkThisDeviceView : UserControl
             {
                 // still waiting — keep polling
             }
+            catch (ApiException) { await Task.Delay(TimeSpan.FromSeconds(3), _cts.Token).ContinueWith(_ => { }); }
             catch (HttpRequestException) { await Task.Delay(TimeSpan.FromSeconds(3), _cts.Token).ContinueWith(_ => { }); }
             catch (OperationCanceledException) { return; }
             catch (IOException) { await Task.Delay(TimeSpan.FromSeconds(3), _cts.Token).ContinueWith(_ => { }); }
