@@ -1,6 +1,6 @@
 // BeltaRen example: signs in with a user name and password on the issuer's in-app sign-in, then
 // asks for an access token (refreshed by the SDK when due).
-// Usage: dotnet run --project 003_BeltaRen/example -- ISSUER CLIENT_ID USERNAME PASSWORD
+// Usage: dotnet run --project BeltaRen/example -- ISSUER CLIENT_ID USERNAME PASSWORD
 using BeltaRen;
 
 if (args.Length != 4)
