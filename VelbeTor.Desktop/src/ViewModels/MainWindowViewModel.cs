@@ -1,119 +1,111 @@
-using VelbeTor.Desktop.Models;
+using CommunityToolkit.Mvvm.ComponentModel;
 using VelbeTor.Desktop.Services;
-using Avalonia;
-using Avalonia.Input;
-using Avalonia.Controls;
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
-using CommunityToolkit.Mvvm.Messaging;
-using System.Runtime.InteropServices;
-using System.IO;
-using System.Net.Http;
-using System.Text.Json;
+using VelbeTor.Desktop.Views;
+using Lumen.UI.Controls;
+using Lumen.UI.Icons;
 
 namespace VelbeTor.Desktop.ViewModels;
 
-/// <summary>
-/// Composer staging item. An image gets a preview bitmap decoded to 80 pixels wide,
-/// freed when the attachment is disposed; a temporary copy is deleted then as well.
-/// </summary>
-public sealed class ComposerAttachment : IDisposable
+public partial class MainWindowViewModel : ViewModelBase
 {
-    private readonly bool _temporary;
+    private readonly NavItem _messagesNav;
+    private readonly NavItem _contactsNav;
+    private readonly NavItem _settingsNav;
 
-    internal ComposerAttachment(FileInfo file, bool isImage, bool temporary)
+    [ObservableProperty] private NavItem _selectedNav;
+
+    public MainWindowViewModel(ChatHub hub, MoonAccount moon, UpdateManager updates, Func<Task> logout)
     {
-        // Each instance gets its own 32-digit id, so staging one file twice yields two distinct
-        // uploads.
-        RequestId = Guid.NewGuid().ToString("N");
-        Path = file.FullName;
-        Name = file.Name;
-        // Size is read once at staging, so later edits to the file do not change the label.
-        Size = file.Length;
-        IsImage = isImage;
-        _temporary = temporary;
-        if (!isImage)
-        {
-            return;
-        }
+        Hub = hub;
+        Messages = new MessagesViewModel(hub);
+        // Contacts and favorites open chats through OpenTalkAsync, so the messages page is
+        // selected as well.
+        Contacts = new ContactsViewModel(hub, (talkMode, toFromId) => OpenTalkAsync(talkMode, toFromId));
+        Settings = new SettingsPageViewModel(hub, moon, updates, logout);
 
-        try
-        {
-            using var stream = file.OpenRead();
-            // Any of the listed decode failures leaves Preview null, so the image still stages as
-            // a plain pill; other exception types propagate out of the constructor.
-            Preview = Bitmap.DecodeToWidth(stream, 80, BitmapInterpolationMode.HighQuality);
-        }
-        catch (Exception exception) when (exception is IOException or ArgumentException
-            or InvalidOperationException or NotSupportedException)
-        {
-            // no preview
-        }
+        _messagesNav = new NavItem("消息", IconKind.MessageCircle, () => new MessagesPage { DataContext = Messages });
+        _contactsNav = new NavItem("联系人", IconKind.Users, () => new ContactsPage { DataContext = Contacts });
+        _settingsNav = new NavItem("设置", IconKind.Settings, () => new SettingsPage { DataContext = Settings });
+        var favoritesNav = new NavItem("收藏", IconKind.Bookmark,
+            () => new FavoritesPage(hub.Api, item => OpenTalkAsync(item.TalkMode, item.ToFromId, item.MsgId)));
+
+        NavItems = [_messagesNav, _contactsNav, favoritesNav, _settingsNav];
+        // This assigns the backing field, not the property, so OnSelectedNavChanged does not run
+        // during construction.
+        _selectedNav = _messagesNav;
     }
 
-    /// <summary>File name shown in the tray.</summary>
-    public string Name { get; }
+    public ChatHub Hub { get; }
+    public MessagesViewModel Messages { get; }
+    public ContactsViewModel Contacts { get; }
+    public SettingsPageViewModel Settings { get; }
+    public IReadOnlyList<NavItem> NavItems { get; }
 
-    /// <summary>Decoded thumbnail — only for images; null for files.</summary>
-    public Bitmap? Preview { get; }
-
-    /// <summary>Pill meta line — human-readable size.</summary>
-    public string SizeLabel =>
-        Size < 1024L * 1024
-            ? Size < 1024 ? $"{Size} B" : $"{Size / 1024.0:0.#} KB"
-            : $"{Size / (1024.0 * 1024.0):0.#} MB";
-
-    internal string Path { get; }
-    internal long Size { get; }
-    internal bool IsImage { get; }
-
-    /// <summary>Stable client id for the upload.</summary>
-    internal string RequestId { get; }
-
-    internal ImageBody? UploadedImage { get; set; }
-    internal string? UploadId { get; set; }
-
-    public void Dispose()
+    /// <summary>供通讯录页（顶部快捷入口）触发的导航。</summary>
+    public void ShowContacts()
     {
-        Preview?.Dispose();
-        // Only temporary copies are deleted; a file picked from the user's disk is left in place.
-        if (!_temporary)
-        {
-            return;
-        }
+        SelectedNav = _contactsNav;
+        Contacts.ShowDirectory();
+    }
 
-        try
+    public void ShowAddFriend()
+    {
+        SelectedNav = _contactsNav;
+        Contacts.ShowAddFriend();
+    }
+
+    public void ShowCreateGroup()
+    {
+        SelectedNav = _contactsNav;
+        Contacts.ShowCreateGroup();
+    }
+
+    public void ShowDetails(SessionViewModel session)
+    {
+        SelectedNav = _contactsNav;
+        Contacts.ShowSessionAsync(session);
+    }
+
+    public Task OpenTalkAsync(int talkMode, int toFromId)
+    {
+        return OpenTalkAsync(talkMode, toFromId, null);
+    }
+
+    /// <summary>搜索结果中打开会话：切到消息页并定位。</summary>
+    public async Task OpenTalkAsync(int talkMode, int toFromId, string? msgId)
+    {
+        // The page switches before the open starts. The handler's Hub.CurrentChat value is then
+        // overwritten by the open once the session is resolved.
+        SelectedNav = _messagesNav;
+        await Messages.OpenTalkAsync(talkMode, toFromId, msgId);
+    }
+
+    public void Reset()
+    {
+        Messages.Reset();
+        Contacts.Reset();
+        // This runs after the resets, so if the page changes, the handler already sees
+        // Messages.CurrentChat as null.
+        SelectedNav = _messagesNav;
+    }
+
+    partial void OnSelectedNavChanged(NavItem value)
+    {
+        // Hub.CurrentChat is only set while the messages page is selected, so switching to any
+        // other page clears it even when a chat is open.
+        Hub.CurrentChat = value == _messagesNav && Messages.CurrentChat is { } chat ? (chat.TalkMode, chat.ToFromId) : null;
+        if (value == _messagesNav)
         {
-            // Failures are logged, not rethrown, so Dispose never throws for a locked or already
-            // protected copy.
-            File.Delete(Path);
+            // 切到消息页：若当前会话窗口 / 应用本就在前台，补清提示音（非激活时切回由 WindowActivated 处理）
+            Messages.OnWindowActivated();
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        if (value == _contactsNav)
         {
-            AppLog.Error("cleanup staged attachment", exception);
+            Contacts.EnsureLoadedAsync();
+        }
+        else if (value == _settingsNav)
+        {
+            Settings.LoadAsync();
         }
     }
-}
-
-/// <summary>
-/// A centered inline timeline notice for one conversation's E2EE state. A reset
-/// notice shows a Resume action only while outgoing sends are paused.
-/// </summary>
-public sealed class E2ENoticeViewModel(string kind, string title, string text, bool paused)
-{
-    private bool _paused = paused;
-
-    public string Kind { get; } = kind;
-    public string Title { get; } = title;
-    public string Text { get; } = text;
-
-    /// <summary>The quiet informational kinds: a single muted line, no card rule.</summary>
-    public bool IsLine => Kind is "device" or "revoked";
-
-    /// <summary>
-    /// A kind outside the four named ones sets none of the style flags.
-    /// </summary>
-    public bool IsWarning => Kind == "reset";
-    public bool IsDanger => Kind == "mismatch";
-    public bool ShowResume => IsWarning && _paused;
 }
