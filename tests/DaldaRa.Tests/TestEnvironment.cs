@@ -9,7 +9,7 @@ internal static class TestEnvironment
     public static string Root { get; } = Path.Combine(Path.GetTempPath(), "daldara-tests-" + Guid.NewGuid().ToString("N"));
 
     /// <summary>The release host UpdateService asks (DALDARA_RELEASE_URL, read once): a loopback port free
-    /// at start, served by RemainingJobsTests, so no test reaches the built-in address.</summary>
+    /// at start, served by the PublishedFiles fixture, so no test reaches the built-in address.</summary>
     public static Uri ReleaseHost { get; } = FreeLoopback();
 
     [ModuleInitializer]

@@ -36,7 +36,7 @@ public sealed class PublishedFiles : IAsyncLifetime
 
 /// <summary>The jobs App.cs joins beside the chat: self-update, toasts, single instance and
 /// autostart, the web-client check, sign-out's local wipe and the group description.</summary>
-public sealed class RemainingJobsTests(ChatServerFixture server, PublishedFiles published)
+public sealed class AppServicesTests(ChatServerFixture server, PublishedFiles published)
     : IClassFixture<ChatServerFixture>, IClassFixture<PublishedFiles>
 {
     [Fact]

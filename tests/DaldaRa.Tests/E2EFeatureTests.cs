@@ -7,13 +7,13 @@ using static DaldaRa.Tests.ChatServerFixture;
 namespace DaldaRa.Tests;
 
 /// <summary>
-/// The rest of end-to-end encryption through the users' hubs, as the app's views call it: group
+/// End-to-end encryption through the users' hubs, as the app's views call it: group
 /// encryption (GroupEncryptionView), attachments (the chat), linking and revoking devices
 /// (LinkThisDeviceView, ApproveDeviceView, E2EDevicesPanel), safety numbers (SafetyNumberView),
 /// local search (the conversation search dialog) and the voice call key.
 /// </summary>
 [Collection(nameof(E2ETests))]
-public sealed class E2EPart2Tests : E2EHubTests
+public sealed class E2EFeatureTests : E2EHubTests
 {
     private const int Demo = 10;
     private static readonly E2ETarget Group = E2ETarget.OfGroup(Demo);
