@@ -47,7 +47,7 @@ public sealed partial class Store
         if (!ExpectedDevices(c).SetEquals(roster.Select(d => d.Key))) throw Conflict("设备列表已变化，请重新同步");
     }
 
-    /// <summary>One signed conversation request (§2.12 Req) under the append rules.</summary>
+    /// <summary>One signed conversation request under the append rules.</summary>
     object Append(int uid, E2ESignedReq r)
     {
         var (req, device) = OpenSigned(uid, r.Payload, r.Signature);

@@ -147,7 +147,7 @@ public sealed partial class Store
 
     bool NeedsCommit(E2EConv c) => c.Active && !ExpectedDevices(c).SetEquals(c.Roster.Select(d => d.Key));
 
-    /// <summary>The Conv object of §2.12 as the caller sees it.</summary>
+    /// <summary>The encrypted conversation object as the caller sees it.</summary>
     object ConvWire(E2EConv c)
     {
         var conv = new JsonObject

@@ -207,7 +207,7 @@ public sealed partial class Store
     IEnumerable<int> Participants(Conversation c) =>
         c.Mode == 2 ? Groups.GetValueOrDefault(c.A)?.Members.ToArray() ?? [] : c.A == c.B ? [c.A] : [c.A, c.B];
 
-    /// <summary>The §1.6 perspective rule: the conversation as seen by viewer.</summary>
+    /// <summary>The conversation's peer as viewer sees it: the group id, or the other user of a private chat.</summary>
     static int PeerOf(Conversation c, int viewer) => c.Mode == 2 ? c.A : c.A == viewer ? c.B : c.A;
 
     /// <summary>A message of the named conversation that the caller still sees, or 404.</summary>
@@ -262,7 +262,7 @@ public sealed partial class Store
         return m;
     }
 
-    /// <summary>The MessageRecord wire shape (§5) as viewer sees it.</summary>
+    /// <summary>The MessageRecord wire shape as viewer sees it.</summary>
     object Record(Message m, int viewer)
     {
         var u = Users.GetValueOrDefault(m.FromId);

@@ -13,6 +13,6 @@ public partial class LumenTheme : Styles
 
 public static class LumenAppBuilderExtensions
 {
-    /// <summary>Lumen needs nothing set up at start-up (the theme does all); kept so the app's builder chain reads as before.</summary>
+    /// <summary>Lumen needs nothing set up at start-up (the theme does all); the app's builder chain calls it.</summary>
     public static AppBuilder UseLumen(this AppBuilder builder) => builder;
 }

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace VelbeTor.Desktop.Services.E2E;
 
-/// <summary>消息正文对象（后端当成不透明密文）。字段名见 DALDARA_E2EE_APPROVED_DESIGN.md v5 §4。</summary>
+/// <summary>消息正文对象（后端当成不透明密文）。</summary>
 public static class E2EPayloads
 {
     /// <summary>
@@ -23,12 +23,12 @@ public static class E2EPayloads
     private static readonly HashSet<string> s_types =
         new() { Text, Image, File, Voice, Video, Revoke };
 
-    /// <summary>会话 AAD（v5 §5.1.1）：两边都能自行算出，服务端改会话也改不出。</summary>
+    /// <summary>会话 AAD：两边都能自行算出，服务端改会话也改不出。</summary>
     public static string Aad(long conversationId, bool group = false)
         => (group ? "daldara/v2/group/" : "daldara/v2/private/")
            + conversationId.ToString(CultureInfo.InvariantCulture);
 
-    /// <summary>消息 id：和现有一样用十六进制，消息体和封装元组里各放一份。</summary>
+    /// <summary>消息 id：用十六进制，消息体和封装元组里各放一份。</summary>
     public static string NewId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
 
     /// <summary>序列化并卡住 64 KiB 上限——超了的必须改走文件，不能硬发正文消息。</summary>
@@ -80,13 +80,13 @@ public static class E2EPayloads
         return payload;
     }
 
-    /// <summary>密文总长 = 原文 + 每分块 16 字节（v5 §5.3.1 总长公式）。</summary>
+    /// <summary>密文总长 = 原文 + 每分块 16 字节。</summary>
     public static long CipherSize(long size) => size + 16L * ChunkCount(size);
 
-    /// <summary>分块数（64 KiB 一块，零字节文件取 1，v5 §5.3.1 总长公式）。</summary>
+    /// <summary>分块数（64 KiB 一块，零字节文件取 1）。</summary>
     public static long ChunkCount(long size) => Math.Max(1L, (size + 65536L - 1L) / 65536L);
 
-    // ---- 离线多设备一致性（v5 §5.1.2–5.1.4；编码细节见任务物料 §1.3–1.5）----
+    // ---- 离线多设备一致性 ----
     // 纯函数：种子集合的算法的编码，以及蓝票按设备算出的哈希链。不碰网络和本地库，测试直接覆盖。
 
     /// <summary>种子编码：「序号:哈希」。</summary>
@@ -158,9 +158,9 @@ public static class E2EPayloads
     {
         /// <summary>没有可比较的种子，正常发送。</summary>
         Ok,
-        /// <summary>比本地已知的序号新：先刷新记录再传输（v5 §5.1.3 拉取提交）。</summary>
+        /// <summary>比本地已知的序号新：先刷新记录再传输。</summary>
         NeedsRefresh,
-        /// <summary>同序号不同哈希等：按攻击处理——原地停止、带着词组与号码把消息作废，不卡队列（v5 §5.1.4）。</summary>
+        /// <summary>同序号不同哈希等：按攻击处理——原地停止、带着词组与号码把消息作废，不卡队列。</summary>
         Mismatch,
     }
 

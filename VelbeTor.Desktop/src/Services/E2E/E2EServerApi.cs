@@ -23,8 +23,8 @@ public interface IE2EServer
     }
 }
 
-/// <summary>真实服务器时用的 <see cref="IE2EServer"/>：只是把 <see cref="ApiClient"/>
-/// 几个方法接口化，一行实质都没有；ApiClient 原有的其他用法原样不动。</summary>
+/// <summary>真实服务器时用的 <see cref="IE2EServer"/>：把 <see cref="ApiClient"/> 的
+/// e2e 方法适配为接口。</summary>
 public sealed class E2EServerApi(ApiClient api) : IE2EServer
 {
     /// <summary>
