@@ -53,8 +53,8 @@ internal static class Program
         // and any service opens the store. Cheap sidecar check otherwise.
         LegacyMigration.Run();
 
-        // Expose the helper so services that start before AvaloniaApp.Start
-        // (e.g. NotificationService) can find the running instance.
+        // Expose the helper before StartWithClassicDesktopLifetime, so App can listen on it
+        // for activations and notification clicks as it starts.
         App.Instance = single;
 
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);

@@ -513,8 +513,8 @@ public sealed partial class ChatHub : ObservableObject
     {
         try
         {
-            return System.Text.Json.JsonSerializer.Deserialize(extra, E2EJson.Default.E2EPlaceholderExtra) is { } at
-                && e2e.GetMessage(at.ConversationId, at.Seq) != null ? at.ConversationId : null;
+            return System.Text.Json.JsonSerializer.Deserialize(extra, E2EJson.Default.E2EPlaceholderExtra) is { } placeholder
+                && e2e.GetMessage(placeholder.ConversationId, placeholder.Seq) != null ? placeholder.ConversationId : null;
         }
         catch (System.Text.Json.JsonException)
         {

@@ -112,9 +112,8 @@ public sealed class MoonAccount(ApiClient api) : IAsyncDisposable
     {
         if (await Client.InitializeAsync(ct) is false)
             await Client.LoginWithBrowserAsync(ct: ct);
-        var at = await Client.GetAccessTokenAsync(ct);
         // Binding sends the SSO access token directly; no server token is exchanged.
-        await api.SsoBindAsync(at, ct);
+        await api.SsoBindAsync(await Client.GetAccessTokenAsync(ct), ct);
     }
 
     /// <summary>退出当前登录。</summary>

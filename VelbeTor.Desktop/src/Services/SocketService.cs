@@ -104,12 +104,11 @@ public sealed class SocketService : IAsyncDisposable
     /// <summary>wss://host/wss/default.io</summary>
     public Uri BuildUri()
     {
-        var b = new UriBuilder(new Uri(_baseUri, "wss/default.io"))
+        return new UriBuilder(new Uri(_baseUri, "wss/default.io"))
         {
             Scheme = _baseUri.Scheme == "http" ? "ws" : "wss",
             Query = ""
-        };
-        return b.Uri;
+        }.Uri;
     }
 
     /// <summary>Access Token in <b>Authorization header</b>.</summary>

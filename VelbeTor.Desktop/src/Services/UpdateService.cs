@@ -189,9 +189,8 @@ public sealed class UpdateService(HttpClient http)
 
     private static async Task<bool> HashMatchesAsync(string path, UpdateInfo update, CancellationToken ct)
     {
-        var fi = new FileInfo(path);
         // A length mismatch skips hashing the whole file.
-        if (fi.Length != update.Size) return false;
+        if (new FileInfo(path).Length != update.Size) return false;
 
         await using var stream = File.OpenRead(path);
         var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false));

@@ -46,11 +46,11 @@ public sealed class VoiceCalls
         var attempt = _revision;
         try
         {
-            var s = await PostAsync("state", new VoiceInput(_device, "", 0), ApiJson.Default.VoiceState);
+            var state = await PostAsync("state", new VoiceInput(_device, "", 0), ApiJson.Default.VoiceState);
             if (attempt != _revision || Busy) return;
-            Enabled = s.Enabled;
+            Enabled = state.Enabled;
             if (Enabled) _poll.Start(); else _poll.Stop();
-            Apply(s.Call);
+            Apply(state.Call);
             // The "ready" signal is sent at most once every 7.5 s while this device owns the call
             // and media is up.
             if (Call is { Owns: true } c && _mediaReady && Environment.TickCount64 - _lastReady >= 7500)
@@ -80,10 +80,10 @@ public sealed class VoiceCalls
 
     public async Task<E2ECallKey?> CallKeyAsync(string id)
     {
-        var p = CallKeyProvider;
-        if (p is null || Call is not { } c || c.Id != id) return null;
+        var provider = CallKeyProvider;
+        if (provider is null || Call is not { } c || c.Id != id) return null;
         var peer = c.Caller == _uid() ? c.Callee : c.Caller;
-        try { return await p(peer, id).WaitAsync(TimeSpan.FromSeconds(10)); }
+        try { return await provider(peer, id).WaitAsync(TimeSpan.FromSeconds(10)); }
         catch (Exception e) when (e is TimeoutException or ApiException or E2EException or E2EEngineException
             or E2EStoreTamperedException or IOException or OperationCanceledException or ObjectDisposedException)
         {

@@ -13,13 +13,13 @@ public static partial class E2EEngine
 {
     private const string Library = "daldara_mls";
 
-    [LibraryImport("daldara_mls", EntryPoint = "mc_operate_v2")]
+    [LibraryImport(Library, EntryPoint = "mc_operate_v2")]
     private static unsafe partial IntPtr mc_operate_v2(
         byte* device,
         byte* conv,
         byte* op);
 
-    [LibraryImport("daldara_mls", EntryPoint = "mc_free")]
+    [LibraryImport(Library, EntryPoint = "mc_free")]
     private static partial void mc_free(IntPtr value);
 
     /// <summary>Run one operation, returning the raw response JSON.</summary>

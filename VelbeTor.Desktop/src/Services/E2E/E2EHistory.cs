@@ -82,15 +82,15 @@ public static class E2EHistory
                 continue;
             if (node is not JsonArray messages)
                 continue;
-            foreach (var node2 in messages.OfType<JsonObject>())
+            foreach (var entry in messages.OfType<JsonObject>())
             {
-                if (node2["seq"] is not JsonValue sv || !sv.TryGetValue(out long seq) || seq <= 0)
+                if (entry["seq"] is not JsonValue sv || !sv.TryGetValue(out long seq) || seq <= 0)
                     continue;
-                if (node2["sender"]?["user"] is not JsonValue uv || !uv.TryGetValue(out int user) || user <= 0)
+                if (entry["sender"]?["user"] is not JsonValue uv || !uv.TryGetValue(out int user) || user <= 0)
                     continue;
-                if (node2["sender"]?["device"] is not JsonValue d || !d.TryGetValue(out string? device) || !E2EPayloads.IsHex(device, 32))
+                if (entry["sender"]?["device"] is not JsonValue d || !d.TryGetValue(out string? device) || !E2EPayloads.IsHex(device, 32))
                     continue;
-                if (node2["payload"] is not JsonObject payloadNode)
+                if (entry["payload"] is not JsonObject payloadNode)
                     continue;
                 // The stored payload is the re-serialized node, not the sender's original bytes,
                 // so its whitespace and formatting may differ.

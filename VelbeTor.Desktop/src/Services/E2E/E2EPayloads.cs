@@ -84,7 +84,7 @@ public static class E2EPayloads
     public static long CipherSize(long size) => size + 16L * ChunkCount(size);
 
     /// <summary>分块数（64 KiB 一块，零字节文件取 1）。</summary>
-    public static long ChunkCount(long size) => Math.Max(1L, (size + 65536L - 1L) / 65536L);
+    public static long ChunkCount(long size) => Math.Max(1L, (size + E2EAttachments.ChunkSize - 1L) / E2EAttachments.ChunkSize);
 
     // ---- 离线多设备一致性 ----
     // 纯函数：种子集合的算法的编码，以及蓝票按设备算出的哈希链。不碰网络和本地库，测试直接覆盖。

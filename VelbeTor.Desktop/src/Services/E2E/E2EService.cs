@@ -65,8 +65,7 @@ public sealed class E2EService : IDisposable
     {
         get
         {
-            var own = _identity?["account_key"] as JsonValue;
-            var ownKey = own is null ? null : own.GetValue<string>();
+            var ownKey = (_identity?["account_key"] as JsonValue)?.GetValue<string>();
             var logKey = OwnLog?["account_key"]?.GetValue<string>();
             // An account key left over from before a reset does not count. It must equal the key
             // in the current own log, ignoring case.
@@ -678,10 +677,10 @@ public sealed class E2EService : IDisposable
         if (IsOff(conv)) return PlainOrOff(cid, conv);
         var active = conv["active"]?.GetValue<bool>() == true;
         var hasSession = _store.Contains($"conv/{cid}");
-        var inIt = RosterContainsMe(conv["roster"]);
+        var inRoster = RosterContainsMe(conv["roster"]);
         // Waiting only when the server is active, this device holds no state, and the roster does
         // not list it.
-        var mode = hasSession || !active || inIt
+        var mode = hasSession || !active || inRoster
             ? E2EChatMode.Encrypted : E2EChatMode.WaitingJoin;
         // An unverifiable own log blocks the chat as well as the peer's.
         if (HasLogError(peer)) mode = E2EChatMode.LogError;
@@ -736,8 +735,8 @@ public sealed class E2EService : IDisposable
             return GroupStatus(E2EChatMode.LogError, cid, conv,
                 "无法确认群主已结束端到端加密，可能有人在冒充，已停止发送");
         }
-        var verified = RosterContainsMe(conv["roster"]);
-        return GroupStatus(verified ? E2EChatMode.Encrypted : E2EChatMode.WaitingJoin, cid, conv);
+        var inRoster = RosterContainsMe(conv["roster"]);
+        return GroupStatus(inRoster ? E2EChatMode.Encrypted : E2EChatMode.WaitingJoin, cid, conv);
     }
 
     /// <summary>对会话做一次常规追赶同步，不进行发送，也不探测自助加入。</summary>
@@ -1297,7 +1296,7 @@ public sealed class E2EService : IDisposable
             var claim = await _server.PostAsync("key-packages/claim", new JsonObject { ["user_id"] = user }, ct)
                 .ConfigureAwait(false);
             if (claim["packages"] is JsonArray packages)
-                claims.AddRange(packages.Where(p => p != null && !IsMe(p!)).Select(p => p));
+                claims.AddRange(packages.Where(p => p != null && !IsMe(p!)));
         }
 
         // Every expected device except this one must get a claimed package. PackagesFor throws if
@@ -1351,7 +1350,7 @@ public sealed class E2EService : IDisposable
             var claim = await _server.PostAsync("key-packages/claim", new JsonObject { ["user_id"] = user }, ct)
                 .ConfigureAwait(false);
             if (claim["packages"] is JsonArray claimed)
-                claims.AddRange(claimed.Where(p => p != null).Select(p => p));
+                claims.AddRange(claimed.Where(p => p != null));
         }
         var packages = PackagesFor(claims, added, group);
         var batch = new Batch();
@@ -1422,12 +1421,12 @@ public sealed class E2EService : IDisposable
     public async Task<E2EChatStatus> DisablePrivateAsync(int peer, CancellationToken ct = default)
     {
         if (peer <= 0 || peer == UserId) throw new E2EException("这个会话不能关闭端到端加密");
-        var created = await _server.PostAsync("conversation/private/disable", new JsonObject
+        var response = await _server.PostAsync("conversation/private/disable", new JsonObject
         {
             ["peer_id"] = peer,
             ["device_id"] = DeviceId ?? ""
         }, ct).ConfigureAwait(false);
-        var conv = created["conversation"] as JsonObject ?? throw new E2EException("服务器没有返回加密会话");
+        var conv = response["conversation"] as JsonObject ?? throw new E2EException("服务器没有返回加密会话");
         var cid = conv["id"]?.GetValue<long>() ?? 0;
         if (cid > 0)
         {
@@ -1576,7 +1575,7 @@ public sealed class E2EService : IDisposable
                 if (await DeliverLocked(cid, pending, token).ConfigureAwait(false) != 0) break;
             }
             // 循环结束后再读一次最新状态；仍在加密就报告最后一次拒绝原因。
-            conv = (await FetchGroupAsync(groupId, token).ConfigureAwait(false)).Item1;
+            (conv, _) = await FetchGroupAsync(groupId, token).ConfigureAwait(false);
             if (conv["active"]?.GetValue<bool>() == true)
                 throw new E2EException(_lastRejection ?? "群聊加密一直在变化，请稍后重试");
             return BuildGroupStatus(cid, conv);
@@ -1596,7 +1595,7 @@ public sealed class E2EService : IDisposable
             if (!enabled) return null;
             var cid = conv["id"]!.GetValue<long>();
             await SyncLocked(cid, token).ConfigureAwait(false);
-            conv = (await FetchConversationAsync(peer, token).ConfigureAwait(false)).Item1;
+            (conv, _) = await FetchConversationAsync(peer, token).ConfigureAwait(false);
             if (conv["active"]?.GetValue<bool>() != true || !RosterContainsMe(conv["roster"])
                 || !_store.Contains($"conv/{cid}")) return null;
             // The key is used only when the local epoch equals the server's. Otherwise the two
@@ -1621,7 +1620,7 @@ public sealed class E2EService : IDisposable
         }, batch, cid).GetValue<string>();
         Commit(batch);
         // The epoch is reduced modulo 256. Epoch 257 gives 1, and epoch 300 gives 44.
-        return new E2ECallKey(key, (int)(info["epoch"]!.GetValue<long>() % 256));
+        return new E2ECallKey(key, (int)(epoch % 256));
     }
 
     private E2EPendingRequest QueueRequest(long cid, JsonObject request, string kind, string? payload, Batch batch)
@@ -1688,9 +1687,9 @@ public sealed class E2EService : IDisposable
                         break;
                 }
             }
-            catch (E2EEngineException ex2)
+            catch (E2EEngineException resolveError)
             {
-                AppLog.Info($"e2e resolve {pending.Kind} after rejection: {ex2.Message}");
+                AppLog.Info($"e2e resolve {pending.Kind} after rejection: {resolveError.Message}");
             }
             Commit(batch);
             // A 409 whose message says encryption is not yet open becomes a plaintext refusal, not
@@ -1702,8 +1701,8 @@ public sealed class E2EService : IDisposable
             throw new E2EException(ex.Message);
         }
         var cursor = appended["seq"]?.GetValue<long>() ?? 0;
-        var batch2 = new Batch();
-        batch2.Put(PendingKey(cid, pending.RequestId), (byte[]?)null);
+        var deliveredBatch = new Batch();
+        deliveredBatch.Put(PendingKey(cid, pending.RequestId), (byte[]?)null);
         switch (pending.Kind)
         {
             // The start case only moves the cursor. The session state was already stored in the
@@ -1711,25 +1710,25 @@ public sealed class E2EService : IDisposable
             case "start":
                 // Math.Max keeps the cursor from moving backwards if a sync has already advanced
                 // past the seq this append returned.
-                batch2.Put($"cursor/{cid}",
+                deliveredBatch.Put($"cursor/{cid}",
                     Math.Max(CursorOf(cid), cursor).ToString(CultureInfo.InvariantCulture));
                 break;
             case "commit":
-                Engine(new JsonObject { ["action"] = "resolve_commit", ["delivered"] = true }, batch2, cid);
-                batch2.Put($"cursor/{cid}",
+                Engine(new JsonObject { ["action"] = "resolve_commit", ["delivered"] = true }, deliveredBatch, cid);
+                deliveredBatch.Put($"cursor/{cid}",
                     Math.Max(CursorOf(cid), cursor).ToString(CultureInfo.InvariantCulture));
                 break;
             case "disable":
                 try
                 {
-                    Engine(new JsonObject { ["action"] = "resolve_disable", ["delivered"] = true }, batch2, cid);
+                    Engine(new JsonObject { ["action"] = "resolve_disable", ["delivered"] = true }, deliveredBatch, cid);
                 }
                 catch (E2EEngineException ex)
                 {
                     AppLog.Info("e2e resolve_disable: " + ex.Message);
                 }
-                batch2.Conversations[cid] = null;
-                batch2.Put($"cursor/{cid}",
+                deliveredBatch.Conversations[cid] = null;
+                deliveredBatch.Put($"cursor/{cid}",
                     Math.Max(CursorOf(cid), cursor).ToString(CultureInfo.InvariantCulture));
                 break;
             // Messages this device sent are skipped when they come back through conversation
@@ -1738,23 +1737,23 @@ public sealed class E2EService : IDisposable
             case "message" when pending.Payload is { } plain:
             {
                 var record = new E2EMessageRecord { Seq = cursor, SenderUser = UserId, SenderDevice = DeviceId ?? "", Payload = plain };
-                batch2.Put($"msg/{cid}/{cursor}", JsonSerializer.SerializeToUtf8Bytes(
+                deliveredBatch.Put($"msg/{cid}/{cursor}", JsonSerializer.SerializeToUtf8Bytes(
                     record, E2EJson.Default.E2EMessageRecord));
                 // With no known target no preview is written; SendAsync still clears the outgoing
                 // row.
                 if (E2EPayloads.Parse(Encoding.UTF8.GetBytes(plain)) is { } sent &&
-                    TargetOf(cid) is { } tgt)
+                    TargetOf(cid) is { } target)
                 {
-                    if (sent.Type == "revoke" && sent.TargetSeq is { } target)
-                        MarkRevoked(cid, target, UserId, batch2);
-                    else batch2.Put(PreviewKey(tgt), JsonSerializer.SerializeToUtf8Bytes(
+                    if (sent.Type == "revoke" && sent.TargetSeq is { } targetSeq)
+                        MarkRevoked(cid, targetSeq, UserId, deliveredBatch);
+                    else deliveredBatch.Put(PreviewKey(target), JsonSerializer.SerializeToUtf8Bytes(
                         new E2EPreview { Seq = cursor, Text = E2EPayloads.Preview(sent) }, E2EJson.Default.E2EPreview));
                     RemoveOutgoing(sent.Id);
                 }
                 break;
             }
         }
-        Commit(batch2);
+        Commit(deliveredBatch);
         if (pending.Kind == "message")
         {
             // 带目标序号的消息（撤销）还要广播被撤销的原消息，否则它要重开会话才会在界面上更新。
@@ -1847,11 +1846,11 @@ public sealed class E2EService : IDisposable
         {
             var p = Read(key, E2EJson.Default.E2EPendingRequest);
             if (p is { Kind: "message", Payload: { } raw } &&
-                E2EPayloads.Parse(Encoding.UTF8.GetBytes(raw)) is { } ev &&
+                E2EPayloads.Parse(Encoding.UTF8.GetBytes(raw)) is { } payload &&
                 long.TryParse(key.Split('/')[1], out var cid) &&
-                TargetOf(cid) is { } tgt && ev.Type != "revoke")
-                SetOutgoing(new(ev.Id, tgt.Peer, ev.Type == "text" ? ev.Text ?? "" : E2EPayloads.Preview(ev),
-                    "等待联网", false, tgt.Group));
+                TargetOf(cid) is { } target && payload.Type != "revoke")
+                SetOutgoing(new(payload.Id, target.Peer, payload.Type == "text" ? payload.Text ?? "" : E2EPayloads.Preview(payload),
+                    "等待联网", false, target.Group));
         }
     }
 
@@ -2036,11 +2035,11 @@ public sealed class E2EService : IDisposable
 
     public bool IsVerified(int peer)
     {
-        var log = GetLog(peer)?["account_key"]?.GetValue<string>();
+        var accountKey = GetLog(peer)?["account_key"]?.GetValue<string>();
         // Verification is tied to the key now in the log. After the peer's account reset it reads
         // as unverified.
-        return log is not null && string.Equals(
-            _store.GetString($"verified/{peer}"), log, StringComparison.OrdinalIgnoreCase);
+        return accountKey is not null && string.Equals(
+            _store.GetString($"verified/{peer}"), accountKey, StringComparison.OrdinalIgnoreCase);
     }
 
     public async Task<E2ESafetyNumber> SafetyNumberAsync(int peer, CancellationToken ct = default)
@@ -2236,8 +2235,7 @@ public sealed class E2EService : IDisposable
         byte[] packed;
         try
         {
-            var downloaded = await _server.GetBlobAsync(history.BlobId, ct).ConfigureAwait(false);
-            cipher = downloaded;
+            cipher = await _server.GetBlobAsync(history.BlobId, ct).ConfigureAwait(false);
             packed = await Task.Run(() => E2EAttachments.Open(cipher, history.Key, history.Prefix, history.Size), ct).ConfigureAwait(false);
         }
         catch (ApiException ex) when (IsTransient(ex))
@@ -2252,14 +2250,14 @@ public sealed class E2EService : IDisposable
     }
 
     /// <summary>把导入的消息记录写入本机存储，本机已有的记录保持不变。</summary>
-    internal int ImportHistory(IReadOnlyList<(long Cid, E2EMessageRecord record)> items)
+    internal int ImportHistory(IReadOnlyList<(long Cid, E2EMessageRecord Record)> items)
     {
         var imported = new Dictionary<long, List<long>>();
         var batch = new List<(string Key, byte[]? Value)>();
         foreach (var item in items)
         {
             var cid = item.Cid;
-            var record = item.record;
+            var record = item.Record;
             var key = $"msg/{cid}/{record.Seq}";
             // Records already present locally are kept as they are.
             if (_store.Contains(key)) continue;
@@ -2370,7 +2368,7 @@ public sealed class E2EService : IDisposable
         }, ct).ConfigureAwait(false);
         if (count == 0) return null;
         // The limit is 200 MiB, or 209715200 bytes.
-        if (packed.Length > 200L * 1024 * 1024)
+        if (packed.Length > E2EHistory.MaxSize)
             throw new E2EException("聊天记录太多，暂时无法一次传输");
         var (cipher, key, prefix) = await Task.Run(() => E2EAttachments.Seal(packed), ct).ConfigureAwait(false);
         // History blobs belong to no conversation, so id 0 is used.
@@ -2561,8 +2559,8 @@ public sealed class E2EService : IDisposable
         roster ??= [];
         // 只比较设备三元组，不依赖顺序。
         var current = roster.Where(d => d is not null).Select(d => DeviceKey(ToEngine(d!))).ToHashSet();
-        var target = expected.Where(d => d is not null).Select(d => DeviceKey(d!)).ToHashSet();
-        return current.SetEquals(target);
+        var expectedKeys = expected.Where(d => d is not null).Select(d => DeviceKey(d!)).ToHashSet();
+        return current.SetEquals(expectedKeys);
     }
 
     private static JsonArray PackagesFor(List<JsonNode?> claims, IEnumerable<JsonNode?> targets, bool group = false)
