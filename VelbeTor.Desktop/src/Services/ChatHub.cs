@@ -391,7 +391,7 @@ public sealed partial class ChatHub : ObservableObject
 
     private void OnTyping(WsKeyboardPayload payload)
     {
-        if (Find(1, payload.FromId) is { } session)
+        if (Find(TalkMode.Private, payload.FromId) is { } session)
         {
             session.TypingText = "正在输入…";
             // Only the last typing event's timer clears the text.
@@ -504,7 +504,7 @@ public sealed partial class ChatHub : ObservableObject
     private void UpdateE2EPreview(E2EService e2e, long conversationId)
     {
         if (e2e.TargetOf(conversationId) is not { } target) return;
-        var session = target.IsGroup ? Find(2, target.Group) : Find(1, target.Peer);
+        var session = target.IsGroup ? Find(TalkMode.Group, target.Group) : Find(TalkMode.Private, target.Peer);
         if (session != null && e2e.PreviewFor(target) is { } preview) session.Preview = MessageText.PlainOneLine(preview);
     }
 

@@ -109,7 +109,7 @@ public sealed class NotificationService
             // Only talkMode 1 or 2 with a positive peer gets a target, matching what
             // NotificationTarget.Parse accepts. A null msgId becomes "", giving a URI ending in
             // "/", which Parse still accepts.
-            NotificationTarget? target = activationAvailable && talkMode is 1 or 2 && toFromId > 0
+            NotificationTarget? target = activationAvailable && talkMode is Models.TalkMode.Private or Models.TalkMode.Group && toFromId > 0
                 ? new NotificationTarget(userId, talkMode, toFromId, msgId ?? "") : null;
             doc.LoadXml(BuildXml(title, body, talkMode, toFromId, msgId, target?.ToUri()));
             // The tag is per chat, so a newer toast for the same chat replaces the older one in

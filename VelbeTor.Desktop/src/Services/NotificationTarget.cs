@@ -33,7 +33,7 @@ internal sealed record NotificationTarget(int UserId, int TalkMode, int PeerId, 
         string[] parts = uri.AbsolutePath.Split('/');
         if (parts.Length != 5
             || !int.TryParse(parts[1], out int userId) || userId <= 0
-            || !int.TryParse(parts[2], out int talkMode) || talkMode is not (1 or 2)
+            || !int.TryParse(parts[2], out int talkMode) || talkMode is not (Models.TalkMode.Private or Models.TalkMode.Group)
             || !int.TryParse(parts[3], out int peerId) || peerId <= 0)
             return null;
 

@@ -247,7 +247,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         // An existing friend opens the chat instead of getting a new request.
         if (Friends.Any(f => f.Id == target.Id))
         {
-            await _openTalk(1, target.Id);
+            await _openTalk(TalkMode.Private, target.Id);
             return;
         }
         if (await SendFriendRequestAsync(target.Id, target.Title))
@@ -303,8 +303,8 @@ public sealed partial class ContactsViewModel : ViewModelBase
         catch (ApiException ex) { Toast.Error("操作失败", ex.Message); }
     }
 
-    [RelayCommand] private Task OpenFriendAsync(PersonViewModel? friend) => friend is null ? Task.CompletedTask : _openTalk(1, friend.Id);
-    [RelayCommand] private Task OpenGroupAsync(PersonViewModel? group) => group is null ? Task.CompletedTask : _openTalk(2, group.Id);
+    [RelayCommand] private Task OpenFriendAsync(PersonViewModel? friend) => friend is null ? Task.CompletedTask : _openTalk(TalkMode.Private, friend.Id);
+    [RelayCommand] private Task OpenGroupAsync(PersonViewModel? group) => group is null ? Task.CompletedTask : _openTalk(TalkMode.Group, group.Id);
 
     // ---------- 右侧详情窗格 ----------
 
@@ -345,11 +345,11 @@ public sealed partial class ContactsViewModel : ViewModelBase
 
     [RelayCommand]
     private Task SelectFriendAsync(PersonViewModel? person) =>
-        person is null ? Task.CompletedTask : SelectDetailAsync(1, person);
+        person is null ? Task.CompletedTask : SelectDetailAsync(TalkMode.Private, person);
 
     [RelayCommand]
     private Task SelectGroupAsync(PersonViewModel? person) =>
-        person is null ? Task.CompletedTask : SelectDetailAsync(2, person);
+        person is null ? Task.CompletedTask : SelectDetailAsync(TalkMode.Group, person);
 
     [RelayCommand]
     private void SelectApply(PersonViewModel? person) => ResetDetail(DetailPage.Apply, person);
@@ -370,17 +370,17 @@ public sealed partial class ContactsViewModel : ViewModelBase
 
     [RelayCommand]
     private Task RetryDetailAsync() =>
-        Selected is { } person ? SelectDetailAsync(ShowGroup ? 2 : 1, person) : Task.CompletedTask;
+        Selected is { } person ? SelectDetailAsync(ShowGroup ? TalkMode.Group : TalkMode.Private, person) : Task.CompletedTask;
 
     private async Task SelectDetailAsync(int talkMode, PersonViewModel person)
     {
-        ResetDetail(talkMode == 2 ? DetailPage.Group : DetailPage.Friend, person);
+        ResetDetail(talkMode == TalkMode.Group ? DetailPage.Group : DetailPage.Friend, person);
         // Captured after ResetDetail incremented the counter, so this is this call's generation.
         var request = _detailRequest;
         DetailLoading = true;
         try
         {
-            if (talkMode == 2)
+            if (talkMode == TalkMode.Group)
             {
                 var groupTask = _hub.Api.GroupDetailAsync(person.Id);
                 var membersTask = _hub.Api.GroupMembersAsync(person.Id);
@@ -459,7 +459,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
 
     private void SyncSessionName(ContactDetailResponse contact)
     {
-        (_hub.Find(1, contact.UserId))?.Name = FriendDisplayName(contact);
+        (_hub.Find(TalkMode.Private, contact.UserId))?.Name = FriendDisplayName(contact);
     }
 
     [RelayCommand]
@@ -471,7 +471,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         try
         {
             await _hub.Api.ContactDeleteAsync(contact.UserId);
-            _hub.DropSession(1, contact.UserId);
+            _hub.DropSession(TalkMode.Private, contact.UserId);
             if (ReferenceEquals(Contact, contact)) ResetDetail(DetailPage.None);
             await LoadAsync();
         }
@@ -500,7 +500,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         {
             // Creates the group's session when none exists, so pin and mute can be set from the
             // contacts pane.
-            var session = _groupSession ?? await _hub.EnsureSessionAsync(2, group.GroupId);
+            var session = _groupSession ?? await _hub.EnsureSessionAsync(TalkMode.Group, group.GroupId);
             if (pin) await _hub.SetTopAsync(session, desired);
             else await _hub.SetMutedAsync(session, desired);
             // If another detail was opened meanwhile, its state is left alone. The finally block
@@ -529,7 +529,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         try
         {
             await _hub.Api.GroupSecedeAsync(group.GroupId);
-            _hub.DropSession(2, group.GroupId);
+            _hub.DropSession(TalkMode.Group, group.GroupId);
             if (ReferenceEquals(Group, group)) ResetDetail(DetailPage.None);
             await LoadAsync();
         }
@@ -552,7 +552,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
             var group = await _hub.Api.GroupCreateAsync(name, ids);
             // The pane is closed before switching to the new group's chat.
             ResetDetail(DetailPage.None);
-            await _openTalk(2, group.GroupId);
+            await _openTalk(TalkMode.Group, group.GroupId);
             await LoadAsync();
         }
         catch (ApiException ex) { Toast.Error("创建群聊失败", ex.Message); }

@@ -40,7 +40,7 @@ public partial class MessageViewModel : ViewModelBase
         ImageUrl = imageUrl;
         (ImageWidth, ImageHeight) = FitImage(Extra.Width, Extra.Height);
 
-        if (record.MsgType == 1200)
+        if (record.MsgType == Services.MsgType.E2E)
         {
             try
             {
@@ -54,7 +54,7 @@ public partial class MessageViewModel : ViewModelBase
 
         // MixedParts must be set before ApplyKind, because the case-12 branch reads it. Revoked
         // mixed records get an empty list.
-        MixedParts = record.MsgType == 12 && record.IsRevoked != 1 ? MixedMessagePart.From(Extra.Items) : [];
+        MixedParts = record.MsgType == Services.MsgType.Mixed && record.IsRevoked != 1 ? MixedMessagePart.From(Extra.Items) : [];
         ApplyKind(record.IsRevoked == 1);
     }
 
@@ -181,7 +181,7 @@ public partial class MessageViewModel : ViewModelBase
     public string CodeLang => string.IsNullOrEmpty(Extra.Lang) ? "代码" : Extra.Lang;
 
     public string MediaTitle => Extra.Name is { } name && !string.IsNullOrWhiteSpace(name)
-        ? name : MsgType == 5 ? "视频" : "语音";
+        ? name : MsgType == Services.MsgType.Video ? "视频" : "语音";
 
     public string MediaSubtitle =>
         (Extra.Size > 0 ? MessageText.FormatSize(Extra.Size) + " · " : "") + "点击播放";
@@ -204,20 +204,20 @@ public partial class MessageViewModel : ViewModelBase
     /// </summary>
     public bool CanRevoke => IsMine && Kind != MessageKind.Revoked
         && (IsE2E ? E2EContent != null && Kind != MessageKind.System : !Services.MsgType.IsSystem(MsgType));
-    public bool CanEdit => IsMine && Kind == MessageKind.Text && MsgType == 1;
+    public bool CanEdit => IsMine && Kind == MessageKind.Text && MsgType == Services.MsgType.Text;
     public bool CanCopy => IsText || IsCode || (IsMixed && Text.Length > 0) || Kind == MessageKind.System;
     public bool CanReply => !IsSystem;
 
     /// <summary>
     /// The sender id must be positive and the wire type must be between 1 and 13.
     /// </summary>
-    public bool CanFavorite => !IsSystem && FromId > 0 && MsgType is >= 1 and <= 13;
+    public bool CanFavorite => !IsSystem && FromId > 0 && MsgType is >= Services.MsgType.Text and <= Services.MsgType.GroupNotice;
 
     public void MarkRevoked() => ApplyKind(true);
 
     // ---------------------------------------------------------------- e2e payload
 
-    public bool IsE2E => MsgType == 1200;
+    public bool IsE2E => MsgType == Services.MsgType.E2E;
     public long E2EConversationId { get; }
     public long E2ESeq { get; }
 
@@ -331,7 +331,7 @@ public partial class MessageViewModel : ViewModelBase
     {
         // Edits apply only to plain text that is not revoked, and only with a strictly higher
         // revision. Duplicate or out-of-order edits are dropped.
-        if (MsgType != 1 || Kind == MessageKind.Revoked || edit.EditRevision <= EditRevision) return;
+        if (MsgType != Services.MsgType.Text || Kind == MessageKind.Revoked || edit.EditRevision <= EditRevision) return;
         EditRevision = edit.EditRevision;
         Text = MessageText.Unescape(edit.Content);
         OnPropertyChanged(nameof(TimeShort));
@@ -348,33 +348,33 @@ public partial class MessageViewModel : ViewModelBase
 
         switch (MsgType)
         {
-            case 1:
+            case Services.MsgType.Text:
                 Kind = MessageKind.Text;
                 Text = MessageText.Unescape(Extra.Content);
                 break;
-            case 3:
+            case Services.MsgType.Image:
                 Kind = MessageKind.Image;
                 Text = "[图片]";
                 break;
             // Audio or video without a Url falls to default and is shown as a system line or an
             // unsupported-type label.
-            case 4 or 5 when !string.IsNullOrEmpty(Extra.Url):
+            case Services.MsgType.Audio or Services.MsgType.Video when !string.IsNullOrEmpty(Extra.Url):
                 Kind = MessageKind.Media;
                 Text = MediaTitle;
                 break;
-            case 6:
+            case Services.MsgType.File:
                 Kind = MessageKind.File;
                 Text = FileName;
                 break;
-            case 2:
+            case Services.MsgType.Code:
                 Kind = MessageKind.Code;
                 Text = MessageText.Unescape(Extra.Code);
                 break;
-            case 1200:
+            case Services.MsgType.E2E:
                 Kind = MessageKind.System;
                 Text = "正在解密…";
                 break;
-            case 12:
+            case Services.MsgType.Mixed:
                 Kind = MixedParts.Count > 0 ? MessageKind.Mixed : MessageKind.Other;
                 // Image parts are left out of the text, so CanCopy for mixed messages depends on
                 // there being some non-image text.
@@ -382,14 +382,14 @@ public partial class MessageViewModel : ViewModelBase
                     ? string.Join("\n", MixedParts.Where(part => !part.IsImage).Select(part => part.Value))
                     : "[图文消息]";
                 break;
-            case 9:
+            case Services.MsgType.Forward:
                 Kind = MessageKind.Other;
                 Text = Extra.Records is { Count: > 0 } records
                     ? "[聊天记录]\n" + string.Join("\n", records.Select(r =>
                         $"{r.Nickname}：{MessageText.Unescape(r.Content)}"))
                     : "[转发消息]";
                 break;
-            case 13:
+            case Services.MsgType.GroupNotice:
                 Kind = MessageKind.Other;
                 Text = $"[群公告] {MessageText.Unescape(Extra.Title)}\n{MessageText.Unescape(Extra.Content)}".TrimEnd();
                 break;

@@ -90,7 +90,7 @@ public sealed partial class MessagesViewModel : ViewModelBase
     {
         var self = _hub.MyId;
         // A non-positive MyId opens nothing.
-        return self > 0 ? OpenTalkAsync(1, self) : Task.CompletedTask;
+        return self > 0 ? OpenTalkAsync(TalkMode.Private, self) : Task.CompletedTask;
     }
 
     /// <summary>主窗口激活 / 切回消息页时调用：只有当前会话窗口可见时才补清该会话的提示音与计数。</summary>
@@ -98,8 +98,7 @@ public sealed partial class MessagesViewModel : ViewModelBase
     {
         // This only marks read while the hub still points at this chat. That is false whenever
         // another page is selected.
-        if (CurrentChat is { } chat && _hub.CurrentChat is var cur
-            && cur == (chat.TalkMode, chat.ToFromId))
+        if (CurrentChat is { } chat && _hub.CurrentChat == (chat.TalkMode, chat.ToFromId))
         {
             _ = _hub.MarkReadAsync(chat.Session, clearIndicators: false);
         }

@@ -46,7 +46,7 @@ public partial class SessionViewModel : ViewModelBase
 
     public int TalkMode { get; }
     public int ToFromId { get; }
-    public bool IsGroup => TalkMode == 2;
+    public bool IsGroup => TalkMode == Models.TalkMode.Group;
     /// <summary>
     /// Typing text, when present, replaces the preview.
     /// </summary>

@@ -398,7 +398,7 @@ public partial class MessagesPage : UserControl
                 return;
             }
             // Pages hold 30 hits. With 75 hits, for example, the offsets run 0, 30, 60.
-            var page = E2ELocalSearch.Page(localHits, offset, 30);
+            var page = E2ELocalSearch.Page(localHits, offset, E2ELocalSearch.PageSize);
             localShown.AddRange(page.Items);
             localNext = page.NextOffset;
             Render();
