@@ -810,7 +810,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
     public void NotifyTyping()
     {
         // Sent only for talk mode 1, and at most once every 3 seconds.
-        if (TalkMode != 1 || DateTime.UtcNow - _lastKeyboardSent < TimeSpan.FromSeconds(3)) return;
+        if (TalkMode != Models.TalkMode.Private || DateTime.UtcNow - _lastKeyboardSent < TimeSpan.FromSeconds(3)) return;
         _lastKeyboardSent = DateTime.UtcNow;
         _hub.Socket.SendKeyboardAsync(ToFromId);
     }
@@ -953,7 +953,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
         if (_deletedMessages.Contains(payload.Body.MsgId) ||
             Messages.Any(m => m.MsgId == payload.Body.MsgId)) return;
         // 群资料相关消息刷新顶部人数
-        if (Session.IsGroup && payload.Body.MsgType is >= 1102 and <= 1104)
+        if (Session.IsGroup && payload.Body.MsgType is >= MsgType.SysGroupMemberJoin and <= MsgType.SysGroupMemberKicked)
         {
             _groupMembers = null;
             _ = LoadHeaderAsync();
@@ -990,7 +990,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
     {
         // For talk mode 1, the conversation peer is the sender, unless this account sent the
         // message, in which case ToFromId identifies it.
-        var peer = payload.TalkMode == 1 && payload.FromId != _hub.MyId
+        var peer = payload.TalkMode == Models.TalkMode.Private && payload.FromId != _hub.MyId
             ? payload.FromId : payload.ToFromId;
         if (payload.TalkMode != TalkMode || peer != ToFromId) return;
         ApplyRevocation(payload.MsgId);
@@ -1100,7 +1100,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
 
     private void OnTyping(WsKeyboardPayload payload)
     {
-        if (TalkMode != 1 || payload.FromId != ToFromId) return;
+        if (TalkMode != Models.TalkMode.Private || payload.FromId != ToFromId) return;
         TypingText = "对方正在输入…";
         // Stopping before starting restarts the full 3-second interval.
         _typingTimer.Stop();
@@ -1481,7 +1481,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
             AppLog.Error("e2e notices", ex);
             return;
         }
-        var tag = Session.Name;
+        var peerName = Session.Name;
         var paused = e2e.IsPaused(ToFromId);
         var lastReset = notices.LastOrDefault(n => n.Kind == "reset");
         var lastMismatch = notices.LastOrDefault(n => n.Kind == "mismatch");
@@ -1494,17 +1494,17 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
                 DateTimeOffset.FromUnixTimeMilliseconds(notice.At).LocalDateTime, DateTime.Now);
             E2ENotices.Add(new E2ENoticeViewModel(notice.Kind, "",
                 notice.Kind == "device"
-                    ? $"{tag} 新增了一台设备（{when}），消息会自动加密发送到这台设备"
-                    : $"{tag} 移除了一台设备（{when}）",
+                    ? $"{peerName} 新增了一台设备（{when}），消息会自动加密发送到这台设备"
+                    : $"{peerName} 移除了一台设备（{when}）",
                 false));
         }
         if (lastReset != null)
         {
             E2ENotices.Add(new E2ENoticeViewModel("reset",
-                $"{tag}的安全码已变化",
+                $"{peerName}的安全码已变化",
                 paused
-                    ? $"对方重置了账户密钥（例如丢失了全部旧设备后重新登录），也可能有人在冒充对方。你之前核对过此人，所以在你确认之前，消息暂停发送。建议通过电话或当面重新核对安全码。"
-                    : $"对方重置了账户密钥（例如丢失了全部旧设备后重新登录），也可能有人在冒充对方。建议通过电话或当面核对安全码。",
+                    ? "对方重置了账户密钥（例如丢失了全部旧设备后重新登录），也可能有人在冒充对方。你之前核对过此人，所以在你确认之前，消息暂停发送。建议通过电话或当面重新核对安全码。"
+                    : "对方重置了账户密钥（例如丢失了全部旧设备后重新登录），也可能有人在冒充对方。建议通过电话或当面核对安全码。",
                 paused));
         }
         if (lastMismatch != null)
@@ -1661,7 +1661,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
     {
         var file = m.E2EContent?.File;
         if (file == null || _hub.E2E is not { } e2e) return;
-        var ownConv = m.E2EConversationId;
+        var conversationId = m.E2EConversationId;
         var width = (int)Math.Ceiling(m.ImageWidth * 2);
         // The embedded thumbnail is shown first. The full image replaces it once it is downloaded
         // and decrypted.
@@ -1669,7 +1669,7 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
             m.Image = DecodeImage(Convert.FromBase64String(thumb), null);
         try
         {
-            var data = await e2e.GetAttachmentAsync(file, ownConv);
+            var data = await e2e.GetAttachmentAsync(file, conversationId);
             // Decoding happens off the UI thread, at twice the layout width.
             var decoded = await Task.Run(() => DecodeImage(data, width));
             if (decoded != null) m.Image = decoded;
@@ -1860,10 +1860,10 @@ public sealed partial class ChatViewModel : ViewModelBase, IDisposable
             Toast.Error("附件下载失败", ex.Message);
             return false;
         }
-        catch (Exception me) when (me is E2EException or ApiException or E2EEngineException
+        catch (Exception ex) when (ex is E2EException or ApiException or E2EEngineException
             or System.IO.IOException or UnauthorizedAccessException or E2EStoreTamperedException)
         {
-            Toast.Error("附件下载失败", me.Message);
+            Toast.Error("附件下载失败", ex.Message);
             return false;
         }
     }

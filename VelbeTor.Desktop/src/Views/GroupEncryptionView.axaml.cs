@@ -73,11 +73,11 @@ internal sealed class GroupEncryptionView : UserControl
         {
             _status = await e2e.OpenGroupAsync(_group);
         }
-        catch (Exception Catch) when (
-            Catch is E2EException || Catch is ApiException || Catch is E2EEngineException ||
-            Catch is IOException || Catch is OperationCanceledException || Catch is ObjectDisposedException)
+        catch (Exception ex) when (
+            ex is E2EException || ex is ApiException || ex is E2EEngineException ||
+            ex is IOException || ex is OperationCanceledException || ex is ObjectDisposedException)
         {
-            ShowError("无法读取加密状态", Catch.Message);
+            ShowError("无法读取加密状态", ex.Message);
             return;
         }
         Render();
@@ -224,22 +224,22 @@ internal sealed class GroupEncryptionView : UserControl
             // Name the members who keep it from being turned on.
             await ShowMembersNotReadyAsync(ex);
         }
-        catch (Exception Catch) when (
-            Catch is E2EException || Catch is ApiException || Catch is E2EEngineException ||
-            Catch is IOException || Catch is OperationCanceledException || Catch is ObjectDisposedException)
+        catch (Exception ex) when (
+            ex is E2EException || ex is ApiException || ex is E2EEngineException ||
+            ex is IOException || ex is OperationCanceledException || ex is ObjectDisposedException)
         {
             // The server did not confirm it — the UI never claims it and never leaves the action spinning.
             Render();
             // A request the engine has queued for later is reported as pending with an info bar,
             // not as a failure.
-            if (Catch is E2EQueuedException)
+            if (ex is E2EQueuedException)
                 _body.Children.Insert(1, new InfoBar { Severity = Severity.Info, Title = "网络不可用", Message = "请求已保存，恢复联网后会自动完成" });
             else
                 _body.Children.Insert(1, new InfoBar
                 {
                     Severity = Severity.Danger,
                     Title = "无法开启端到端加密",
-                    Message = Catch.Message,
+                    Message = ex.Message,
                 });
         }
         finally { _busy = false; }
@@ -318,9 +318,9 @@ internal sealed class GroupEncryptionView : UserControl
             Toast.Info("已结束端到端加密", "本群恢复普通消息", this);
             Render();
         }
-        catch (Exception Catch) when (
-            Catch is E2EException || Catch is ApiException || Catch is E2EEngineException ||
-            Catch is IOException || Catch is OperationCanceledException || Catch is ObjectDisposedException)
+        catch (Exception ex) when (
+            ex is E2EException || ex is ApiException || ex is E2EEngineException ||
+            ex is IOException || ex is OperationCanceledException || ex is ObjectDisposedException)
         {
             // The failed call did not touch _status, so this redraws the enabled view, and the
             // error is placed under the status row.
@@ -329,7 +329,7 @@ internal sealed class GroupEncryptionView : UserControl
             {
                 Severity = Severity.Danger,
                 Title = "无法结束端到端加密",
-                Message = Catch.Message,
+                Message = ex.Message,
             });
         }
         finally { _busy = false; }

@@ -144,7 +144,7 @@ public partial class MessagesPage : UserControl
         {
             // If focus is inside the message list, it is moved to the scroller itself before the
             // owned viewer opens.
-            if (owner.FocusManager?.GetFocusedElement() is Visual f && Scroller.IsVisualAncestorOf(f))
+            if (owner.FocusManager?.GetFocusedElement() is Visual focused && Scroller.IsVisualAncestorOf(focused))
                 Scroller.Focus();
             App.ShowOwnedWindow(viewer, owner);
         }
@@ -420,19 +420,19 @@ public partial class MessagesPage : UserControl
     {
         if (_chat is not { Session.IsGroup: true } || _chat.IsSending) return;
         var text = Composer.Text ?? "";
-        var a = Math.Min(Composer.SelectionStart, Composer.SelectionEnd);
-        var b = Math.Max(Composer.SelectionStart, Composer.SelectionEnd);
+        var start = Math.Min(Composer.SelectionStart, Composer.SelectionEnd);
+        var end = Math.Max(Composer.SelectionStart, Composer.SelectionEnd);
         // With no selection, the caret position is used, clamped to the text length. A selection
         // is replaced by the inserted text.
-        if (a == b) a = b = Math.Clamp(Composer.CaretIndex, 0, text.Length);
+        if (start == end) start = end = Math.Clamp(Composer.CaretIndex, 0, text.Length);
         // A leading space keeps the @ from joining the previous word. For example, "hi" with the
         // caret at 2 becomes "hi @", and the caret moves to 4.
-        var insert = a > 0 && !char.IsWhiteSpace(text[a - 1]) ? " @" : "@";
-        _chat.Draft = text[..a] + insert + text[b..];
+        var insert = start > 0 && !char.IsWhiteSpace(text[start - 1]) ? " @" : "@";
+        _chat.Draft = text[..start] + insert + text[end..];
         Composer.Focus();
         // Setting Draft replaces the text, so focus is taken and the caret is placed after the @
         // before mentions are refreshed.
-        Composer.CaretIndex = a + insert.Length;
+        Composer.CaretIndex = start + insert.Length;
         RefreshMentionsAsync();
     }
 }

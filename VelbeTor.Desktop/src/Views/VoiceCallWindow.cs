@@ -75,8 +75,8 @@ sealed class VoiceCallWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         // The saved gain is clamped into 100–300, so 50 becomes 100 and 500 becomes 300. Snapping
         // then keeps it on 25-point steps.
-        _gain.Value = Math.Clamp(settings.Current.MicrophoneGain, (int)_gain.Minimum,
-            (int)_gain.Maximum);
+        _gain.Value = Math.Clamp(settings.Current.MicrophoneGain, _gain.Minimum,
+            _gain.Maximum);
         _gainLabel.Text = $"麦克风增益 {_gain.Value:0}%";
         AutomationProperties.SetName(_gain, "麦克风增益");
         AutomationProperties.SetName(_micLevel, "麦克风电平");
