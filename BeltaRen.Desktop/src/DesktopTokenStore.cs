@@ -30,7 +30,7 @@ public static class DesktopTokenStore
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "BeltaRen", appId);
         }
 
-        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)!;
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         if (OperatingSystem.IsMacOS())
         {
             return Path.Combine(home, "Library", "Application Support", "BeltaRen", appId);

@@ -8,13 +8,13 @@ namespace BeltaRen.Desktop;
 /// </summary>
 public class KeyWrappedFileTokenStore : FileTokenStore
 {
-    private readonly ISecretKeyProvider _keys;
+    private readonly ISecretKeyProvider _keyProvider;
     private byte[]? _key;
 
     public KeyWrappedFileTokenStore(string path, ISecretKeyProvider keys) : base(path)
     {
         ArgumentNullException.ThrowIfNull(keys);
-        _keys = keys;
+        _keyProvider = keys;
     }
 
     public override async Task<StoredSession?> LoadAsync(CancellationToken cancellationToken = default)
@@ -22,7 +22,7 @@ public class KeyWrappedFileTokenStore : FileTokenStore
         if (!File.Exists(FilePath)) return null;
         // Only looks the key up and never creates one, so with no stored key the load returns null
         // instead of making a new key that could not decrypt the existing file.
-        _key ??= await _keys.GetKeyAsync(create: false, cancellationToken).ConfigureAwait(false);
+        _key ??= await _keyProvider.GetKeyAsync(create: false, cancellationToken).ConfigureAwait(false);
         if (_key is null) return null;
         return await base.LoadAsync(cancellationToken).ConfigureAwait(false);
     }
@@ -31,7 +31,7 @@ public class KeyWrappedFileTokenStore : FileTokenStore
     {
         // The key must be cached before base.SaveAsync runs, because Protect reads _key; saving is
         // the only path that creates a key.
-        _key ??= await _keys.GetKeyAsync(create: true, cancellationToken).ConfigureAwait(false)
+        _key ??= await _keyProvider.GetKeyAsync(create: true, cancellationToken).ConfigureAwait(false)
             ?? throw new SecureStorageUnavailableException("Secure storage did not return a key.");
         await base.SaveAsync(session, cancellationToken).ConfigureAwait(false);
     }
@@ -41,7 +41,7 @@ public class KeyWrappedFileTokenStore : FileTokenStore
         // The file is deleted first; deleting only the key would leave a file that nothing can
         // decrypt.
         await base.ClearAsync(cancellationToken).ConfigureAwait(false);
-        await _keys.DeleteKeyAsync(cancellationToken).ConfigureAwait(false);
+        await _keyProvider.DeleteKeyAsync(cancellationToken).ConfigureAwait(false);
         _key = null;
     }
 

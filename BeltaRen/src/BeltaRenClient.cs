@@ -282,8 +282,8 @@ public sealed class BeltaRenClient : IAsyncDisposable
     /// </summary>
     public async Task LogoutAsync(CancellationToken ct = default)
     {
-        TokenSet? was = await Tokens.ClearAsync(ct).ConfigureAwait(false);
-        if (was?.RefreshToken is not { } refreshToken)
+        TokenSet? previous = await Tokens.ClearAsync(ct).ConfigureAwait(false);
+        if (previous?.RefreshToken is not { } refreshToken)
         {
             return;
         }
@@ -472,8 +472,8 @@ public sealed class BeltaRenClient : IAsyncDisposable
 
         string[] parts = (requestLine ?? "").Split(' ');
         string target = parts.Length >= 2 ? parts[1] : "";
-        int q = target.IndexOf('?');
-        bool isCallback = (q < 0 ? target : target[..q]) == "/callback";
+        int queryStart = target.IndexOf('?');
+        bool isCallback = (queryStart < 0 ? target : target[..queryStart]) == "/callback";
 
         byte[] page = Encoding.UTF8.GetBytes(isCallback
             ? "<!doctype html><meta charset=\"utf-8\"><title>BeltaRen</title><p>Sign-in finished. You can close this window.</p>"
@@ -482,6 +482,6 @@ public sealed class BeltaRenClient : IAsyncDisposable
         await stream.WriteAsync(Encoding.ASCII.GetBytes(head), ct).ConfigureAwait(false);
         await stream.WriteAsync(page, ct).ConfigureAwait(false);
 
-        return isCallback ? QueryString.Parse(q < 0 ? "" : target[(q + 1)..]) : null;
+        return isCallback ? QueryString.Parse(queryStart < 0 ? "" : target[(queryStart + 1)..]) : null;
     }
 }

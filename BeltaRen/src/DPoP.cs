@@ -28,7 +28,6 @@ public sealed record DPoPKeyData
 public sealed class DPoPKey : IDisposable
 {
     private readonly ECDsa _ec;
-    private readonly string _publicJwkJson; // jwk, already in thumbprint-input form
     private DPoPKey(ECDsa ec)
     {
         _ec = ec;
@@ -37,8 +36,9 @@ public sealed class DPoPKey : IDisposable
         Y = Base64Url.Encode(p.Q.Y!);
         // Members are in lexicographic order with no whitespace, as thumbprint input requires.
         // Reordering or adding spacing changes Thumbprint.
-        _publicJwkJson = "{\"crv\":\"P-256\",\"kty\":\"EC\",\"x\":\"" + X + "\",\"y\":\"" + Y + "\"}";
-        Thumbprint = Base64Url.Encode(SHA256.HashData(Encoding.UTF8.GetBytes(_publicJwkJson)));
+        // The jwk, already in thumbprint-input form.
+        var publicJwkJson = "{\"crv\":\"P-256\",\"kty\":\"EC\",\"x\":\"" + X + "\",\"y\":\"" + Y + "\"}";
+        Thumbprint = Base64Url.Encode(SHA256.HashData(Encoding.UTF8.GetBytes(publicJwkJson)));
     }
 
     internal string X { get; }

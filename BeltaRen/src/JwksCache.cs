@@ -111,8 +111,7 @@ public sealed class JwksCache
             // caller cancellation propagate, and with no set the error surfaces.
             try
             {
-                var fresh = await _fetch(ct).ConfigureAwait(false);
-                _keys = fresh;
+                _keys = await _fetch(ct).ConfigureAwait(false);
                 // The time was read after acquiring the gate, not after the fetch, so the hour
                 // counts from the start of the request.
                 _fetchedAt = now;

@@ -333,12 +333,12 @@ public sealed class BeltaRenAuthHandler : DelegatingHandler
             return response;
         }
 
-        TokenSet retry;
+        TokenSet refreshed;
         try
         {
             // There is at most one refresh per request. The retried response is returned whatever
             // its status, so a second 401 does not loop.
-            retry = await _tokens.RefreshAfterRejectionAsync(token, cancellationToken).ConfigureAwait(false);
+            refreshed = await _tokens.RefreshAfterRejectionAsync(token, cancellationToken).ConfigureAwait(false);
         }
         catch (BeltaRenException)
         {
@@ -352,7 +352,7 @@ public sealed class BeltaRenAuthHandler : DelegatingHandler
         response.Dispose();
         // The same request message is resent with its header overwritten by the refreshed access
         // token.
-        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", retry.AccessToken);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", refreshed.AccessToken);
         // The retry goes straight to the inner handler, so it bypasses this handler's 401 check.
         return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
     }

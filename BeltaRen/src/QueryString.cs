@@ -38,7 +38,7 @@ public static class QueryString
             return result;
         }
 
-        if (query![0] == '?')
+        if (query[0] == '?')
         {
             query = query.Substring(1);
         }

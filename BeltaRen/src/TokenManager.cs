@@ -244,7 +244,7 @@ public sealed class TokenManager : IAsyncDisposable
                 // Read from _session, not the earlier snapshot, because the store sync may have
                 // replaced it.
                 UserProfile? profile = MergeProfile(_session.Profile, result.Profile);
-                bool newProfile = !Equals(profile, _session.Profile);
+                bool profileChanged = !Equals(profile, _session.Profile);
 
                 _session = _session with
                 {
@@ -258,7 +258,7 @@ public sealed class TokenManager : IAsyncDisposable
                 _log.Debug("Tokens refreshed.");
 
                 pending.Add(() => _events.Raise(() => TokensChanged?.Invoke(this, new TokensChangedEventArgs(merged))));
-                if (newProfile)
+                if (profileChanged)
                 {
                     pending.Add(() => ProfileFromTokens?.Invoke(profile!));
                 }
@@ -356,14 +356,14 @@ public sealed class TokenManager : IAsyncDisposable
     {
         await LoadAsync(ct).ConfigureAwait(false);
 
-        TokenSet? was;
+        TokenSet? previous;
 
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             await using (await AcquireLockAsync(ct).ConfigureAwait(false))
             {
-                was = _session.Tokens;
+                previous = _session.Tokens;
 
                 // The DPoP key survives sign-out.
                 _session = new StoredSession { DPoPKey = _session.DPoPKey };
@@ -379,12 +379,12 @@ public sealed class TokenManager : IAsyncDisposable
 
         // Clearing with no session raises no event. The return value is the previous tokens, or
         // null.
-        if (was is not null)
+        if (previous is not null)
         {
             _events.Raise(() => TokensChanged?.Invoke(this, new TokensChangedEventArgs(null)));
         }
 
-        return was;
+        return previous;
     }
 
     internal async Task<DPoPKey> GetOrCreateDPoPKeyAsync(CancellationToken ct)
@@ -682,7 +682,7 @@ public sealed class TokenManager : IAsyncDisposable
         // We must not leave the session without a timer while a token is still about to
         // expire. Otherwise the next API call has to wait on a lock and do a full refresh
         // round-trip.
-        if (_session.Tokens is { } now && NeedsRefresh(now))
+        if (_session.Tokens is { } tokens && NeedsRefresh(tokens))
         {
             ScheduleTimer(minimumDelay: RetryAfterFailure);
         }
