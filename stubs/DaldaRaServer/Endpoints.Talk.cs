@@ -227,7 +227,7 @@ public sealed partial class Store
             var next = (at + events.Count).ToString(CultureInfo.InvariantCulture);
             return new
             {
-                Items = events.Select(e => (object)new
+                Items = events.Select(e => new
                 {
                     e.Kind, TalkMode = e.Msg.Conv.Mode, ToFromId = PeerOf(e.Msg.Conv, uid), MsgId = e.Msg.Id,
                     Record = e.Kind is "new" or "edit" ? Record(e.Msg, uid) : null,

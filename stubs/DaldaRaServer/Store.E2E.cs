@@ -153,7 +153,7 @@ public sealed partial class Store
         var conv = new JsonObject
         {
             ["id"] = c.Id, ["active"] = c.Active, ["off"] = c.Off, ["off_by"] = c.OffBy,
-            ["roster"] = new JsonArray([.. c.Roster.Select(d => (JsonNode)new JsonObject
+            ["roster"] = new JsonArray([.. c.Roster.Select(d => new JsonObject
             {
                 ["user_id"] = d.UserId, ["device_id"] = d.DeviceId, ["signing_key"] = d.SigningKey,
             })]),
@@ -162,7 +162,7 @@ public sealed partial class Store
         if (c.Mode == 2 && Groups.TryGetValue(c.A, out var g))
         {
             conv["owner_id"] = g.OwnerId;
-            conv["members"] = new JsonArray([.. g.Members.Select(m => (JsonNode)m)]);
+            conv["members"] = new JsonArray([.. g.Members]);
         }
         return new { Enabled = E2EEnabled(c), Conversation = conv };
     }

@@ -382,7 +382,7 @@ internal sealed partial class Call
         var me = Self;
         me["leaf"] = leafPublic;
         var joiners = (_op["packages"] as JsonArray ?? []).Select(p => PackageMember(p!)).ToList();
-        var members = new JsonArray([me, .. joiners.Select(j => (JsonNode)j.DeepClone())]);
+        var members = new JsonArray([me, .. joiners.Select(j => j.DeepClone())]);
         WithoutPackageIds(members);
         CheckExpected(members);
         var welcome = Welcome(session, 1, kind, members, secret, joiners);

@@ -22,8 +22,8 @@ public class DialogHost : Panel
         {
             Child = content,
             MaxWidth = DialogMaxWidth,
-            Margin = new Thickness(24),
-            Padding = new Thickness(24),
+            Margin = new Thickness(Spacings.xl),
+            Padding = new Thickness(Spacings.xl),
             CornerRadius = new CornerRadius(14),
             BorderThickness = new Thickness(1),
             BoxShadow = BoxShadows.Parse("0 12 32 0 #40000000"),
@@ -60,7 +60,7 @@ public static class Dialog
         {
             var window = new Window
             {
-                Content = new Border { Child = content, Padding = new Thickness(24), MaxWidth = 520 },
+                Content = new Border { Child = content, Padding = new Thickness(Spacings.xl), MaxWidth = 520 },
                 SizeToContent = SizeToContent.WidthAndHeight,
                 CanResize = false,
                 WindowStartupLocation = top is Window ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
