@@ -29,25 +29,25 @@ public sealed class ChatHubTests : IAsyncLifetime
         var alice = await _server.SignInAsync("alice");
         var bob = await _server.SignInAsync("bob");
         // A note to himself makes another session bob's newest.
-        bob.QueueText(1, bob.MyId, "note");
-        await Until(() => bob.Sessions[0].Matches(1, bob.MyId));
-        var unread = bob.Find(1, alice.MyId)!.Unread;
+        bob.QueueText(TalkMode.Private, bob.MyId, "note");
+        await Until(() => bob.Sessions[0].Matches(TalkMode.Private, bob.MyId));
+        var unread = bob.Find(TalkMode.Private, alice.MyId)!.Unread;
         WsImMessagePayload? received = null;
         bob.IncomingMessage += payload => { if (payload.Body.FromId == alice.MyId) received = payload; };
 
-        alice.QueueText(1, bob.MyId, "hello bob");
+        alice.QueueText(TalkMode.Private, bob.MyId, "hello bob");
 
         await Until(() => received != null);
-        Assert.Equal((1, alice.MyId), (received!.TalkMode, received.ToFromId));
+        Assert.Equal((TalkMode.Private, alice.MyId), (received!.TalkMode, received.ToFromId));
         var session = bob.Sessions[0];
-        Assert.True(session.Matches(1, alice.MyId));
+        Assert.True(session.Matches(TalkMode.Private, alice.MyId));
         Assert.Equal((unread + 1, "hello bob"), (session.Unread, session.Preview));
         Assert.True(bob.TotalUnread >= session.Unread);
 
         await bob.MarkReadAsync(session, clearIndicators: false);
         Assert.Equal(0, session.Unread);
         await bob.LoadSessionsAsync();
-        Assert.Equal(0, bob.Find(1, alice.MyId)!.Unread);
+        Assert.Equal(0, bob.Find(TalkMode.Private, alice.MyId)!.Unread);
     });
 
     [Fact]
@@ -58,14 +58,14 @@ public sealed class ChatHubTests : IAsyncLifetime
         await alice.Socket.StopAsync();
         await Until(() => !alice.IsConnected);
 
-        alice.QueueText(1, bob.MyId, "sent after restart");
-        var queued = Assert.Single(alice.OutgoingTextFor(1, bob.MyId));
+        alice.QueueText(TalkMode.Private, bob.MyId, "sent after restart");
+        var queued = Assert.Single(alice.OutgoingTextFor(TalkMode.Private, bob.MyId));
         Assert.Null(queued.FailureReason);
         await alice.StopAsync();
 
         var restarted = await _server.SignInAsync("alice");
-        await Until(() => restarted.OutgoingTextFor(1, bob.MyId).Count == 0);
-        var records = (await bob.Api.RecordsAsync(1, restarted.MyId, 0, 30)).Items;
+        await Until(() => restarted.OutgoingTextFor(TalkMode.Private, bob.MyId).Count == 0);
+        var records = (await bob.Api.RecordsAsync(TalkMode.Private, restarted.MyId, 0, 30)).Items;
         var sent = Assert.Single(records, r => MessageText.ParseExtra(r.Extra).Content == "sent after restart");
         Assert.Equal(queued.Id, sent.MsgId);
     });
@@ -79,11 +79,11 @@ public sealed class ChatHubTests : IAsyncLifetime
         await Until(() => !alice.IsConnected);
         var outbox = Directory.CreateDirectory(Path.Combine(AppInfo.DataDirectory, "outbox", alice.MyId.ToString())).FullName;
         await File.WriteAllBytesAsync(Path.Combine(outbox, $"{0:D19}-damaged.dat"), [1, 2, 3]);
-        alice.QueueText(1, bob.MyId, "after the damaged one");
+        alice.QueueText(TalkMode.Private, bob.MyId, "after the damaged one");
 
         alice.Socket.Start();
 
-        await Until(() => alice.OutgoingTextFor(1, bob.MyId).Count == 0);
+        await Until(() => alice.OutgoingTextFor(TalkMode.Private, bob.MyId).Count == 0);
         Assert.True(File.Exists(Path.Combine(outbox, $"{0:D19}-damaged.failed")));
     });
 
@@ -92,13 +92,13 @@ public sealed class ChatHubTests : IAsyncLifetime
     {
         var alice = await _server.SignInAsync("alice");
 
-        alice.QueueText(1, Carol, "hello stranger");
+        alice.QueueText(TalkMode.Private, Carol, "hello stranger");
 
-        await Until(() => alice.OutgoingTextFor(1, Carol) is [{ FailureReason: not null }]);
-        var row = alice.OutgoingTextFor(1, Carol)[0];
+        await Until(() => alice.OutgoingTextFor(TalkMode.Private, Carol) is [{ FailureReason: not null }]);
+        var row = alice.OutgoingTextFor(TalkMode.Private, Carol)[0];
         Assert.Equal(("对方还不是你的好友", false, true), (row.FailureReason, row.CanRetry, row.CanRestoreToInput));
         Assert.Equal("hello stranger", alice.RestoreRejectedText(row.Id));
-        Assert.Empty(alice.OutgoingTextFor(1, Carol));
+        Assert.Empty(alice.OutgoingTextFor(TalkMode.Private, Carol));
     });
 
     [Fact]
@@ -112,14 +112,14 @@ public sealed class ChatHubTests : IAsyncLifetime
         bob.MessageSynchronized += synced.Add;
         await bob.Socket.StopAsync();
         await Until(() => !bob.IsConnected);
-        var unread = bob.Find(1, alice.MyId)!.Unread;
-        alice.QueueText(1, bob.MyId, "while you were away");
-        await Until(() => alice.OutgoingTextFor(1, bob.MyId).Count == 0);
+        var unread = bob.Find(TalkMode.Private, alice.MyId)!.Unread;
+        alice.QueueText(TalkMode.Private, bob.MyId, "while you were away");
+        await Until(() => alice.OutgoingTextFor(TalkMode.Private, bob.MyId).Count == 0);
 
         bob.Socket.Start();
 
         await Until(() => resynced == 1 && synced.Count > 0);
-        var session = bob.Find(1, alice.MyId)!;
+        var session = bob.Find(TalkMode.Private, alice.MyId)!;
         Assert.Equal((unread + 1, "while you were away"), (session.Unread, session.Preview));
         var missed = Assert.Single(synced);
         Assert.Equal(("new", 1, alice.MyId), (missed.Kind, missed.TalkMode, missed.ToFromId));

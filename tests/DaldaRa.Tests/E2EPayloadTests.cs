@@ -56,7 +56,7 @@ public class E2EPayloadTests
     [Fact]
     public void SameSequenceWithAnotherHashOrANewerOneOnTheFinalCheckIsAMismatch()
     {
-        var known = (Func<int, (long, string)?>)(_ => (5, Hash));
+        Func<int, (long, string)?> known = _ => (5, Hash);
         Assert.Equal(E2EPayloads.HeadsVerdict.Mismatch,
             E2EPayloads.CheckHeads(new Dictionary<string, string> { ["2"] = "5:" + new string('c', 64) }, [2], known).Verdict);
         Assert.Equal(E2EPayloads.HeadsVerdict.Mismatch,

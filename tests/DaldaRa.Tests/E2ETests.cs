@@ -39,7 +39,7 @@ public sealed class E2ETests : E2EHubTests
         Assert.Equal((Alice, alice.E2E.ConversationFor(Bob), seq), (placeholder.Body.FromId, extra.ConversationId, extra.Seq));
         var view = bob.E2E!.GetMessage(extra.ConversationId, extra.Seq)!;
         Assert.Equal(("text", "meet at noon", Alice), (view.Payload!.Type, view.Payload.Text, view.Record.SenderUser));
-        await Until(() => bob.Find(1, Alice)!.Preview == "meet at noon");
+        await Until(() => bob.Find(TalkMode.Private, Alice)!.Preview == "meet at noon");
     });
 
     [Fact]
@@ -70,7 +70,7 @@ public sealed class E2ETests : E2EHubTests
         E2EService.WipeUser(Bob);
         var reinstalled = await Server.SignInAsync("bob");
         await Until(() => reinstalled.E2E?.State == E2EDeviceState.NeedsLink);
-        using var chat = new ChatViewModel(reinstalled, reinstalled.Find(1, Alice)!);
+        using var chat = new ChatViewModel(reinstalled, reinstalled.Find(TalkMode.Private, Alice)!);
 
         await chat.LoadAsync();
 

@@ -97,17 +97,17 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
         var tag = Tag();
         var pushed = Next<WsImMessagePayload>(h => bobSocket.Message += h, p => Text(p.Body) == tag + " 3");
 
-        for (var i = 1; i <= 3; i++) await alice.SendTextAsync(1, Bob, $"{tag} {i}");
+        for (var i = 1; i <= 3; i++) await alice.SendTextAsync(TalkMode.Private, Bob, $"{tag} {i}");
 
         var push = await pushed;
-        Assert.Equal((1, Alice, Alice), (push.TalkMode, push.ToFromId, push.Body.FromId));
-        var session = (await bob.SessionListAsync()).Items.Single(s => s.TalkMode == 1 && s.ToFromId == Alice);
+        Assert.Equal((TalkMode.Private, Alice, Alice), (push.TalkMode, push.ToFromId, push.Body.FromId));
+        var session = (await bob.SessionListAsync()).Items.Single(s => s.TalkMode == TalkMode.Private && s.ToFromId == Alice);
         Assert.Equal((tag + " 3", "Alice"), (session.MsgText, session.Name));
         Assert.True(session.UnreadNum >= 3);
         // Newest first, two a page, the next page from the cursor token.
-        var first = await bob.RecordsAsync(1, Alice, 0, 2);
+        var first = await bob.RecordsAsync(TalkMode.Private, Alice, 0, 2);
         Assert.True(first.HasNextPage(2));
-        var second = await bob.RecordsAsync(1, Alice, first.Cursor, 2, cursorToken: first.CursorToken);
+        var second = await bob.RecordsAsync(TalkMode.Private, Alice, first.Cursor, 2, cursorToken: first.CursorToken);
         Assert.Equal(new[] { $"{tag} 3", $"{tag} 2", $"{tag} 1" }, first.Items.Concat(second.Items).Take(3).Select(Text));
     }
 
@@ -118,13 +118,13 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
         var id = Guid.NewGuid().ToString("N");
         var request = new SendTextRequest
         {
-            TalkMode = 1, ToFromId = Bob, Body = new TextBody { Content = id }, ClientRequestId = id, MsgId = id,
+            TalkMode = TalkMode.Private, ToFromId = Bob, Body = new TextBody { Content = id }, ClientRequestId = id, MsgId = id,
         };
 
         await alice.SendTextAsync(request);
         await alice.SendTextAsync(request);
 
-        Assert.Single((await alice.RecordsAsync(1, Bob, 0, 10)).Items, r => r.MsgId == id);
+        Assert.Single((await alice.RecordsAsync(TalkMode.Private, Bob, 0, 10)).Items, r => r.MsgId == id);
     }
 
     [Fact]
@@ -136,9 +136,9 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGNgYGD4DwABBAEAcCBlCwAAAABJRU5ErkJggg==");
 
         var uploaded = await alice.UploadImageAsync(new MemoryStream(png), "dot.png", 1, 1);
-        await alice.SendImageAsync(1, Bob, new ImageBody { Url = uploaded.Src!, Width = 1, Height = 1, Size = png.Length });
+        await alice.SendImageAsync(TalkMode.Private, Bob, new ImageBody { Url = uploaded.Src!, Width = 1, Height = 1, Size = png.Length });
 
-        var record = (await bob.RecordsAsync(1, Alice, 0, 1)).Items.Single();
+        var record = (await bob.RecordsAsync(TalkMode.Private, Alice, 0, 1)).Items.Single();
         Assert.Equal(MsgType.Image, record.MsgType);
         using var http = new HttpClient();
         Assert.Equal(png, await http.GetByteArrayAsync(bob.AbsoluteUrl(MessageText.ParseExtra(record.Extra).Url)));
@@ -160,12 +160,12 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
             await alice.UploadPartAsync(init.UploadId, index, count, "notes.bin",
                 data.AsMemory(offset, Math.Min(init.ShardSize, data.Length - offset)));
         }
-        await alice.SendFileAsync(1, Bob, init.UploadId);
+        await alice.SendFileAsync(TalkMode.Private, Bob, init.UploadId);
 
-        var record = (await bob.RecordsAsync(1, Alice, 0, 1)).Items.Single();
+        var record = (await bob.RecordsAsync(TalkMode.Private, Alice, 0, 1)).Items.Single();
         Assert.Equal((MsgType.File, "notes.bin"), (record.MsgType, MessageText.ParseExtra(record.Extra).Name));
         var path = Path.Combine(TestEnvironment.NewDirectory(), "notes.bin");
-        await bob.DownloadFileAsync(record.MsgId, 1, path);
+        await bob.DownloadFileAsync(record.MsgId, TalkMode.Private, path);
         var downloaded = await File.ReadAllBytesAsync(path);
         Assert.True(data.AsSpan().SequenceEqual(downloaded));
     }
@@ -178,28 +178,28 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
         await using var bobSocket = await ConnectAsync(bob);
         var cursor = (await bob.SyncMessagesAsync(null)).Cursor;
         var tag = Tag();
-        await alice.SendTextAsync(1, Bob, tag + " edit me");
-        await alice.SendTextAsync(1, Bob, tag + " revoke me");
-        var sent = (await alice.RecordsAsync(1, Bob, 0, 2)).Items;
+        await alice.SendTextAsync(TalkMode.Private, Bob, tag + " edit me");
+        await alice.SendTextAsync(TalkMode.Private, Bob, tag + " revoke me");
+        var sent = (await alice.RecordsAsync(TalkMode.Private, Bob, 0, 2)).Items;
         var (revokeId, editId) = (sent[0].MsgId, sent[1].MsgId);
         var revoked = Next<WsRevokePayload>(h => bobSocket.Revoked += h, p => p.MsgId == revokeId);
         var edited = Next<MessageEdit>(h => bobSocket.Edited += h, e => e.MsgId == editId);
 
-        await alice.RevokeAsync(1, Bob, revokeId);
-        var edit = await alice.EditMessageAsync(1, Bob, editId, tag + " edited");
-        await bob.DeleteMessagesAsync(1, Alice, [editId]);
+        await alice.RevokeAsync(TalkMode.Private, Bob, revokeId);
+        var edit = await alice.EditMessageAsync(TalkMode.Private, Bob, editId, tag + " edited");
+        await bob.DeleteMessagesAsync(TalkMode.Private, Alice, [editId]);
 
         // Every party gets the conversation named from its own side.
         Assert.Equal((Bob, 1), (edit.ToFromId, edit.EditRevision));
         Assert.Equal(Alice, (await revoked).ToFromId);
         Assert.Equal((Alice, tag + " edited"), ((await edited).ToFromId, (await edited).Content));
         // Deleting hides the message for bob only.
-        Assert.DoesNotContain((await bob.RecordsAsync(1, Alice, 0, 5)).Items, r => r.MsgId == editId);
-        Assert.Contains((await alice.RecordsAsync(1, Bob, 0, 5)).Items, r => r.MsgId == editId);
+        Assert.DoesNotContain((await bob.RecordsAsync(TalkMode.Private, Alice, 0, 5)).Items, r => r.MsgId == editId);
+        Assert.Contains((await alice.RecordsAsync(TalkMode.Private, Bob, 0, 5)).Items, r => r.MsgId == editId);
         // Bob's other devices catch up on all of it from the sync log.
         var page = await bob.SyncMessagesAsync(cursor);
         Assert.Equal(new[] { "new", "new", "revoke", "edit", "delete" }, page.Items.Select(e => e.Kind));
-        Assert.All(page.Items, e => Assert.Equal((1, Alice), (e.TalkMode, e.ToFromId)));
+        Assert.All(page.Items, e => Assert.Equal((TalkMode.Private, Alice), (e.TalkMode, e.ToFromId)));
         Assert.Equal(tag + " edited", Text(page.Items[3].Record!));
         Assert.Null(page.Items[2].Record);
     }
@@ -209,10 +209,10 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
     {
         using var alice = await server.LoginAsync("alice");
         var tag = Tag();
-        await alice.SendTextAsync(1, Bob, $"lunch at {tag}?");
-        await alice.SendTextAsync(1, Bob, "something else");
+        await alice.SendTextAsync(TalkMode.Private, Bob, $"lunch at {tag}?");
+        await alice.SendTextAsync(TalkMode.Private, Bob, "something else");
 
-        var hits = await alice.SearchMessagesAsync(1, Bob, tag, null, default);
+        var hits = await alice.SearchMessagesAsync(TalkMode.Private, Bob, tag, null, default);
 
         Assert.Equal($"lunch at {tag}?", Text(Assert.Single(hits.Items)));
     }
@@ -223,15 +223,15 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
         using var alice = await server.LoginAsync("alice");
         using var bob = await server.LoginAsync("bob");
         var tag = Tag();
-        await alice.SendTextAsync(1, Bob, tag + " keep this");
-        var id = (await bob.RecordsAsync(1, Alice, 0, 1)).Items.Single().MsgId;
+        await alice.SendTextAsync(TalkMode.Private, Bob, tag + " keep this");
+        var id = (await bob.RecordsAsync(TalkMode.Private, Alice, 0, 1)).Items.Single().MsgId;
 
-        await bob.SetFavoriteAsync(1, Alice, id, true);
+        await bob.SetFavoriteAsync(TalkMode.Private, Alice, id, true);
         var saved = Assert.Single((await bob.ListFavoritesAsync(tag, null, default)).Items);
-        Assert.Equal((id, 1, Alice, "Alice", tag + " keep this", true),
+        Assert.Equal((id, TalkMode.Private, Alice, "Alice", tag + " keep this", true),
             (saved.MsgId, saved.TalkMode, saved.ToFromId, saved.Sender, saved.Preview, saved.Available));
 
-        await bob.SetFavoriteAsync(1, Alice, id, false);
+        await bob.SetFavoriteAsync(TalkMode.Private, Alice, id, false);
         Assert.Empty((await bob.ListFavoritesAsync(tag, null, default)).Items);
     }
 
@@ -260,7 +260,7 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
             Assert.Equal(benId, Assert.Single((await ann.ContactListAsync()).Items!).UserId);
             var friend = Assert.Single((await ben.ContactListAsync()).Items!);
             Assert.Equal((annId, annName), (friend.UserId, friend.Remark));
-            await ann.SendTextAsync(1, benId, "hello friend");
+            await ann.SendTextAsync(TalkMode.Private, benId, "hello friend");
         }
     }
 
@@ -273,14 +273,14 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
         try
         {
             Assert.Equal(Alice, Assert.Single((await bob.BlockedContactsAsync(default)).Items!).UserId);
-            Assert.Equal(403, (await Assert.ThrowsAsync<ApiException>(() => alice.SendTextAsync(1, Bob, "there?"))).Status);
-            Assert.Equal(403, (await Assert.ThrowsAsync<ApiException>(() => bob.SendTextAsync(1, Alice, "no"))).Status);
+            Assert.Equal(403, (await Assert.ThrowsAsync<ApiException>(() => alice.SendTextAsync(TalkMode.Private, Bob, "there?"))).Status);
+            Assert.Equal(403, (await Assert.ThrowsAsync<ApiException>(() => bob.SendTextAsync(TalkMode.Private, Alice, "no"))).Status);
         }
         finally
         {
             await bob.SetContactBlockedAsync(Alice, false, default);
         }
-        await alice.SendTextAsync(1, Bob, "there now?");
+        await alice.SendTextAsync(TalkMode.Private, Bob, "there now?");
     }
 
     [Fact]
@@ -297,7 +297,7 @@ public sealed class ServerApiTests(ChatServerFixture server) : IClassFixture<Cha
 
         Assert.DoesNotContain((await bob.GroupListAsync()).Items, g => g.GroupId == group);
         Assert.Equal(new[] { MsgType.SysGroupMemberQuit, MsgType.SysGroupCreate },
-            (await alice.RecordsAsync(2, group, 0, 5)).Items.Select(r => r.MsgType));
+            (await alice.RecordsAsync(TalkMode.Group, group, 0, 5)).Items.Select(r => r.MsgType));
     }
 
     // === Voice ===

@@ -42,14 +42,14 @@ public class ServiceRuleTests
     public void NotificationTargetRefusesOffSchemaInput(string? arg) => Assert.Null(NotificationTarget.Parse(arg));
 
     [Theory]
-    [InlineData(true, 2, 1, false, false, false, true)]
-    [InlineData(false, 2, 1, false, false, false, false)]   // notifications off
-    [InlineData(true, 2, 1, true, false, false, false)]     // muted chat
-    [InlineData(true, 1, 1, false, false, false, false)]    // own message
-    [InlineData(true, 2, 1105, false, false, false, false)] // system message
-    [InlineData(true, 2, 1200, false, false, false, true)]  // encrypted placeholder still notifies
-    [InlineData(true, 2, 1, false, true, true, false)]      // looking at this chat
-    [InlineData(true, 2, 1, false, true, false, true)]      // window active, other chat
+    [InlineData(true, 2, MsgType.Text, false, false, false, true)]
+    [InlineData(false, 2, MsgType.Text, false, false, false, false)]   // notifications off
+    [InlineData(true, 2, MsgType.Text, true, false, false, false)]     // muted chat
+    [InlineData(true, 1, MsgType.Text, false, false, false, false)]    // own message
+    [InlineData(true, 2, MsgType.SysGroupMessageRevoke, false, false, false, false)] // system message
+    [InlineData(true, 2, MsgType.E2E, false, false, false, true)]  // encrypted placeholder still notifies
+    [InlineData(true, 2, MsgType.Text, false, true, true, false)]      // looking at this chat
+    [InlineData(true, 2, MsgType.Text, false, true, false, true)]      // window active, other chat
     public void NotifyRulesDecideWhenToAlert(bool enabled, int from, int type, bool muted, bool active, bool current, bool expected)
         => Assert.Equal(expected, NotifyRules.ShouldNotify(enabled, 1, from, type, muted, active, current));
 

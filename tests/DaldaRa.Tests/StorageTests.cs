@@ -48,7 +48,7 @@ public class StorageTests
         const int uid = 4242;
         MessageOutbox.Add(uid, new SendTextRequest
         {
-            TalkMode = 1, ToFromId = 7, Body = new TextBody { Content = "你好", Mentions = [3] },
+            TalkMode = TalkMode.Private, ToFromId = 7, Body = new TextBody { Content = "你好", Mentions = [3] },
             ClientRequestId = "req1", MsgId = "req1",
         });
         MessageOutbox.SaveCursor(uid, "c-9");

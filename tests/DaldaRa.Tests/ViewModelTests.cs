@@ -56,10 +56,10 @@ public sealed class ViewModelTests(ChatServerFixture server) : IClassFixture<Cha
         var received = 0;
         bob.Hub.IncomingMessage += payload => { if (payload.Body.FromId == Alice) received++; };
 
-        await alice.OpenTalkAsync(1, Bob);
+        await alice.OpenTalkAsync(TalkMode.Private, Bob);
 
         var chat = alice.Messages.CurrentChat!;
-        Assert.Equal((1, Bob), (chat.TalkMode, chat.ToFromId));
+        Assert.Equal((TalkMode.Private, Bob), (chat.TalkMode, chat.ToFromId));
         await Until(() => chat.Messages.Any(m => m.Text == "Hi Bob, are you there?"));
         chat.Draft = "hello from the view model";
         await chat.SendCommand.ExecuteAsync(null);
